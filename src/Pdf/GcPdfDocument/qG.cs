@@ -1,0 +1,8 @@
+using GrapeCity.Documents.Pdf;
+
+namespace GrapeCity.Documents.Parsing
+{
+	internal class OptionalContentItem
+	{
+	}
+}

@@ -1,0 +1,31 @@
+using GrapeCity.Documents.Pdf;
+using System.IO;
+
+namespace GrapeCity.Documents.Parsing
+{
+	internal class ContextualObjectParser : ObjectParserBase
+	{
+		public ContextualObjectParser(DocumentContext context, Stream stream) : base(stream)
+		{
+			this.context = context;
+		}
+
+		public override GcPdfDocument Document
+		{
+			get
+			{
+				return this.context.at;
+			}
+		}
+
+		public new DocumentContext StreamPosition
+		{
+			get
+			{
+				return this.context;
+			}
+		}
+
+		private DocumentContext context;
+	}
+}
