@@ -357,7 +357,7 @@ namespace GrapeCity.Documents.Pdf
 
         #region Duplicate Images
 
-        private ImageUsage GetDuplicate(List<ImageGroup> images, PdfImageBase img)
+        private ImageUsage GetDuplicate(List<ImageGroup> images, PdfImageObjectBase img)
         {
             foreach (var entry in images)
             {
@@ -372,7 +372,7 @@ namespace GrapeCity.Documents.Pdf
             return null;
         }
 
-        private ImageGroup GetDuplicateInstance(List<ImageGroup> images, PdfImageBase img)
+        private ImageGroup GetDuplicateInstance(List<ImageGroup> images, PdfImageObjectBase img)
         {
             foreach (var entry in images)
             {
@@ -382,7 +382,7 @@ namespace GrapeCity.Documents.Pdf
             return null;
         }
 
-        private void AddDuplicate(List<ImageGroup> images, PdfImageBase img, Func<ImageReference> f)
+        private void AddDuplicate(List<ImageGroup> images, PdfImageObjectBase img, Func<ImageReference> f)
         {
             var de = GetDuplicate(images, img);
             if (de != null)

@@ -164,7 +164,7 @@ namespace GrapeCity.Documents.Parsing
 			bool strict = false;
 			if (filters != null && filters.Length != 0)
 			{
-				strict = ImageFilters.b(filters[0]);
+				strict = ImageFilters.IsSimpleFilter(filters[0]);
 			}
 			int length;
 			if (!IPdfDictExt.TryGetInt(dict, PdfName.Std.Length, out length) && !IPdfDictExt.TryGetInt(dict, PdfName.Std.L, out length))
@@ -255,7 +255,7 @@ namespace GrapeCity.Documents.Parsing
 				ILogItem parserLog = GcPdfDocument.ParserLog;
 				if (parserLog != null)
 				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.co, base.StreamPosition));
+					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOF, base.StreamPosition));
 				}
 				return null;
 			}

@@ -53,7 +53,7 @@ namespace GrapeCity.Documents.Parsing
 				ILogItem parserLog = GcPdfDocument.ParserLog;
 				if (parserLog != null)
 				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.cc, this.TextBuffer.ToString()), this.StreamPosition));
+					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, this.TextBuffer.ToString()), this.StreamPosition));
 				}
 				return null;
 			}
@@ -68,7 +68,7 @@ namespace GrapeCity.Documents.Parsing
 				ILogItem parserLog2 = GcPdfDocument.ParserLog;
 				if (parserLog2 != null)
 				{
-					parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.cc, text), this.StreamPosition));
+					parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, text), this.StreamPosition));
 				}
 				return null;
 			}
@@ -80,7 +80,7 @@ namespace GrapeCity.Documents.Parsing
 				ILogItem parserLog3 = GcPdfDocument.ParserLog;
 				if (parserLog3 != null)
 				{
-					parserLog3.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.cc, text), this.StreamPosition));
+					parserLog3.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, text), this.StreamPosition));
 				}
 				return null;
 			}
@@ -170,7 +170,7 @@ namespace GrapeCity.Documents.Parsing
 				ILogItem parserLog = GcPdfDocument.ParserLog;
 				if (parserLog != null)
 				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.co, this.StreamPosition));
+					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOF, this.StreamPosition));
 				}
 				return null;
 			}

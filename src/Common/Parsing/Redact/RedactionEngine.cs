@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GrapeCity.Documents.Pdf;
 using GrapeCity.Documents.Pdf.Text;
-using GrapeCity.Documents.Pdf.Text.Font;
 using GrapeCity.Documents.Pdf.Operators;
 using GrapeCity.Documents.Pdf.Graphics;
 using SysDraw = System.Drawing;
@@ -257,7 +256,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				var udm = page.GetUserToDeviceMatrix(g.Resolution, g.Resolution, false);
 				var r = BitmapFactory.f(annotation.Page, annotation.Rect);
-				fxo.h(g, r, null, udm, page.h_, null, ContentDefaults.b); // h réalise le clip
+				fxo.h(g, r, null, udm, page.GrObjReader, null, ContentDefaults.b); // h réalise le clip
 			}
 			else
 			{

@@ -50,6 +50,8 @@ namespace GrapeCity.Documents.Parsing
             simpleDecoders.Add(PdfName.Std.AHx, ja.a);
         }
 
+        protected abstract bool DecodeCore(Stream input, Stream output, int length, IPdfDict decodeParms);
+
         private static bool ApplyFilter(int index, PdfName[] filters, IPdfDict[] decodeParms, Stream input, Stream output, int length)
         {
             IPdfDict parms = ((decodeParms != null && decodeParms.Length > index) ? decodeParms[index] : null);
@@ -138,7 +140,20 @@ namespace GrapeCity.Documents.Parsing
                 return null;
             }
             MemoryStream firstBuffer = null;
-            return null;
+            for (int index = first; index < end; index++)
+            {
+                MemoryStream output = new MemoryStream();
+                if (firstBuffer != null)
+                {
+                    firstBuffer.Position = 0;
+                }
+                if (!ApplyFilter(index, filters, decodeParms, firstBuffer ?? stream, output, firstBuffer == null ? length : (int)firstBuffer.Length))
+                {
+                    return null;
+                }
+                firstBuffer = output;
+            }
+            return firstBuffer;
         }
     }
 }

@@ -1,0 +1,232 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Numerics;
+using GrapeCity.Documents.Drawing;
+using GrapeCity.Documents.Parsing;
+using GrapeCity.Documents.Pdf.Graphics;
+using GrapeCity.Documents.Pdf.Graphics.Images;
+using GrapeCity.Documents.Pdf.Layers;
+using GrapeCity.Documents.Pdf.Spec;
+using GrapeCity.Documents.Pdf.Text;
+
+namespace GrapeCity.Documents.Pdf.Operators
+{
+	internal class Operator
+	{
+		internal string Name;
+		internal List<IPdfObject> Operands;
+		internal bool Hidden;
+
+		internal Operator(string name, IEnumerable<IPdfObject> operands)
+		{
+			Name = name;
+			Operands = operands.ToList();
+		}
+
+		internal virtual void jd(ContentWriter writer) => writer.WriteOperator(Operands, Name);
+
+		internal static Quadrilateral Unit(Matrix3x2 matrix, RectangleF box) => matrix.Transform(new Quadrilateral(box));
+	}
+
+	internal interface IVisualOperator
+	{
+		RectangleF? GetBounds();
+	}
+
+	internal class VisualPathOperator : Operator, IVisualOperator
+	{
+		internal OperatorList Operators;
+		internal Operator b;
+		internal GraphicsState c;
+		internal bool IsTilePatternUsed;
+		internal List<List<PointF>> Figures;
+
+		internal VisualPathOperator(string name, OperatorList operators, Operator clip, GraphicsState state, List<List<PointF>> figures) : base(name, new IPdfObject[0])
+		{
+			Operators = operators;
+			b = clip;
+			c = state;
+			Figures = figures;
+			IsTilePatternUsed = Fills && state.FillTiling || Strokes && state.StrokeTiling;
+		}
+
+		internal bool Fills => "fFBb".Contains(Name[0]);
+
+		internal bool Strokes => "SsBb".Contains(Name[0]);
+
+		public RectangleF? GetBounds()
+		{
+			var points = Figures.SelectMany(f => f).ToList();
+			return points.Count == 0 ? null : RectangleF.FromLTRB(points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
+		}
+
+		internal override void jd(ContentWriter writer)
+		{
+			foreach (var op in Operators)
+			{
+				op.jd(writer);
+			}
+			b?.jd(writer);
+			base.jd(writer);
+		}
+	}
+
+	internal class ClosePath : VisualPathOperator
+	{
+		internal ClosePath(OperatorList operators, Operator b, GraphicsState c) : base("n", operators, b, c, new List<List<PointF>>())
+		{
+		}
+	}
+
+	internal abstract class ImageXObjectOperator : Operator
+	{
+		internal PageResources bg;
+		internal PdfName bh;
+		internal PdfImageObjectBase bi;
+		internal GraphicsState bj;
+		internal Matrix3x2 Matrix;
+
+		protected ImageXObjectOperator() : base("Do", new IPdfObject[0])
+		{
+		}
+
+		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = Unit(Matrix, new RectangleF(0, 0, 1, 1));
+
+		internal override void jd(ContentWriter writer) => writer.WriteOperator(new[] { bh }, Name);
+	}
+
+	internal class DoImage : ImageXObjectOperator
+	{
+		internal DoImage(PdfName name, GraphicsState state, PageResources resources, PdfImageObjectBase image)
+		{
+			bh = name;
+			bj = state;
+			bg = resources;
+			bi = image;
+			Matrix = state.Ctm;
+		}
+	}
+
+	internal class DoFormXObject : Operator
+	{
+		internal FormXObject FormXObject;
+		internal OperatorList Operators;
+		internal PageResources j;
+		internal GraphicsState c;
+
+		internal DoFormXObject(PdfName name, GraphicsState state, PageResources resources, FormXObject form) : this(name, state, resources, form, null, true)
+		{
+		}
+
+		internal DoFormXObject(PdfName name, GraphicsState state, PageResources resources, FormXObject form, ViewState viewState, bool ignoreErrors) : base("Do", new[] { name })
+		{
+			FormXObject = form;
+			j = resources;
+			c = state;
+			using (var stream = form.GetStream())
+			{
+				var formResources = form.GetResources(resources);
+				Operators = OperatorList.b(new ContentStreamParser(form.Doc, stream, true, formResources), form.Matrix * state.Ctm, formResources, ContentDefaults.b, viewState, ignoreErrors);
+			}
+		}
+
+		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = Unit(FormXObject.Matrix * c.Ctm, FormXObject.BBox);
+	}
+
+	internal class InlineImage : Operator
+	{
+		internal PdfImage i;
+		internal Matrix3x2 Matrix;
+		internal PageResources j;
+		internal GraphicsState c;
+
+		internal InlineImage(PdfInlineImage image, GraphicsState state, PageResources resources) : base("EI", new[] { image })
+		{
+			i = image.Image;
+			c = state;
+			j = resources;
+			Matrix = state.Ctm;
+		}
+
+		internal bool TryGetNonstrokeColor(out Color color)
+		{
+			c.d(out color);
+			return true;
+		}
+
+		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = Unit(Matrix, new RectangleF(0, 0, 1, 1));
+
+		internal override void jd(ContentWriter writer) => ((PdfInlineImage)Operands[0]).Write(writer);
+	}
+
+	internal abstract class ShowTextBase : Operator
+	{
+		internal DecodedGlyphs d;
+		internal GraphicsState bhb;
+
+		protected ShowTextBase(string name, DecodedGlyphs glyphs, GraphicsState state, IEnumerable<IPdfObject> operands) : base(name, operands)
+		{
+			d = glyphs;
+			bhb = state;
+		}
+
+		protected abstract IPdfObject TextOperand { get; }
+
+		internal void GetBoundsEx(out Quadrilateral? bounds)
+		{
+			bounds = null;
+			if (d.Count > 0)
+			{
+				GlyphRun first = d[0], last = d[d.Count - 1];
+				bounds = new Quadrilateral
+				{
+					A = first.Matrix.Transform(new PointF(0, d.Ascent)),
+					B = last.Matrix.Transform(new PointF(last.a, d.Ascent)),
+					C = last.Matrix.Transform(new PointF(last.a, d.Descent)),
+					D = first.Matrix.Transform(new PointF(0, d.Descent)),
+				};
+			}
+		}
+
+		internal override void jd(ContentWriter writer) => writer.WriteOperator(Operands.Take(Operands.Count - 1).Append(TextOperand), Name);
+	}
+
+	internal class ShowText : ShowTextBase
+	{
+		internal PdfString Text;
+
+		internal ShowText(string name, DecodedGlyphs glyphs, GraphicsState state, IEnumerable<IPdfObject> operands) : base(name, glyphs, state, operands)
+		{
+			Text = Operands.LastOrDefault() as PdfString ?? new PdfString(new byte[0], 0, 0);
+		}
+
+		protected override IPdfObject TextOperand => Text;
+	}
+
+	internal class ShowText1 : ShowText
+	{
+		internal ShowText1(DecodedGlyphs glyphs, GraphicsState state, IEnumerable<IPdfObject> operands) : base("'", glyphs, state, operands)
+		{
+		}
+	}
+
+	internal class ShowText2 : ShowText
+	{
+		internal ShowText2(DecodedGlyphs glyphs, GraphicsState state, IEnumerable<IPdfObject> operands) : base("\"", glyphs, state, operands)
+		{
+		}
+	}
+
+	internal class ShowTextGlyphPositioning : ShowTextBase
+	{
+		internal PdfArray Text;
+
+		internal ShowTextGlyphPositioning(DecodedGlyphs glyphs, GraphicsState state, PdfArray text) : base("TJ", glyphs, state, new[] { text })
+		{
+			Text = text ?? new PdfArray();
+		}
+
+		protected override IPdfObject TextOperand => Text;
+	}
+}
