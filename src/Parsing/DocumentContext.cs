@@ -20,7 +20,7 @@ namespace GrapeCity.Documents.Parsing
 		readonly ContextualObjectParser parser;
 		readonly Dictionary<int, long> entries = new Dictionary<int, long>();
 		readonly Dictionary<int, PdfIndirectObjectBase> objects = new Dictionary<int, PdfIndirectObjectBase>();
-		readonly Dictionary<object, object> wrappers = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+		readonly Dictionary<(object, Type), object> wrappers = new Dictionary<(object, Type), object>();
 
 		internal DocumentContext(GcPdfDocument doc, byte[] source)
 		{
@@ -38,9 +38,9 @@ namespace GrapeCity.Documents.Parsing
 			{
 				return null;
 			}
-			if (!wrappers.TryGetValue(key, out var w))
+			if (!wrappers.TryGetValue((key, typeof(T)), out var w))
 			{
-				wrappers.Add(key, w = create());
+				wrappers.Add((key, typeof(T)), w = create());
 			}
 			return (T)w;
 		}
@@ -261,7 +261,7 @@ namespace GrapeCity.Documents.Parsing
 
 		void AddPages(IPdfObject node, List<Page> pages, int depth)
 		{
-			var dict = (IPdfDict)node;
+			var dict = (IPdfDict)node ?? throw new PdfException(Strings.p);
 			var kids = dict.Get<IPdfArray>(PdfName.Std.Kids, true);
 			if (kids == null || depth > 64)
 			{
