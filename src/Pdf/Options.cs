@@ -95,7 +95,9 @@ namespace GrapeCity.Documents.Pdf
 
 			public Text.Font Font { get; set; }
 
-			public int GlyphCount => Font.GlyphUsage?.Glyphs.Count ?? 0;
+			int? glyphCount;
+
+			public int GlyphCount => glyphCount ??= Font.GlyphUsage?.Glyphs.Count ?? 0;
 
 			public List<FontSubsetInfo> Contains { get; } = new List<FontSubsetInfo>();
 

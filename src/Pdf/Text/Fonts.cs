@@ -52,6 +52,7 @@ namespace GrapeCity.Documents.Pdf.Text
 			set
 			{
 				fontFile = value;
+				nativeFont = null;
 				foreach (var key in fontFileKeys)
 				{
 					Descriptor.Remove(key);

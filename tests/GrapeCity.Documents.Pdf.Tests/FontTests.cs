@@ -1,0 +1,80 @@
+using System.IO;
+using System.Linq;
+using GrapeCity.Documents.Pdf;
+using GrapeCity.Documents.Pdf.Operators;
+using GrapeCity.Documents.Pdf.Spec;
+using GrapeCity.Documents.Text;
+using Xunit;
+using static GcPdf.Tests.PdfFiles;
+using PdfFont = GrapeCity.Documents.Pdf.Text.Font;
+
+namespace GcPdf.Tests
+{
+	public class FontTests
+	{
+		static readonly Font dejaVu = Font.FromArray(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
+
+		static ushort Glyph(Font font, int code) => font.TryGetGlyph(code, out var glyph) ? glyph : (ushort)0;
+
+		static string Subset(string text) => Text(new FontWriter().GlyphsToArray(dejaVu, text.Select(c => Glyph(dejaVu, c)).ToList(), 0));
+
+		// Pages 3, 4, 5 show "Hello", "World", "Hell" with fonts 9, 10, 11 (subsets of those texts); page 3 also lists font 12, which nothing uses.
+		static GcPdfDocument Document()
+		{
+			var texts = new[] { "Hello", "World", "Hell" };
+			var objects = new[] { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 /MediaBox [0 0 200 100] >>" }
+				.Concat(texts.Select((t, i) => $"<< /Type /Page /Parent 2 0 R /Contents {6 + i} 0 R /Resources << /Font << /F1 {9 + i} 0 R {(i == 0 ? "/F2 12 0 R" : "")} >> >> >>"))
+				.Concat(texts.Select(t => Stream("", $"BT /F1 12 Tf 10 10 Td ({t}) Tj ET")))
+				.Concat(new[] { "AAAAAA", "BBBBBB", "CCCCCC", "DDDDDD" }.Select((tag, i) => $"<< /Type /Font /Subtype /TrueType /BaseFont /{tag}+DejaVuSans /FontDescriptor {13 + i} 0 R >>"))
+				.Concat(Enumerable.Range(0, 4).Select(i => $"<< /Type /FontDescriptor /FontName /DejaVuSans /Flags 32 /Ascent 928 /Descent -236 /FontFile2 {17 + i} 0 R >>"))
+				.Concat(texts.Append("Zz").Select(t => Stream("", Subset(t))));
+			return Load(Build(objects.ToArray()));
+		}
+
+		static PdfFont FontOf(Page page, string name) => page.GrObjReader.GetFont(PdfName.Get(name));
+
+		[Fact]
+		public void OptimizeFontsReplacesContainedAndDropsUnused()
+		{
+			var doc = Document();
+			var stats = doc.OptimizeFonts(null);
+			var info = Assert.Single(stats.Fonts);
+			Assert.Equal("DejaVuSans", info.Name);
+			Assert.Equal(new[] { "AAAAAA", "DDDDDD", "BBBBBB", "CCCCCC" }, info.Subsets.Select(s => s.SubsetName));
+			Assert.Equal(new[] { 4, 0, 5, 3 }, info.Subsets.Select(s => s.GlyphCount));
+			Assert.Same(FontOf(doc.Pages[0], "F1"), FontOf(doc.Pages[2], "F1"));
+			Assert.Null(FontOf(doc.Pages[0], "F2"));
+			Assert.NotSame(FontOf(doc.Pages[0], "F1").FontFile, FontOf(doc.Pages[1], "F1").FontFile);
+			Assert.Equal(2, doc.GetFonts().Count);
+		}
+
+		[Fact]
+		public void OptimizeFontsMergesSubsetsAndRemovesUnusedGlyphs()
+		{
+			var mergedOnly = Document();
+			mergedOnly.OptimizeFonts(new OptimizeFontsOptions { MergeSubsets = true });
+			int before = FontOf(mergedOnly.Pages[0], "F1").FontFile.Stream.GetBytes().Length;
+			Assert.Same(FontOf(mergedOnly.Pages[0], "F1").FontFile, FontOf(mergedOnly.Pages[1], "F1").FontFile);
+			var doc = Document();
+			doc.OptimizeFonts(new OptimizeFontsOptions { MergeSubsets = true, RemoveUnusedGlyphs = true });
+			var hello = FontOf(doc.Pages[0], "F1");
+			Assert.Same(hello.FontFile, FontOf(doc.Pages[1], "F1").FontFile);
+			var merged = Font.FromArray(hello.FontFile.Stream.GetBytes());
+			Assert.True(hello.FontFile.Stream.GetBytes().Length < before);
+			foreach (var c in "HeloWrd")
+			{
+				Assert.Equal(dejaVu.GetGlyph(Glyph(dejaVu, c)), merged.GetGlyph(Glyph(merged, c)));
+			}
+			Assert.Empty(merged.GetGlyph(Glyph(dejaVu, 'Z')));
+			var reloaded = Reload(doc);
+			for (int i = 0; i < 3; i++)
+			{
+				var text = ContentTests.Operators(reloaded, i).OfType<ShowTextBase>().Single();
+				var font = text.d.Font.CreateNativeFont();
+				Assert.All(text.d, run => Assert.Equal(Glyph(dejaVu, run.c.a), Glyph(font, run.c.a)));
+				Assert.Equal(new[] { "Hello", "World", "Hell" }[i], new string(text.d.Select(r => (char)r.c.a).ToArray()));
+			}
+			Assert.Single(reloaded.GetFonts().Select(f => f.FontFile.Stream).Distinct());
+		}
+	}
+}
