@@ -98,12 +98,12 @@ namespace GrapeCity.Documents.Pdf
 				var trailer = new PdfDict();
 				foreach (var key in new[] { PdfName.Std.Root, PdfName.Std.Info })
 				{
-					if (Core.Trailer.TryGetValue(key, out var value))
+					if (Core.Trailer.TryGetValue(key, out var value) && ((value as PdfRef)?.Resolve() ?? value) is PdfIndirectObjectBase target)
 					{
 						trailer[key] = value;
+						writer.Number(target);
 					}
 				}
-				writer.Write(trailer);
 				var offsets = new List<long>();
 				while (writer.Pending.Count > 0)
 				{

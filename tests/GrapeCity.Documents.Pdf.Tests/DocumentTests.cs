@@ -104,7 +104,7 @@ namespace GcPdf.Tests
 			Assert.Equal(("Secret", Color.FromArgb(255, 0, 0).ToArgb(), true, VariableTextJustification.Centered), (loaded.OverlayText, loaded.OverlayFillColor.ToArgb(), loaded.OverlayTextRepeat, loaded.Justification));
 			loaded.Pages.Clear();
 			Assert.Empty(page.Annotations);
-			Assert.Null(loaded.Page);
+			Assert.Empty(loaded.Pages);
 		}
 
 		[Fact]

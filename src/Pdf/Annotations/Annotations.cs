@@ -88,10 +88,10 @@ namespace GrapeCity.Documents.Pdf.Annotations
 
 		public Page Page
 		{
-			get => page != null && page.Annotations.Contains(this) ? page : null;
+			get => page;
 			set
 			{
-				Page?.Annotations.Remove(this);
+				page?.Annotations.Remove(this);
 				value?.Annotations.Add(this);
 			}
 		}
@@ -193,7 +193,7 @@ namespace GrapeCity.Documents.Pdf.Annotations
 			set => Dict.Set(PdfName.Std.Q, PdfNumber.GetOrCreate((int)value));
 		}
 
-		public IList<Page> Pages => new SyncedList<Page>(Page == null ? new Page[0] : new[] { Page }, items => Page = items.FirstOrDefault());
+		public IList<Page> Pages => new SyncedList<Page>(Page?.Annotations.Contains(this) == true ? new[] { Page } : new Page[0], items => Page = items.FirstOrDefault());
 
 		public IList<Quadrilateral> PdfArea
 		{

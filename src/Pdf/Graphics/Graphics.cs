@@ -181,13 +181,7 @@ namespace GrapeCity.Documents.Pdf.Graphics
 					Write("]");
 					break;
 				case PdfIndirectObjectBase indirect:
-					int number = indirect.ObjID.ID;
-					if (Numbers != null && !Numbers.TryGetValue(indirect, out number))
-					{
-						Numbers.Add(indirect, number = Numbers.Count + 1);
-						Pending.Enqueue(indirect);
-					}
-					Write($"{number} 0 R");
+					Write($"{Number(indirect)} 0 R");
 					break;
 				case IPdfDict dict:
 					WriteDict(dict.Dict);
@@ -207,6 +201,17 @@ namespace GrapeCity.Documents.Pdf.Graphics
 					Write(obj?.ToString() ?? "null");
 					break;
 			}
+		}
+
+		internal int Number(PdfIndirectObjectBase obj)
+		{
+			int number = obj.ObjID.ID;
+			if (Numbers != null && !Numbers.TryGetValue(obj, out number))
+			{
+				Numbers.Add(obj, number = Numbers.Count + 1);
+				Pending.Enqueue(obj);
+			}
+			return number;
 		}
 
 		void WriteDict(Dictionary<PdfName, IPdfObject> dict)
