@@ -204,7 +204,10 @@ namespace GrapeCity.Documents.Pdf
 			using (var stream = formXObject.GetStream())
 			{
 				var resources = formXObject.GetResources(page.GrObjReader);
-				ContentStreamProcessor.CollectUsedResources(new ContentStreamParser(this, stream, false, resources), resources);
+				if (stream != null)
+				{
+					ContentStreamProcessor.CollectUsedResources(new ContentStreamParser(this, stream, false, resources), resources);
+				}
 			}
 		}
 

@@ -132,7 +132,7 @@ namespace GrapeCity.Documents.Pdf
 
 		internal void ad(AnnotationBase annotation, FormXObject form, Matrix3x2 userToDevice, out Matrix3x2 matrix, out PageResources resources)
 		{
-			matrix = form.GetPlacement(annotation.PdfRect) * userToDevice;
+			matrix = form.Matrix * form.GetPlacement(annotation.PdfRect) * userToDevice;
 			resources = form.GetResources(GrObjReader);
 		}
 

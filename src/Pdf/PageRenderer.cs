@@ -46,7 +46,7 @@ namespace GrapeCity.Documents.Pdf
 						ad(annotation, form, matrix, out var m, out var resources);
 						using (var stream = form.GetStream())
 						{
-							Show(stream, form.Matrix * m, resources);
+							Show(stream, m, resources);
 						}
 					}
 					return key != PdfName.Std.N;

@@ -71,6 +71,21 @@ namespace GcPdf.Tests
 		}
 
 		[Fact]
+		public void AnnotationAppearancesFillTheirRectUnlessFiltered()
+		{
+			var doc = Load(Page("", "", "/Annots [5 0 R]", "<< /Type /Annot /Subtype /Square /Rect [100 10 140 30] /AP << /N 6 0 R >> >>",
+				Stream("/Type /XObject /Subtype /Form /BBox [0 0 10 10] /Matrix [0 1 -1 0 0 0]", "1 0 0 rg 0 0 10 10 re f")));
+			uint Pixel(SaveAsImageOptions options)
+			{
+				uint pixel = 0;
+				doc.SaveAsImage(null, options, (bitmap, page, index) => pixel = bitmap[120, 80]);
+				return pixel;
+			}
+			Assert.Equal(0xFFFF0000, Pixel(new SaveAsImageOptions { Resolution = 72 }));
+			Assert.Equal(0xFFFFFFFF, Pixel(new SaveAsImageOptions { Resolution = 72, DrawAnnotationFilter = a => false }));
+		}
+
+		[Fact]
 		public void SaveAsTiffWritesOneFrameAPage()
 		{
 			foreach (var (settings, compression, bits) in new[] { (null, Compression.ADOBE_DEFLATE, 8), (new TiffFrameSettings { Compression = TiffCompression.CcittFax4 }, Compression.CCITTFAX4, 1) })
