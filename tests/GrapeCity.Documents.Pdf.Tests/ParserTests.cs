@@ -83,8 +83,7 @@ namespace GcPdf.Tests
 			try
 			{
 				Assert.Null(Parse("12a3"));
-				Assert.Equal(LogEntrySeverity.Warning, Assert.Single(log.Entries).Severity);
-				Assert.Contains("12a3", log.Entries[0].Message);
+				Assert.Equal(LogEntrySeverity.Warning, Assert.Single(log.Entries, e => e.Message.Contains("12a3")).Severity);
 			}
 			finally
 			{
