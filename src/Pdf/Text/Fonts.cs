@@ -34,6 +34,7 @@ namespace GrapeCity.Documents.Pdf.Text
 		GlyphUsage glyphUsage;
 		Dictionary<int, float> widths;
 		Dictionary<int, string> unicode;
+		byte[] cidToGlyphMap;
 
 		Font(GcPdfDocument doc, IPdfDict dict)
 		{
@@ -172,7 +173,7 @@ namespace GrapeCity.Documents.Pdf.Text
 			{
 				return CreateNativeFont() != null && nativeFont.TryGetGlyph(code, out var glyph) ? glyph : (ushort)0;
 			}
-			var map = (cidFont.GetObject(PdfName.Std.CIDToGIDMap) as PdfStreamObject)?.GetBytes();
+			var map = cidToGlyphMap ??= (cidFont.GetObject(PdfName.Std.CIDToGIDMap) as PdfStreamObject)?.GetBytes();
 			return map == null ? (ushort)code : 2 * code + 1 < map.Length ? (ushort)(map[2 * code] << 8 | map[2 * code + 1]) : (ushort)0;
 		}
 	}
