@@ -93,11 +93,19 @@ namespace GrapeCity.Documents.Pdf
 		{
 			public string SubsetName { get; set; }
 
-			public Text.Font Font { get; set; }
+			Text.Font font;
 
-			int? glyphCount;
+			public Text.Font Font
+			{
+				get => font;
+				set
+				{
+					font = value;
+					GlyphCount = value.GlyphUsage?.Glyphs.Count ?? 0;
+				}
+			}
 
-			public int GlyphCount => glyphCount ??= Font.GlyphUsage?.Glyphs.Count ?? 0;
+			public int GlyphCount { get; private set; }
 
 			public List<FontSubsetInfo> Contains { get; } = new List<FontSubsetInfo>();
 

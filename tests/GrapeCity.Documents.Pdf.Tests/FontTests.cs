@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GrapeCity.Documents.Pdf;
@@ -16,7 +17,26 @@ namespace GcPdf.Tests
 
 		static ushort Glyph(Font font, int code) => font.TryGetGlyph(code, out var glyph) ? glyph : (ushort)0;
 
-		static string Subset(string text) => Text(new FontWriter().GlyphsToArray(dejaVu, text.Select(c => Glyph(dejaVu, c)).ToList(), 0));
+		// Like many subsetters, the subset keeps the font's glyph ids and ends at its highest used glyph.
+		static string Subset(string text)
+		{
+			var glyphs = text.Select(c => Glyph(dejaVu, c)).ToList();
+			var data = new FontWriter().GlyphsToArray(dejaVu, glyphs, 0);
+			int count = glyphs.Max() + 1, maxp = Font.FromArray(data).Tables["maxp"].Offset;
+			data[maxp + 4] = (byte)(count >> 8);
+			data[maxp + 5] = (byte)count;
+			return Text(data);
+		}
+
+		// The subset's only cmap subtable becomes format 6 (platform 1, encoding 0) for codes 32 to 126.
+		static string WithFormat6Cmap(string subset)
+		{
+			var data = Bytes(subset);
+			var cmap = new List<byte> { 0, 0, 0, 1, 0, 1, 0, 0, 0, 0, 0, 12, 0, 6, 0, 200, 0, 0, 0, 32, 0, 95 };
+			cmap.AddRange(Enumerable.Range(32, 95).SelectMany(c => new[] { (byte)(Glyph(dejaVu, c) >> 8), (byte)Glyph(dejaVu, c) }));
+			cmap.CopyTo(data, Font.FromArray(data).Tables["cmap"].Offset);
+			return Text(data);
+		}
 
 		// Pages 3, 4, 5 show "Hello", "World", "Hell" with fonts 9, 10, 11 (subsets of those texts); page 3 also lists font 12, which nothing uses.
 		static GcPdfDocument Document()
@@ -75,6 +95,26 @@ namespace GcPdf.Tests
 				Assert.Equal(new[] { "Hello", "World", "Hell" }[i], new string(text.d.Select(r => (char)r.c.a).ToArray()));
 			}
 			Assert.Single(reloaded.GetFonts().Select(f => f.FontFile.Stream).Distinct());
+		}
+
+		[Fact]
+		public void OptimizeFontsKeepsTheGlyphsOfAFormat6CmapAndCountsALoneSubset()
+		{
+			var doc = Load(Build(
+				"<< /Type /Catalog /Pages 2 0 R >>",
+				"<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 200 100] >>",
+				"<< /Type /Page /Parent 2 0 R /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+				Stream("", "BT /F1 12 Tf 10 10 Td (Hello) Tj ET"),
+				"<< /Type /Font /Subtype /TrueType /BaseFont /AAAAAA+DejaVuSans /FontDescriptor 6 0 R >>",
+				"<< /Type /FontDescriptor /FontName /DejaVuSans /Flags 32 /Ascent 928 /Descent -236 /FontFile2 7 0 R >>",
+				Stream("", WithFormat6Cmap(Subset("Hello")))));
+			var stats = doc.OptimizeFonts(new OptimizeFontsOptions { RemoveUnusedGlyphs = true });
+			Assert.Equal(4, Assert.Single(Assert.Single(stats.Fonts).Subsets).GlyphCount);
+			var font = Font.FromArray(FontOf(Reload(doc).Pages[0], "F1").FontFile.Stream.GetBytes());
+			foreach (var c in "Helo")
+			{
+				Assert.Equal(dejaVu.GetGlyph(Glyph(dejaVu, c)), font.GetGlyph(Glyph(dejaVu, c)));
+			}
 		}
 	}
 }
