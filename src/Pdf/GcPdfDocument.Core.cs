@@ -18,7 +18,10 @@ namespace GrapeCity.Documents.Pdf
 	{
 		private delegate void ImageFormatSaver(GcBitmap bitmap, string path);
 
-		internal static ILogItem ParserLog { get; set; }
+		/// <summary>
+		/// Receives the warnings and errors that the parsers, stream filters and recovery scan write; null writes none.
+		/// </summary>
+		public static ILogItem ParserLog { get; set; }
 
 		internal DocumentContext Core { get; private set; }
 
