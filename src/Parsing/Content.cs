@@ -53,13 +53,21 @@ namespace GrapeCity.Documents.Parsing
 					case "Do":
 						if (depth < 16 && resources.j.Get(operands.FirstOrDefault() as PdfName) is FormXObject form)
 						{
-							using (var stream = form.GetStream())
-							{
-								var formResources = form.GetResources(resources);
-								Collect(new ContentStreamParser(resources.Doc, stream, false, formResources), formResources, depth + 1);
-							}
+							CollectFormResources(form, resources, depth + 1);
 						}
 						break;
+				}
+			}
+		}
+
+		internal static void CollectFormResources(FormXObject form, PageResources parent, int depth)
+		{
+			using (var stream = form.GetStream())
+			{
+				if (stream != null)
+				{
+					var formResources = form.GetResources(parent);
+					Collect(new ContentStreamParser(parent.Doc, stream, false, formResources), formResources, depth);
 				}
 			}
 		}

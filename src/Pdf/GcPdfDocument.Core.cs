@@ -202,17 +202,7 @@ namespace GrapeCity.Documents.Pdf
 			}
 		}
 
-		private void CollectFormXObjectFonts(FontsUsageStats stats, Page page, PdfName name, FormXObject formXObject)
-		{
-			using (var stream = formXObject.GetStream())
-			{
-				var resources = formXObject.GetResources(page.GrObjReader);
-				if (stream != null)
-				{
-					ContentStreamProcessor.CollectUsedResources(new ContentStreamParser(this, stream, false, resources), resources);
-				}
-			}
-		}
+		private void CollectFormXObjectFonts(FontsUsageStats stats, Page page, PdfName name, FormXObject formXObject) => ContentStreamProcessor.CollectFormResources(formXObject, page.GrObjReader, 0);
 
 		private void FindContainedAndSame(FontsUsageStats.FontSubsetInfo font, FontsUsageStats.FontSubsetInfo other)
 		{

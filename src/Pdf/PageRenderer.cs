@@ -6,7 +6,6 @@ using System.Linq;
 using System.Numerics;
 using GrapeCity.Documents.Drawing;
 using GrapeCity.Documents.Imaging;
-using GrapeCity.Documents.Parsing;
 using GrapeCity.Documents.Pdf.Annotations;
 using GrapeCity.Documents.Pdf.Graphics;
 using GrapeCity.Documents.Pdf.Graphics.Images;
@@ -26,13 +25,7 @@ namespace GrapeCity.Documents.Pdf
 		public void Draw(GcGraphics graphics, RectangleF bounds, ViewState viewState, bool drawAnnotations, bool drawFormFields, RenderingCache renderingCache, bool ignoreErrors, Func<AnnotationBase, bool> drawAnnotationFilter)
 		{
 			var matrix = GetMatrix(bounds, 96, 96);
-			void Show(System.IO.Stream stream, Matrix3x2 m, PageResources resources)
-			{
-				if (stream != null)
-				{
-					Render(graphics, OperatorList.b(new ContentStreamParser(Doc, stream, true, resources), m, resources, ContentDefaults.b, viewState, ignoreErrors), renderingCache);
-				}
-			}
+			void Show(System.IO.Stream stream, Matrix3x2 m, PageResources resources) => Render(graphics, OperatorList.Read(stream, m, resources, ContentDefaults.b, viewState, ignoreErrors), renderingCache);
 			using (var stream = GetStream())
 			{
 				Show(stream, matrix, GrObjReader);

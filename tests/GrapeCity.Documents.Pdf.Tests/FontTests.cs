@@ -39,15 +39,17 @@ namespace GcPdf.Tests
 		}
 
 		// Pages 3, 4, 5 show "Hello", "World", "Hell" with fonts 9, 10, 11 (subsets of those texts); page 3 also lists font 12, which nothing uses.
+		// Each page also draws form 21, whose stream cannot be decoded.
 		static GcPdfDocument Document()
 		{
 			var texts = new[] { "Hello", "World", "Hell" };
 			var objects = new[] { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 /MediaBox [0 0 200 100] >>" }
-				.Concat(texts.Select((t, i) => $"<< /Type /Page /Parent 2 0 R /Contents {6 + i} 0 R /Resources << /Font << /F1 {9 + i} 0 R {(i == 0 ? "/F2 12 0 R" : "")} >> >> >>"))
-				.Concat(texts.Select(t => Stream("", $"BT /F1 12 Tf 10 10 Td ({t}) Tj ET")))
+				.Concat(texts.Select((t, i) => $"<< /Type /Page /Parent 2 0 R /Contents {6 + i} 0 R /Resources << /Font << /F1 {9 + i} 0 R {(i == 0 ? "/F2 12 0 R" : "")} >> /XObject << /X0 21 0 R >> >> >>"))
+				.Concat(texts.Select(t => Stream("", $"BT /F1 12 Tf 10 10 Td ({t}) Tj ET /X0 Do")))
 				.Concat(new[] { "AAAAAA", "BBBBBB", "CCCCCC", "DDDDDD" }.Select((tag, i) => $"<< /Type /Font /Subtype /TrueType /BaseFont /{tag}+DejaVuSans /FontDescriptor {13 + i} 0 R >>"))
 				.Concat(Enumerable.Range(0, 4).Select(i => $"<< /Type /FontDescriptor /FontName /DejaVuSans /Flags 32 /Ascent 928 /Descent -236 /FontFile2 {17 + i} 0 R >>"))
-				.Concat(texts.Append("Zz").Select(t => Stream("", Subset(t))));
+				.Concat(texts.Append("Zz").Select(t => Stream("", Subset(t))))
+				.Append(Stream("/Type /XObject /Subtype /Form /BBox [0 0 10 10] /Filter /FlateDecode", "not deflated"));
 			return Load(Build(objects.ToArray()));
 		}
 

@@ -63,7 +63,7 @@ namespace GrapeCity.Documents.Pdf.Graphics
 			using (var stream = GetStream())
 			{
 				var formResources = GetResources(resources);
-				Page.Render(graphics, OperatorList.b(new ContentStreamParser(Doc, stream, true, formResources), Matrix * placement, formResources, defaults, null, true), null);
+				Page.Render(graphics, OperatorList.Read(stream, Matrix * placement, formResources, defaults, null, true), null);
 			}
 		}
 	}

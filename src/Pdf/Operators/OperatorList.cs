@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Numerics;
 using GrapeCity.Documents.Drawing;
@@ -22,10 +23,12 @@ namespace GrapeCity.Documents.Pdf.Operators
 		{
 			using (var stream = page.GetStream())
 			{
-				var resources = page.GrObjReader;
-				return stream == null ? new OperatorList() : b(new ContentStreamParser(page.Doc, stream, true, resources), page.GetMatrix(bounds, dpiX, dpiY), resources, ContentDefaults.b, null, ignoreUnreadableObjects);
+				return Read(stream, page.GetMatrix(bounds, dpiX, dpiY), page.GrObjReader, ContentDefaults.b, null, ignoreUnreadableObjects);
 			}
 		}
+
+		// A stream that could not be decoded (null) reads as empty content.
+		internal static OperatorList Read(Stream stream, Matrix3x2 matrix, PageResources resources, ContentDefaults defaults, ViewState viewState, bool ignoreErrors) => stream == null ? new OperatorList() : b(new ContentStreamParser(resources.Doc, stream, true, resources), matrix, resources, defaults, viewState, ignoreErrors);
 
 		internal static OperatorList b(IContentStreamReader reader, Matrix3x2 matrix, PageResources resources, ContentDefaults defaults, ViewState viewState, bool flag)
 		{

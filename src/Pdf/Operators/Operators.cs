@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Numerics;
 using GrapeCity.Documents.Drawing;
-using GrapeCity.Documents.Parsing;
 using GrapeCity.Documents.Pdf.Graphics;
 using GrapeCity.Documents.Pdf.Graphics.Images;
 using GrapeCity.Documents.Pdf.Layers;
@@ -127,7 +126,7 @@ namespace GrapeCity.Documents.Pdf.Operators
 			using (var stream = form.GetStream())
 			{
 				var formResources = form.GetResources(resources);
-				Operators = OperatorList.b(new ContentStreamParser(form.Doc, stream, true, formResources), form.Matrix * state.Ctm, formResources, ContentDefaults.b, viewState, ignoreErrors);
+				Operators = OperatorList.Read(stream, form.Matrix * state.Ctm, formResources, ContentDefaults.b, viewState, ignoreErrors);
 			}
 		}
 
