@@ -50,7 +50,7 @@ namespace GcPdf.Tests
 			Assert.Equal(new Rectangle(10, 70, 20, 20), ContentTests.R(((VisualPathOperator)form.Operators[0]).GetBounds()));
 			Assert.DoesNotContain(page.Annotations, a => a is WidgetAnnotation || a is RedactAnnotation);
 			Assert.Empty(doc.AcroForm.Fields);
-			Assert.Contains("1 0 0 rg", Text(((System.IO.MemoryStream)page.GetStream()).ToArray()));
+			Assert.Contains("1 0 0 rg", ContentOf(page));
 		}
 
 		[Theory]
@@ -85,10 +85,10 @@ namespace GcPdf.Tests
 			var appearance = Area(page, 150, 5, 10, 10);
 			appearance.OverlayAppearanceStream = (FormXObject)doc.Pages[0].GrObjReader.j.Get(PdfName.Get("Fm1"));
 			doc.Redact();
-			var content = Text(((System.IO.MemoryStream)Reload(doc).Pages[0].GetStream()).ToArray());
+			var content = ContentOf(Reload(doc).Pages[0]);
 			Assert.Single(content.Split("(Secret) Tj").Skip(1));
 			Assert.True(content.Split("(X) Tj").Length > 5);
-			Assert.Contains("0 0 1 rg", content);
+			Assert.Contains("0 0 1 rg 1 0 0 -1", content);
 			Assert.Contains("/Fm1 Do", content.Substring(content.IndexOf("(Secret)")));
 		}
 

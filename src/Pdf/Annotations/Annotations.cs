@@ -8,6 +8,7 @@ using System.Numerics;
 using GrapeCity.Documents.Drawing;
 using GrapeCity.Documents.Pdf.AcroForms;
 using GrapeCity.Documents.Pdf.Graphics;
+using GrapeCity.Documents.Pdf.Operators;
 using GrapeCity.Documents.Pdf.Spec;
 using GDText = GrapeCity.Documents.Text;
 
@@ -255,7 +256,6 @@ namespace GrapeCity.Documents.Pdf.Annotations
 			fontSize = defaultFontSize;
 			color = defaultColor;
 			float Number(int index) => index >= 0 && float.TryParse(tokens[index], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
-			int Byte(int index) => (int)Math.Clamp(Number(index) * 255, 0, 255);
 			for (int i = 0; i < tokens.Length; i++)
 			{
 				switch (tokens[i])
@@ -264,14 +264,10 @@ namespace GrapeCity.Documents.Pdf.Annotations
 						fontSize = Number(i - 1);
 						break;
 					case "g":
-						color = Color.FromArgb(Byte(i - 1), Byte(i - 1), Byte(i - 1));
-						break;
 					case "rg":
-						color = Color.FromArgb(Byte(i - 3), Byte(i - 2), Byte(i - 1));
-						break;
 					case "k":
-						float k = 1 - Number(i - 1);
-						color = Color.FromArgb((int)((1 - Number(i - 4)) * k * 255), (int)((1 - Number(i - 3)) * k * 255), (int)((1 - Number(i - 2)) * k * 255));
+						int count = tokens[i] == "g" ? 1 : tokens[i] == "rg" ? 3 : 4;
+						color = OperatorList.ColorOf(Enumerable.Range(i - count, count).Select(j => (IPdfObject)new PdfNumber(Number(j))).ToList());
 						break;
 				}
 			}

@@ -16,6 +16,7 @@ namespace GrapeCity.Documents.Pdf.Operators
 {
 	internal class OperatorList : List<Operator>
 	{
+		static readonly string[] pathConstruction = { "m", "l", "c", "v", "y", "h", "re" };
 		[ThreadStatic]
 		static int depth;
 
@@ -236,7 +237,7 @@ namespace GrapeCity.Documents.Pdf.Operators
 							oc.PopScope();
 							break;
 					}
-					if ("m l c v y h re".Split(' ').Contains(name))
+					if (pathConstruction.Contains(name))
 					{
 						path.Add(new Operator(name, operands));
 						continue;
@@ -256,7 +257,7 @@ namespace GrapeCity.Documents.Pdf.Operators
 			return ops;
 		}
 
-		static Color ColorOf(List<IPdfObject> operands)
+		internal static Color ColorOf(List<IPdfObject> operands)
 		{
 			var n = operands.OfType<PdfNumber>().Select(v => (int)Math.Clamp(v.Value * 255, 0, 255)).ToArray();
 			return n.Length == 1 ? Color.FromArgb(n[0], n[0], n[0]) : n.Length == 3 ? Color.FromArgb(n[0], n[1], n[2])
