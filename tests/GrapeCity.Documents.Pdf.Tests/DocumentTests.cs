@@ -17,7 +17,7 @@ namespace GcPdf.Tests
 		static string Decoded(string dict, string data)
 		{
 			var doc = Load(Build("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", "<< /Type /Page /Parent 2 0 R /Contents 4 0 R >>", Stream(dict, data)));
-			return Text(((System.IO.MemoryStream)doc.Pages[0].GetStream()).ToArray()).TrimEnd('\n');
+			return ContentOf(doc.Pages[0]).TrimEnd('\n');
 		}
 
 		[Fact]
@@ -46,7 +46,7 @@ namespace GcPdf.Tests
 			Assert.Equal(2, doc.Pages.Count);
 			Assert.Equal(new SizeF(200, 100), doc.Pages[0].GetRenderSize(72, 72));
 			Assert.Equal(new SizeF(100, 200), doc.Pages[1].GetRenderSize(144, 144));
-			Assert.Equal(Content + "\nBT ET\n", Text(((System.IO.MemoryStream)doc.Pages[1].GetStream()).ToArray()));
+			Assert.Equal(Content + "\nBT ET\n", ContentOf(doc.Pages[1]));
 			Assert.True(doc.Pages[1].GrObjReader.Dict.Dict.ContainsKey(PdfName.Get("ProcSet")));
 			var m = doc.Pages[1].GetUserToDeviceMatrix(72, 72, false);
 			Assert.Equal(new PointF(0, 0), m.Transform(new PointF(10, 10)));
@@ -84,7 +84,7 @@ namespace GcPdf.Tests
 			doc.Pages[0].ContentStreams[0].SetContent(Bytes("1 0 0 RG " + Content));
 			var saved = Text(Save(doc));
 			Assert.Equal(2, saved.Split("/Filter /FlateDecode").Length - 1);
-			Assert.StartsWith("1 0 0 RG", Text(((System.IO.MemoryStream)Load(Bytes(saved)).Pages[1].GetStream()).ToArray()));
+			Assert.StartsWith("1 0 0 RG", ContentOf(Load(Bytes(saved)).Pages[1]));
 		}
 
 		[Fact]

@@ -98,6 +98,8 @@ namespace GcPdf.Tests
 			return output.ToArray();
 		}
 
+		internal static string ContentOf(Page page) => Text(((MemoryStream)page.GetStream()).ToArray());
+
 		internal static IPdfObject Parse(string text) => new ContextualObjectParser(new GcPdfDocument().Core, new MemoryStream(Bytes(text))).ReadObject();
 
 		internal static string Write(IPdfObject obj)
