@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -28,14 +29,31 @@ namespace GcPdf.Tests
 			return Text(data);
 		}
 
-		// The subset's only cmap subtable becomes format 6 (platform 1, encoding 0) for codes 32 to 126.
-		static string WithFormat6Cmap(string subset)
+		// Page i shows texts[i] with its own font F1, a subset that maps only the text's codes (in a format 6 cmap, platform 1, encoding 0)
+		// and has zero metrics for the glyphs that it dropped.
+		static GcPdfDocument OwnSubsets(params string[] texts)
 		{
-			var data = Bytes(subset);
-			var cmap = new List<byte> { 0, 0, 0, 1, 0, 1, 0, 0, 0, 0, 0, 12, 0, 6, 0, 200, 0, 0, 0, 32, 0, 95 };
-			cmap.AddRange(Enumerable.Range(32, 95).SelectMany(c => new[] { (byte)(Glyph(dejaVu, c) >> 8), (byte)Glyph(dejaVu, c) }));
-			cmap.CopyTo(data, Font.FromArray(data).Tables["cmap"].Offset);
-			return Text(data);
+			int n = texts.Length;
+			var fontFiles = texts.Select(text =>
+			{
+				var data = Bytes(Subset(text));
+				var font = Font.FromArray(data);
+				var cmap = new List<byte> { 0, 0, 0, 1, 0, 1, 0, 0, 0, 0, 0, 12, 0, 6, 0, 200, 0, 0, 0, 32, 0, 95 };
+				cmap.AddRange(Enumerable.Range(32, 95).SelectMany(c => text.Contains((char)c) ? new[] { (byte)(Glyph(dejaVu, c) >> 8), (byte)Glyph(dejaVu, c) } : new byte[2]));
+				cmap.CopyTo(data, font.Tables["cmap"].Offset);
+				foreach (var g in Enumerable.Range(1, font.GlyphCount - 1).Except(text.Select(c => (int)Glyph(dejaVu, c))))
+				{
+					Array.Clear(data, font.Tables["hmtx"].Offset + 4 * g, 4);
+				}
+				return Stream("", Text(data));
+			});
+			var objects = new[] { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{string.Join(" ", texts.Select((t, i) => $"{3 + i} 0 R"))}] /Count {n} /MediaBox [0 0 200 100] >>" }
+				.Concat(texts.Select((t, i) => $"<< /Type /Page /Parent 2 0 R /Contents {3 + n + i} 0 R /Resources << /Font << /F1 {3 + 2 * n + i} 0 R >> >> >>"))
+				.Concat(texts.Select(t => Stream("", $"BT /F1 12 Tf 10 10 Td ({t}) Tj ET")))
+				.Concat(texts.Select((t, i) => $"<< /Type /Font /Subtype /TrueType /BaseFont /{new string((char)('A' + i), 6)}+DejaVuSans /FontDescriptor {3 + 3 * n + i} 0 R >>"))
+				.Concat(texts.Select((t, i) => $"<< /Type /FontDescriptor /FontName /DejaVuSans /Flags 32 /Ascent 928 /Descent -236 /FontFile2 {3 + 4 * n + i} 0 R >>"))
+				.Concat(fontFiles);
+			return Load(Build(objects.ToArray()));
 		}
 
 		// Pages 3, 4, 5 show "Hello", "World", "Hell" with fonts 9, 10, 11 (subsets of those texts); page 3 also lists font 12, which nothing uses.
@@ -102,20 +120,29 @@ namespace GcPdf.Tests
 		[Fact]
 		public void OptimizeFontsKeepsTheGlyphsOfAFormat6CmapAndCountsALoneSubset()
 		{
-			var doc = Load(Build(
-				"<< /Type /Catalog /Pages 2 0 R >>",
-				"<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 200 100] >>",
-				"<< /Type /Page /Parent 2 0 R /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-				Stream("", "BT /F1 12 Tf 10 10 Td (Hello) Tj ET"),
-				"<< /Type /Font /Subtype /TrueType /BaseFont /AAAAAA+DejaVuSans /FontDescriptor 6 0 R >>",
-				"<< /Type /FontDescriptor /FontName /DejaVuSans /Flags 32 /Ascent 928 /Descent -236 /FontFile2 7 0 R >>",
-				Stream("", WithFormat6Cmap(Subset("Hello")))));
+			var doc = OwnSubsets("Hello");
 			var stats = doc.OptimizeFonts(new OptimizeFontsOptions { RemoveUnusedGlyphs = true });
 			Assert.Equal(4, Assert.Single(Assert.Single(stats.Fonts).Subsets).GlyphCount);
 			var font = Font.FromArray(FontOf(Reload(doc).Pages[0], "F1").FontFile.Stream.GetBytes());
 			foreach (var c in "Helo")
 			{
 				Assert.Equal(dejaVu.GetGlyph(Glyph(dejaVu, c)), font.GetGlyph(Glyph(dejaVu, c)));
+			}
+		}
+
+		[Fact]
+		public void OptimizeFontsMergesTheCmapsAndMetricsOfSubsetsThatMapOnlyTheirOwnCodes()
+		{
+			var texts = new[] { "Hello world", "Quick fox 42" };
+			var doc = OwnSubsets(texts);
+			Assert.Single(Assert.Single(doc.OptimizeFonts(new OptimizeFontsOptions { MergeSubsets = true }).Fonts).MergeInfos);
+			var reloaded = Reload(doc);
+			Assert.Same(FontOf(reloaded.Pages[0], "F1").FontFile, FontOf(reloaded.Pages[1], "F1").FontFile);
+			var merged = Font.FromArray(FontOf(reloaded.Pages[0], "F1").FontFile.Stream.GetBytes());
+			foreach (var c in string.Concat(texts))
+			{
+				Assert.Equal(Glyph(dejaVu, c), Glyph(merged, c));
+				Assert.Equal(dejaVu.GetMetrics(Glyph(dejaVu, c)), merged.GetMetrics(Glyph(dejaVu, c)));
 			}
 		}
 	}
