@@ -284,6 +284,7 @@ namespace GrapeCity.Documents.Imaging
 		{
 			using (var paint = new SKPaint { Color = new SKColor(0, 0, 0, (byte)(opacity * 255)) })
 			using (var skiaImage = SKImage.FromBitmap(image.Bitmap))
+			using (clip == null ? null : PushClip(new GcPath { Figures = { new Quadrilateral(clip.Value).Points.ToList() } }))
 			{
 				canvas.DrawImage(skiaImage, new SKRect(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom), new SKSamplingOptions(SKFilterMode.Linear), paint);
 			}

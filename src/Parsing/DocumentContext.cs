@@ -199,6 +199,10 @@ namespace GrapeCity.Documents.Parsing
 			{
 				throw new PdfException(Strings.p);
 			}
+			if (scan.Trailer?.Dict.ContainsKey(PdfName.Std.Encrypt) == true)
+			{
+				throw new PdfException("Encrypted documents are not supported.");
+			}
 			var typed = new Dictionary<IPdfObject, PdfIndirectObjectBase>(ReferenceEqualityComparer.Instance);
 			objects.Clear();
 			foreach (var pair in scan.Objects)

@@ -67,6 +67,8 @@ namespace GcPdf.Tests
 			var text = Text(Build(TwoPages));
 			int xref = text.IndexOf("xref\n");
 			AssertTwoPages(Load(Bytes(text.Substring(0, xref) + text.Substring(xref).Replace("00000 n", "00001 n").Replace("0000000", "0000001"))));
+			var truncated = Text(Build(TwoPages.Append("<< /Rect [0 0 10 10] >>").ToArray()));
+			AssertTwoPages(Load(Bytes(truncated.Substring(0, truncated.LastIndexOf("10]") + 2))));
 		}
 
 		[Fact]
@@ -125,6 +127,9 @@ namespace GcPdf.Tests
 			Assert.Equal(1, saved.Split("/Widget").Length - 1);
 			Assert.Contains("kept", saved);
 			Assert.Equal("kept", Text(((PdfString)((WidgetAnnotation)Assert.Single(Reload(doc).Pages[0].Annotations)).Field.Dict.Dict[PdfName.Std.T]).Bytes));
+			var kept = doc.AcroForm.Fields.Single();
+			kept.Widgets.Add(widget);
+			Assert.Equal(new IPdfObject[] { widget.Dict }, kept.Dict.Get<IPdfArray>(PdfName.Std.Kids, true).Items);
 		}
 	}
 }

@@ -44,6 +44,7 @@ namespace GcPdf.Tests
 			Assert.Contains("/N#20ame", written);
 			Assert.Contains("<0AFF>", written);
 			var dict = (PdfDict)Parse(written);
+			Assert.False(dict.IsCorruptedObject || ((PdfArray)dict[PdfName.Get("A")]).IsCorruptedObject);
 			Assert.Equal(3, ((PdfRef)((IPdfDict)dict[PdfName.Get("D")]).Dict[PdfName.Std.R]).ObjID.ID);
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using GrapeCity.Documents.Drawing;
 using GrapeCity.Documents.Pdf;
 using GrapeCity.Documents.Pdf.Annotations;
 using GrapeCity.Documents.Pdf.Graphics;
@@ -51,6 +52,10 @@ namespace GcPdf.Tests
 			Assert.DoesNotContain(page.Annotations, a => a is WidgetAnnotation || a is RedactAnnotation);
 			Assert.Empty(doc.AcroForm.Fields);
 			Assert.Contains("1 0 0 rg", ContentOf(page));
+			doc = Load(Page("q 2 0 0 2 0 0 cm /Fm1 Do Q", "/XObject << /Fm1 5 0 R >>", "", Stream("/Type /XObject /Subtype /Form /BBox [0 0 100 50]", "10 10 5 5 re f 50 20 5 5 re f")));
+			Area(doc.Pages[0], 15, 65, 20, 20);
+			doc.Redact();
+			Assert.Equal(new[] { "n", "f" }, ContentTests.Operators(Reload(doc)).OfType<DoFormXObject>().Single().Operators.Select(o => o.Name));
 		}
 
 		[Theory]
@@ -84,8 +89,11 @@ namespace GcPdf.Tests
 			repeated.Dict.Set(PdfName.Std.DA, new PdfString("/Helv 10 Tf 0 0 1 rg"));
 			var appearance = Area(page, 150, 5, 10, 10);
 			appearance.OverlayAppearanceStream = (FormXObject)doc.Pages[0].GrObjReader.j.Get(PdfName.Get("Fm1"));
+			var image = ((PdfImage)page.GrObjReader.j.Get(PdfName.Get("Im1"))).GetNativeImage(Color.Black, Color.White);
+			page.Graphics.DrawImage(image, new RectangleF(0, 0, 20, 20), new RectangleF(5, 5, 10, 10), ImageAlign.StretchImage, 0.5f);
 			doc.Redact();
 			var content = ContentOf(Reload(doc).Pages[0]);
+			Assert.Contains("5 15 l\nW n\nq /GS1 gs", content);
 			Assert.Single(content.Split("(Secret) Tj").Skip(1));
 			Assert.True(content.Split("(X) Tj").Length > 5);
 			Assert.Contains("0 0 1 rg 1 0 0 -1", content);

@@ -64,7 +64,7 @@ namespace GrapeCity.Documents.Parsing
 					if (CurrentByte == '>')
 					{
 						CurrentByte = Input.ReadByte();
-						dict.IsCorruptedObject = true;
+						dict.IsCorruptedObject = false;
 						return dict;
 					}
 	
@@ -124,7 +124,7 @@ namespace GrapeCity.Documents.Parsing
 				if (CurrentByte == ']')
 				{
 					CurrentByte = Input.ReadByte();
-					array.IsCorruptedObject = true;
+					array.IsCorruptedObject = false;
 					return array;
 				}
 				var val = ReadObject();

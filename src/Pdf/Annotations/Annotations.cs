@@ -299,7 +299,7 @@ namespace GrapeCity.Documents.Pdf.AcroForms
 			Dict = dict;
 			var kids = dict.Get<IPdfArray>(PdfName.Std.Kids, true)?.Items.Select(i => i.Deref() as IPdfDict) ?? new[] { dict };
 			Widgets = new SyncedList<WidgetAnnotation>(kids.Select(k => k == null ? null : doc.Core.Wrap<AnnotationBase>(k, () => new WidgetAnnotation(k) { Doc = doc }) as WidgetAnnotation).Where(w => w != null),
-				items => dict.Set(PdfName.Std.Kids, items.Select(w => (IPdfObject)w.Dict).ToPdfArray()));
+				items => dict.Set(PdfName.Std.Kids, items.Where(w => w.Dict != dict).Select(w => (IPdfObject)w.Dict).ToPdfArray()));
 		}
 
 		public IList<WidgetAnnotation> Widgets { get; }

@@ -40,7 +40,10 @@ namespace GrapeCity.Documents.Parsing
 		private bool IsEndMarkerAt(long position)
 		{
 			this.Input.Seek(position, SeekOrigin.Begin);
-			this.Input.Read(this.ByteBuffer.Buffer, 0, 4);
+			if (this.Input.Read(this.ByteBuffer.Buffer, 0, 4) < 4)
+			{
+				return false;
+			}
 			return this.IsKeywordAt(PdfKeywords.bh) || this.IsKeywordAt(PdfKeywords.bi) || this.IsKeywordAt(PdfKeywords.bj) || this.IsKeywordAt(PdfKeywords.bk);
 		}
 

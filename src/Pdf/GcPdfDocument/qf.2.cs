@@ -162,7 +162,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				return false;
 			}
-			if (this.CurrentByte != 60 && this.CurrentByte != 37 && this.CurrentByte != 13 && this.CurrentByte != 10)
+			if (this.CurrentByte != 60 && this.CurrentByte != 37 && this.CurrentByte != 13 && this.CurrentByte != 10 && "[(/+-.0123456789".IndexOf((char)this.CurrentByte) < 0)
 			{
 				return true;
 			}
@@ -219,7 +219,7 @@ namespace GrapeCity.Documents.Parsing
 				}
 				else
 				{
-					IPdfArray iPdfArray = pdfIndirectObjectBase as IPdfArray;
+					IPdfArray iPdfArray = pdfIndirectObjectBase.Value as IPdfArray;
 					if (iPdfArray != null)
 					{
 						this.ResolveArrayRefs(iPdfArray);
@@ -231,6 +231,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				this.Catalog = (this.ResolveObject(pdfRef.Ref.ObjID.ID) as IPdfDict);
 			}
+			this.Trailer = trailer;
 			if (this.Catalog == null)
 			{
 				foreach (PdfIndirectObjectBase pdfIndirectObjectBase2 in this.Objects.Values)
@@ -268,5 +269,7 @@ namespace GrapeCity.Documents.Parsing
 		public string StartXref;
 
 		public IPdfDict Catalog;
+
+		public IPdfDict Trailer;
 	}
 }

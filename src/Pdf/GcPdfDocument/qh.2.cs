@@ -85,7 +85,7 @@ namespace GrapeCity.Documents.Parsing
 				return null;
 			}
 			this.SkipWhitespace();
-			long position = this.Input.Position - 1L;
+			long position = (this.CurrentByte < 0) ? this.Input.Position : (this.Input.Position - 1L);
 			int generation;
 			if (this.CurrentByte >= 48 && this.CurrentByte <= 57 && this.TryReadInt(out generation) && PdfParserBase.IsWhitespace(this.CurrentByte))
 			{

@@ -101,12 +101,16 @@ namespace GrapeCity.Documents.Pdf.Graphics
 		public override void DrawImage(GcBitmap image, RectangleF bounds, RectangleF? clip, ImageAlign align, float opacity)
 		{
 			var handler = page.Doc.ImageHandlers.GetImageHandler(image);
-			DrawXObject(page.GrObjReader.j(handler), new Matrix3x2(bounds.Width, 0, 0, -bounds.Height, bounds.X, bounds.Bottom));
+			var state = opacity < 1 ? $"{Syntax(page.GrObjReader.Add(PdfName.Std.ExtGState, "GS", new PdfDict { [PdfName.Get("ca")] = new PdfNumber(opacity) }))} gs " : "";
+			using (clip == null ? null : PushClip(new GcPath { Figures = { new Quadrilateral(clip.Value).Points.ToList() } }))
+			{
+				DrawXObject(page.GrObjReader.j(handler), new Matrix3x2(bounds.Width, 0, 0, -bounds.Height, bounds.X, bounds.Bottom), state);
+			}
 		}
 
 		internal void DrawForm(FormXObject form, Matrix3x2 matrix) => DrawXObject(page.GrObjReader.j(form), matrix);
 
-		void DrawXObject(PdfName name, Matrix3x2 matrix) => content.Append($"q {Format(matrix * Transform)} cm {Syntax(name)} Do Q\n");
+		void DrawXObject(PdfName name, Matrix3x2 matrix, string state = "") => content.Append($"q {state}{Format(matrix * Transform)} cm {Syntax(name)} Do Q\n");
 
 		class ClipScope : IDisposable
 		{

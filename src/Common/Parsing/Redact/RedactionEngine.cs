@@ -532,6 +532,7 @@ namespace GrapeCity.Documents.Parsing
 					var pn = rr.j(otc); // on remplace ou on crée le Pdfname de l'objet otc
 					var dfx = new DoFormXObject(pn, op.c, rr, otc);
 					ops[index] = dfx; // on peut continuer à vérifier d'autres do*, d'autres texts, d'autres images
+					index++;
 				}
 				return x;
 			}
