@@ -201,7 +201,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 			if (scan.Trailer?.Dict.ContainsKey(PdfName.Std.Encrypt) == true)
 			{
-				throw new PdfException("Encrypted documents are not supported.");
+				throw new PdfException(Strings.EncryptedDocument);
 			}
 			var typed = new Dictionary<IPdfObject, PdfIndirectObjectBase>(ReferenceEqualityComparer.Instance);
 			objects.Clear();

@@ -10,6 +10,7 @@ namespace GrapeCity.Documents.Pdf
 	using GrapeCity.Documents.Pdf.Annotations;
 	using GrapeCity.Documents.Pdf.Graphics;
 	using GrapeCity.Documents.Pdf.Graphics.Images;
+	using GrapeCity.Documents.Pdf.Localization;
 	using GrapeCity.Documents.Pdf.Log;
 	using GrapeCity.Documents.Pdf.Spec;
 	using Font = GrapeCity.Documents.Pdf.Text.Font;
@@ -66,7 +67,7 @@ namespace GrapeCity.Documents.Pdf
 			bool read = Core.ReadXref();
 			if (read && Core.Trailer.Dict.ContainsKey(PdfName.Std.Encrypt))
 			{
-				throw new PdfException("Encrypted documents are not supported.");
+				throw new PdfException(Strings.EncryptedDocument);
 			}
 			if (!read || !Core.BuildPages())
 			{

@@ -9,6 +9,7 @@ namespace GrapeCity.Documents.Pdf.Localization
 		internal static string InvalidPdfString => "Unexpected end of file in a string.";
 		internal static string InvalidHexadecimalDigit => "Invalid hexadecimal digit.";
 		internal static string InvalidNumber => "Invalid number: {0}.";
+		internal static string EncryptedDocument => "Encrypted documents are not supported.";
 		internal static string RedactionOnlyApplicable => "A redact annotation can only be applied to its own document.";
 		internal static string p => "Catalog not found.";
 		internal static string bj => "Unexpected end of file after '<'.";
