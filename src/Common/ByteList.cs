@@ -43,9 +43,9 @@ namespace GrapeCity.Documents.Common
 
 	internal static class HexDigitExt
 	{
-		internal static bool j(this int ch) => ch >= '0' && ch <= '9' || ch >= 'A' && ch <= 'F' || ch >= 'a' && ch <= 'f';
+		internal static bool IsHexDigit(this int ch) => ch >= '0' && ch <= '9' || ch >= 'A' && ch <= 'F' || ch >= 'a' && ch <= 'f';
 
-		internal static byte k(this int hi, int lo) => (byte)(Nibble(hi) << 4 | Nibble(lo));
+		internal static byte ToHexByte(this int hi, int lo) => (byte)(Nibble(hi) << 4 | Nibble(lo));
 
 		static int Nibble(int ch) => ch >= 'a' ? ch - 'a' + 10 : ch >= 'A' ? ch - 'A' + 10 : ch >= '0' ? ch - '0' : 0;
 	}

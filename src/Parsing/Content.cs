@@ -12,7 +12,7 @@ namespace GrapeCity.Documents.Parsing
 {
 	internal interface IContentStreamReader
 	{
-		bool iz();
+		bool ReadNextOperation();
 
 		string Operator { get; }
 
@@ -27,7 +27,7 @@ namespace GrapeCity.Documents.Parsing
 		{
 			Font font = null;
 			var saved = new Stack<Font>();
-			while (reader.iz())
+			while (reader.ReadNextOperation())
 			{
 				var operands = reader.Operands;
 				switch (reader.Operator)
@@ -75,9 +75,9 @@ namespace GrapeCity.Documents.Parsing
 
 	internal static class ByteSequence
 	{
-		internal static bool av(byte[] a, int aOffset, byte[] b, int bOffset, int count) => a.AsSpan(aOffset, count).SequenceEqual(b.AsSpan(bOffset, count));
+		internal static bool AreEqual(byte[] a, int aOffset, byte[] b, int bOffset, int count) => a.AsSpan(aOffset, count).SequenceEqual(b.AsSpan(bOffset, count));
 
-		internal static float aa(PointF[] polygon) => Math.Abs(SignedArea(polygon));
+		internal static float Area(PointF[] polygon) => Math.Abs(SignedArea(polygon));
 
 		internal static float SignedArea(PointF[] polygon) => Enumerable.Range(0, polygon.Length).Sum(i => polygon[i].X * polygon[(i + 1) % polygon.Length].Y - polygon[(i + 1) % polygon.Length].X * polygon[i].Y) / 2;
 	}
@@ -97,22 +97,22 @@ namespace GrapeCity.Documents.Common
 			return orientation != 0 && Enumerable.Range(0, polygon.Length).All(i => Side(polygon[i], polygon[(i + 1) % polygon.Length], p) * orientation >= -0.01f);
 		}
 
-		internal static bool r(Quadrilateral quad, RectangleF rect) => new Quadrilateral(rect).Points.All(p => Inside(quad.Points, p));
+		internal static bool ContainsRect(Quadrilateral quad, RectangleF rect) => new Quadrilateral(rect).Points.All(p => Inside(quad.Points, p));
 
-		internal static bool b(Quadrilateral quad)
+		internal static bool IsAxisAlignedRect(Quadrilateral quad)
 		{
 			bool Same(float x, float y) => Math.Abs(x - y) < 0.01f;
 			return Same(quad.A.Y, quad.B.Y) && Same(quad.B.X, quad.C.X) && Same(quad.C.Y, quad.D.Y) && Same(quad.D.X, quad.A.X)
 				|| Same(quad.A.X, quad.B.X) && Same(quad.B.Y, quad.C.Y) && Same(quad.C.X, quad.D.X) && Same(quad.D.Y, quad.A.Y);
 		}
 
-		internal static bool x(Quadrilateral outer, Quadrilateral inner) => inner.Points.All(p => Inside(outer.Points, p));
+		internal static bool Contains(Quadrilateral outer, Quadrilateral inner) => inner.Points.All(p => Inside(outer.Points, p));
 
-		internal static bool t(Quadrilateral quad, RectangleF rect) => v(quad, new Quadrilateral(rect));
+		internal static bool IntersectsRect(Quadrilateral quad, RectangleF rect) => Intersects(quad, new Quadrilateral(rect));
 
-		internal static bool v(Quadrilateral a, Quadrilateral b) => ai(a, b) != null;
+		internal static bool Intersects(Quadrilateral a, Quadrilateral b) => Intersection(a, b) != null;
 
-		internal static PointF[] ai(Quadrilateral a, Quadrilateral b)
+		internal static PointF[] Intersection(Quadrilateral a, Quadrilateral b)
 		{
 			var clip = a.Points;
 			float orientation = Math.Sign(ByteSequence.SignedArea(clip));

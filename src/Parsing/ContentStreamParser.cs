@@ -28,7 +28,7 @@ namespace GrapeCity.Documents.Parsing
 
 		private bool IsKeywordAt(byte[] keyword)
 		{
-			if (!ByteSequence.av(this.ByteBuffer.Buffer, 0, keyword, 0, keyword.Length))
+			if (!ByteSequence.AreEqual(this.ByteBuffer.Buffer, 0, keyword, 0, keyword.Length))
 			{
 				return false;
 			}
@@ -44,7 +44,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				return false;
 			}
-			return this.IsKeywordAt(PdfKeywords.bh) || this.IsKeywordAt(PdfKeywords.bi) || this.IsKeywordAt(PdfKeywords.bj) || this.IsKeywordAt(PdfKeywords.bk);
+			return this.IsKeywordAt(PdfKeywords.EI) || this.IsKeywordAt(PdfKeywords.SpaceEI) || this.IsKeywordAt(PdfKeywords.LineFeedEI) || this.IsKeywordAt(PdfKeywords.CarriageReturnLineFeedEI);
 		}
 
 		private bool FindImageEnd(bool strict, int declaredLength, int computedLength)
@@ -112,7 +112,7 @@ namespace GrapeCity.Documents.Parsing
 			ILogItem parserLog = GcPdfDocument.ParserLog;
 			if (parserLog != null)
 			{
-				parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.ca, this.Input.Position));
+				parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 			}
 			return false;
 		}
@@ -126,14 +126,14 @@ namespace GrapeCity.Documents.Parsing
 				PdfKeyword keyword = iPdfObject as PdfKeyword;
 				if (keyword != null)
 				{
-					if (keyword.a == "ID")
+					if (keyword.Value == "ID")
 					{
 						break;
 					}
 					ILogItem parserLog = GcPdfDocument.ParserLog;
 					if (parserLog != null)
 					{
-						parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.ca, this.Input.Position));
+						parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					}
 					return false;
 				}
@@ -143,7 +143,7 @@ namespace GrapeCity.Documents.Parsing
 					ILogItem parserLog2 = GcPdfDocument.ParserLog;
 					if (parserLog2 != null)
 					{
-						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.ca, this.Input.Position));
+						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					}
 					return false;
 				}
@@ -153,7 +153,7 @@ namespace GrapeCity.Documents.Parsing
 					ILogItem parserLog3 = GcPdfDocument.ParserLog;
 					if (parserLog3 != null)
 					{
-						parserLog3.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.ca, this.Input.Position));
+						parserLog3.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					}
 					return false;
 				}
@@ -240,7 +240,7 @@ namespace GrapeCity.Documents.Parsing
 					ILogItem parserLog = GcPdfDocument.ParserLog;
 					if (parserLog != null)
 					{
-						parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.ca, this.Input.Position));
+						parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					}
 					return false;
 				}
@@ -282,7 +282,7 @@ namespace GrapeCity.Documents.Parsing
 					ILogItem parserLog2 = GcPdfDocument.ParserLog;
 					if (parserLog2 != null)
 					{
-						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.bj, base.StreamPosition));
+						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOFAfterLessThan, base.StreamPosition));
 					}
 					return null;
 				}
@@ -346,7 +346,7 @@ namespace GrapeCity.Documents.Parsing
 				PdfKeyword keyword = iPdfObject as PdfKeyword;
 				if (keyword != null)
 				{
-					if (keyword.a == "BI")
+					if (keyword.Value == "BI")
 					{
 						if (this.ReadInlineImage())
 						{
@@ -356,7 +356,7 @@ namespace GrapeCity.Documents.Parsing
 						this.currentOperator = null;
 						return false;
 					}
-					this.currentOperator = keyword.a;
+					this.currentOperator = keyword.Value;
 					return true;
 				}
 				this.operands.Add(iPdfObject);
@@ -371,7 +371,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 		}
 
-		public new string StreamPosition
+		public string Operator
 		{
 			get
 			{
@@ -387,7 +387,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 		}
 
-		bool IContentStreamReader.iz()
+		bool IContentStreamReader.ReadNextOperation()
 		{
 			return this.ReadNextOperation();
 		}

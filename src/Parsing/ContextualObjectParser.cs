@@ -14,11 +14,11 @@ namespace GrapeCity.Documents.Parsing
 		{
 			get
 			{
-				return this.context.at;
+				return this.context.Document;
 			}
 		}
 
-		public new DocumentContext StreamPosition
+		public DocumentContext Context
 		{
 			get
 			{

@@ -13,8 +13,8 @@ namespace GrapeCity.Documents.Parsing
 {
 	internal class DocumentContext
 	{
-		internal readonly GcPdfDocument at;
-		internal readonly PageCollection afu = new PageCollection();
+		internal readonly GcPdfDocument Document;
+		internal readonly PageCollection Pages = new PageCollection();
 		internal IPdfDict Trailer;
 		readonly byte[] source;
 		readonly ContextualObjectParser parser;
@@ -24,7 +24,7 @@ namespace GrapeCity.Documents.Parsing
 
 		internal DocumentContext(GcPdfDocument doc, byte[] source)
 		{
-			at = doc;
+			Document = doc;
 			this.source = source;
 			if (source != null)
 			{
@@ -83,7 +83,7 @@ namespace GrapeCity.Documents.Parsing
 				{
 					p.SeekTo(first + header[2 * i + 1]);
 					var value = p.ReadObject();
-					var obj = value is PdfDict dict ? new PdfDictObject(dict) : value.p();
+					var obj = value is PdfDict dict ? new PdfDictObject(dict) : value.ToIndirectObject();
 					obj.ObjID = new PdfObjID(number, 0);
 					objects[number] = obj;
 				}
@@ -195,9 +195,9 @@ namespace GrapeCity.Documents.Parsing
 		internal void Recover()
 		{
 			var scan = new DocumentParser(new MemoryStream(source));
-			if (!scan.SkipWhitespace())
+			if (!scan.Scan())
 			{
-				throw new PdfException(Strings.p);
+				throw new PdfException(Strings.CatalogNotFound);
 			}
 			if (scan.Trailer?.Dict.ContainsKey(PdfName.Std.Encrypt) == true)
 			{
@@ -210,7 +210,7 @@ namespace GrapeCity.Documents.Parsing
 				var obj = (PdfIndirectObjectBase)pair.Value;
 				if (obj is PdfStreamObject stream)
 				{
-					stream.Doc = at;
+					stream.Doc = Document;
 					typed[obj] = Typed(obj);
 				}
 				objects[pair.Key] = typed.GetValueOrDefault(obj) ?? obj;
@@ -253,8 +253,8 @@ namespace GrapeCity.Documents.Parsing
 			{
 				var pages = new List<Page>();
 				AddPages(((IPdfDict)Trailer.GetObject(PdfName.Std.Root)).GetObject(PdfName.Std.Pages), pages, 0);
-				afu.ao.Clear();
-				afu.ao.AddRange(pages);
+				Pages.Items.Clear();
+				Pages.Items.AddRange(pages);
 				return true;
 			}
 			catch (Exception)
@@ -265,11 +265,11 @@ namespace GrapeCity.Documents.Parsing
 
 		void AddPages(IPdfObject node, List<Page> pages, int depth)
 		{
-			var dict = (IPdfDict)node ?? throw new PdfException(Strings.p);
+			var dict = (IPdfDict)node ?? throw new PdfException(Strings.CatalogNotFound);
 			var kids = dict.Get<IPdfArray>(PdfName.Std.Kids, true);
 			if (kids == null || depth > 64)
 			{
-				pages.Add(new Page(at, dict));
+				pages.Add(new Page(Document, dict));
 				return;
 			}
 			foreach (var kid in kids.Items)

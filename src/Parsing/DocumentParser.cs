@@ -171,13 +171,13 @@ namespace GrapeCity.Documents.Parsing
 			return true;
 		}
 
-		public new bool SkipWhitespace()
+		public bool Scan()
 		{
-			this.StartXref = null;
+			this.Version = null;
 			this.SeekTo(0L);
-			if (this.MatchKeyword(PdfKeywords.bu))
+			if (this.MatchKeyword(PdfKeywords.Header))
 			{
-				this.StartXref = this.ReadToken();
+				this.Version = this.ReadToken();
 			}
 			base.SkipWhitespace();
 			this.SkipComments();
@@ -249,7 +249,7 @@ namespace GrapeCity.Documents.Parsing
 				ILogItem parserLog = GcPdfDocument.ParserLog;
 				if (parserLog != null)
 				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Error, Strings.p));
+					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Error, Strings.CatalogNotFound));
 				}
 				return false;
 			}
@@ -266,7 +266,7 @@ namespace GrapeCity.Documents.Parsing
 
 		public readonly Dictionary<int, IPdfObject> Objects = new Dictionary<int, IPdfObject>();
 
-		public string StartXref;
+		public string Version;
 
 		public IPdfDict Catalog;
 

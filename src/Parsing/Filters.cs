@@ -113,9 +113,9 @@ namespace GrapeCity.Documents.Parsing
 		}
 	}
 
-	internal class iz : ByteFilter
+	internal class Ascii85Filter : ByteFilter
 	{
-		internal static readonly iz a = new iz();
+		internal static readonly Ascii85Filter Instance = new Ascii85Filter();
 
 		protected override byte[] Decode(byte[] data, IPdfDict decodeParms)
 		{
@@ -157,9 +157,9 @@ namespace GrapeCity.Documents.Parsing
 		}
 	}
 
-	internal class ja : ByteFilter
+	internal class AsciiHexFilter : ByteFilter
 	{
-		internal static readonly ja a = new ja();
+		internal static readonly AsciiHexFilter Instance = new AsciiHexFilter();
 
 		protected override byte[] Decode(byte[] data, IPdfDict decodeParms)
 		{
@@ -171,7 +171,7 @@ namespace GrapeCity.Documents.Parsing
 				{
 					break;
 				}
-				if (c.j())
+				if (c.IsHexDigit())
 				{
 					if (high < 0)
 					{
@@ -179,14 +179,14 @@ namespace GrapeCity.Documents.Parsing
 					}
 					else
 					{
-						output.Add(high.k(c));
+						output.Add(high.ToHexByte(c));
 						high = -1;
 					}
 				}
 			}
 			if (high >= 0)
 			{
-				output.Add(high.k(0));
+				output.Add(high.ToHexByte(0));
 			}
 			return output.ToArray();
 		}

@@ -24,10 +24,10 @@ namespace GrapeCity.Documents.Parsing
             decoders.Add(PdfName.Std.Fl, FlateFilter.Instance);
             decoders.Add(PdfName.Std.RunLengthDecode, RunLengthFilter.Instance);
             decoders.Add(PdfName.Std.RL, RunLengthFilter.Instance);
-            decoders.Add(PdfName.Std.ASCII85Decode, iz.a);
-            decoders.Add(PdfName.Std.A85, iz.a);
-            decoders.Add(PdfName.Std.ASCIIHexDecode, ja.a);
-            decoders.Add(PdfName.Std.AHx, ja.a);
+            decoders.Add(PdfName.Std.ASCII85Decode, Ascii85Filter.Instance);
+            decoders.Add(PdfName.Std.A85, Ascii85Filter.Instance);
+            decoders.Add(PdfName.Std.ASCIIHexDecode, AsciiHexFilter.Instance);
+            decoders.Add(PdfName.Std.AHx, AsciiHexFilter.Instance);
             decoders.Add(PdfName.Std.LZWDecode, LzwFilter.Instance);
             decoders.Add(PdfName.Std.LZW, LzwFilter.Instance);
             decoders.Add(PdfName.Std.DCT, PassThroughFilter.Instance);
@@ -44,10 +44,10 @@ namespace GrapeCity.Documents.Parsing
             ImageFilterNames.Add(PdfName.Std.CCF, PdfName.Std.CCITTFaxDecode);
             simpleDecoders.Add(PdfName.Std.RunLengthDecode, RunLengthFilter.Instance);
             simpleDecoders.Add(PdfName.Std.RL, RunLengthFilter.Instance);
-            simpleDecoders.Add(PdfName.Std.ASCII85Decode, iz.a);
-            simpleDecoders.Add(PdfName.Std.A85, iz.a);
-            simpleDecoders.Add(PdfName.Std.ASCIIHexDecode, ja.a);
-            simpleDecoders.Add(PdfName.Std.AHx, ja.a);
+            simpleDecoders.Add(PdfName.Std.ASCII85Decode, Ascii85Filter.Instance);
+            simpleDecoders.Add(PdfName.Std.A85, Ascii85Filter.Instance);
+            simpleDecoders.Add(PdfName.Std.ASCIIHexDecode, AsciiHexFilter.Instance);
+            simpleDecoders.Add(PdfName.Std.AHx, AsciiHexFilter.Instance);
         }
 
         protected abstract bool DecodeCore(Stream input, Stream output, int length, IPdfDict decodeParms);
@@ -58,7 +58,7 @@ namespace GrapeCity.Documents.Parsing
             PdfName name = filters[index];
             if (!decoders.TryGetValue(name, out ImageFilters decoder))
             {
-                GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Error, string.Format(Strings.bh, name)));
+                GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Error, string.Format(Strings.UnknownFilter, name)));
                 return false;
             }
             return decoder.DecodeCore(input, output, length, parms);
@@ -108,7 +108,7 @@ namespace GrapeCity.Documents.Parsing
             {
                 if (IsImageFilter(filters[index]))
                 {
-                    GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Error, string.Format(Strings.bk, filters[index])));
+                    GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Error, string.Format(Strings.ImageFilterNotLast, filters[index])));
                     return null;
                 }
             }

@@ -61,7 +61,7 @@ namespace GrapeCity.Documents.Parsing
 			if (dotIndex >= 0)
 			{
 				PdfNumber pdfNumber;
-				if (PdfNumber.b(text, dotIndex, out pdfNumber))
+				if (PdfNumber.TryParse(text, dotIndex, out pdfNumber))
 				{
 					return pdfNumber;
 				}
@@ -142,7 +142,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				return false;
 			}
-			if (!this.MatchKeyword(PdfKeywords.bn))
+			if (!this.MatchKeyword(PdfKeywords.Obj))
 			{
 				return false;
 			}
@@ -194,7 +194,7 @@ namespace GrapeCity.Documents.Parsing
 					ILogItem parserLog2 = GcPdfDocument.ParserLog;
 					if (parserLog2 != null)
 					{
-						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.bj, this.StreamPosition));
+						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOFAfterLessThan, this.StreamPosition));
 					}
 					return null;
 				}
@@ -255,13 +255,13 @@ namespace GrapeCity.Documents.Parsing
 			PdfDict pdfDict = iPdfObject as PdfDict;
 			if (pdfDict == null)
 			{
-				pdfIndirectObjectBase = IPdfObjectExt.p(iPdfObject);
-				pdfIndirectObjectBase.b = true;
-				pdfIndirectObjectBase.a = this.ObjectId;
+				pdfIndirectObjectBase = IPdfObjectExt.ToIndirectObject(iPdfObject);
+				pdfIndirectObjectBase.IsFromFile = true;
+				pdfIndirectObjectBase.objID = this.ObjectId;
 				return pdfIndirectObjectBase;
 			}
 			long position = this.StreamPosition;
-			if (this.SkipWhitespaceAndComments() >= 0 && this.MatchKeyword(PdfKeywords.bo))
+			if (this.SkipWhitespaceAndComments() >= 0 && this.MatchKeyword(PdfKeywords.Stream))
 			{
 				while (this.CurrentByte == 32 || this.CurrentByte == 9)
 				{
@@ -290,19 +290,19 @@ namespace GrapeCity.Documents.Parsing
 				if (pdfIndirectObjectBase != null)
 				{
 					pdfIndirectObjectBase.ObjID = this.ObjectId;
-					pdfIndirectObjectBase.b = true;
+					pdfIndirectObjectBase.IsFromFile = true;
 					return pdfIndirectObjectBase;
 				}
 				ILogItem parserLog = GcPdfDocument.ParserLog;
 				if (parserLog != null)
 				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.ci, this.StreamPosition));
+					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.StreamKeywordWithoutEndOfLine, this.StreamPosition));
 				}
 			}
 			this.SeekTo(position);
 			pdfIndirectObjectBase = new PdfDictObject(pdfDict);
-			pdfIndirectObjectBase.b = true;
-			pdfIndirectObjectBase.a = this.ObjectId;
+			pdfIndirectObjectBase.IsFromFile = true;
+			pdfIndirectObjectBase.objID = this.ObjectId;
 			return pdfIndirectObjectBase;
 		}
 

@@ -303,7 +303,7 @@ namespace GrapeCity.Documents.Parsing
 				if (CurrentByte == '#')
 				{
 					int h1 = CurrentByte = Input.ReadByte();
-					if (!h1.j())
+					if (!h1.IsHexDigit())
 					{
 						ByteBuffer.Add((byte)'#');
 						if (h1 < 0)
@@ -312,7 +312,7 @@ namespace GrapeCity.Documents.Parsing
 						continue;
 					}
 					int l1 = CurrentByte = Input.ReadByte();
-					if (!l1.j())
+					if (!l1.IsHexDigit())
 					{
 						ByteBuffer.Add((byte)'#');
 						ByteBuffer.Add((byte)h1);
@@ -321,7 +321,7 @@ namespace GrapeCity.Documents.Parsing
 						ByteBuffer.Add((byte)l1);
 						continue;
 					}
-					ByteBuffer.Add(h1.k(l1));
+					ByteBuffer.Add(h1.ToHexByte(l1));
 				}
 				else
 				{	
@@ -459,10 +459,10 @@ namespace GrapeCity.Documents.Parsing
 							break;
 						}
 
-						ByteBuffer.Add(c1.k(0));
+						ByteBuffer.Add(c1.ToHexByte(0));
 						break;
 					}
-					if (!CurrentByte.j())
+					if (!CurrentByte.IsHexDigit())
 					{
 						GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidHexadecimalDigit, this.StreamPosition));
 						return null;
@@ -473,7 +473,7 @@ namespace GrapeCity.Documents.Parsing
 					}
 					else
 					{
-						ByteBuffer.Add(c1.k(CurrentByte));
+						ByteBuffer.Add(c1.ToHexByte(CurrentByte));
 						c1 = -1;
 					}
 				}
@@ -526,7 +526,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 			String s = TextBuffer.ToString();
 			PdfNumber n;
-			if(PdfNumber.b(s,idot,out n))
+			if(PdfNumber.TryParse(s,idot,out n))
 				return n;
 
 			GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, s), this.StreamPosition));

@@ -83,7 +83,7 @@ namespace GrapeCity.Documents.Parsing
 
 			for (var i = 0; i < targets.Count; i++)
 			{
-				if (GeometryUtils.r(targets[i].Quad, rect))
+				if (GeometryUtils.ContainsRect(targets[i].Quad, rect))
 				{
 					return true;
 				}
@@ -93,14 +93,14 @@ namespace GrapeCity.Documents.Parsing
 
 		bool Covers(IList<RedactionTarget> targets, Quadrilateral quad)
 		{
-			if (GeometryUtils.b(quad))
+			if (GeometryUtils.IsAxisAlignedRect(quad))
 			{
 				return CoversRect(targets, quad.ToRect());
 			}
 
 			for (var i = 0; i < targets.Count; i++)
 			{
-				if (GeometryUtils.x(targets[i].Quad, quad))
+				if (GeometryUtils.Contains(targets[i].Quad, quad))
 				{
 					return true;
 				}
@@ -113,7 +113,7 @@ namespace GrapeCity.Documents.Parsing
 			rect.Inflate(options.Precision, options.Precision);
 			for (var i = 0; i < targets.Count; i++)
 			{
-				if (GeometryUtils.t(targets[i].Quad, rect))
+				if (GeometryUtils.IntersectsRect(targets[i].Quad, rect))
 				{
 					return true;
 				}
@@ -123,14 +123,14 @@ namespace GrapeCity.Documents.Parsing
 
 		bool Touches(IList<RedactionTarget> targets, Quadrilateral quad)
 		{
-			if (GeometryUtils.b(quad))
+			if (GeometryUtils.IsAxisAlignedRect(quad))
 			{
 				return TouchesRect(targets, quad.ToRect());
 			}
 
 			for (var i = 0; i < targets.Count; i++)
 			{
-				if (GeometryUtils.v(targets[i].Quad, quad))
+				if (GeometryUtils.Intersects(targets[i].Quad, quad))
 				{
 					return true;
 				}
@@ -143,10 +143,10 @@ namespace GrapeCity.Documents.Parsing
 			var c = 0f;
 			foreach (var d in targets)
 			{
-				var e = GeometryUtils.ai(d.Quad, quad);
+				var e = GeometryUtils.Intersection(d.Quad, quad);
 				if (e != null)
 				{
-					c += ByteSequence.aa(e);
+					c += ByteSequence.Area(e);
 				}
 			}
 			return c / quad.GetArea();
@@ -159,11 +159,11 @@ namespace GrapeCity.Documents.Parsing
 			for (var i = quads.Count - 1; i >= start; i--)
 			{
 				var bi = quads[i];
-				if (GeometryUtils.x(quad, bi) || quad == bi)
+				if (GeometryUtils.Contains(quad, bi) || quad == bi)
 				{
 					quads.RemoveAt(i);
 				}
-				else if (GeometryUtils.x(bi, quad))
+				else if (GeometryUtils.Contains(bi, quad))
 				{
 					return false;
 				}
@@ -365,13 +365,13 @@ namespace GrapeCity.Documents.Parsing
 				if (op is ShowText1 showText1)
 				{
 					showText1.d.Clear();// on enlève le DecodedGlyphs
-					showText1.Text.a();
+					showText1.Text.Clear();
 					index++;
 				}
 				else if (op is ShowText2 showText2)
 				{
 					showText2.d.Clear();
-					showText2.Text.a();
+					showText2.Text.Clear();
 					index++;
 				}
 				else
@@ -425,13 +425,13 @@ namespace GrapeCity.Documents.Parsing
 				if (op is ShowText1 showText1)
 				{
 					showText1.d.Clear();// on enlève le DecodedGlyphs
-					showText1.Text.a();
+					showText1.Text.Clear();
 					index++;
 				}
 				else if (op is ShowText2 showText2)
 				{
 					showText2.d.Clear();
-					showText2.Text.a();
+					showText2.Text.Clear();
 					index++;
 				}
 				else
@@ -483,14 +483,14 @@ namespace GrapeCity.Documents.Parsing
 					if (op is ShowText1 showText1)
 					{
 						showText1.d.Clear();
-						showText1.Text.a();
+						showText1.Text.Clear();
 						ops.Insert(index + 1, stgpn);
 						index += 2;
 					}
 					else if (op is ShowText2 showText2)
 					{
 						showText2.d.Clear();
-						showText2.Text.a();
+						showText2.Text.Clear();
 						ops.Insert(index + 1, stgpn);
 						index += 2;
 					}

@@ -47,7 +47,7 @@ namespace GrapeCity.Documents.Pdf
 		/// <summary>
 		/// Gets the pages of the document.
 		/// </summary>
-		public PageCollection Pages => Core.afu;
+		public PageCollection Pages => Core.Pages;
 
 		/// <summary>
 		/// Gets the interactive form of the document, or null when it has none.

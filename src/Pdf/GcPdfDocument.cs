@@ -518,7 +518,7 @@ namespace GrapeCity.Documents.Pdf
         /// <param name="saveMethod">Delegate of <see cref="SaveAsImageDelegate"/> definition.</param>
         public void SaveAsImage(ViewState viewState, OutputRange pageRange, SaveAsImageOptions options, SaveAsImageDelegate saveMethod)
         {
-            var pages = Core.afu.ao;
+            var pages = Core.Pages.Items;
             if (pages.Count <= 0) return;
 
             if (State != 0)
@@ -726,7 +726,7 @@ namespace GrapeCity.Documents.Pdf
         public void SaveAsTiff(Stream stream, ViewState viewState, OutputRange pageRange = null, SaveAsImageOptions options = null,
             TiffFrameSettings frameSettings = null)
         {
-            var pages = Core.afu.ao;
+            var pages = Core.Pages.Items;
             if (pages.Count <= 0) return;
 
             if (options == null) options = SaveAsImageOptions.Default;

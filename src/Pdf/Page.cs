@@ -16,13 +16,13 @@ namespace GrapeCity.Documents.Pdf
 {
 	public class PageCollection : IEnumerable<Page>
 	{
-		internal readonly List<Page> ao = new List<Page>();
+		internal readonly List<Page> Items = new List<Page>();
 
-		public int Count => ao.Count;
+		public int Count => Items.Count;
 
-		public Page this[int index] => ao[index];
+		public Page this[int index] => Items[index];
 
-		public IEnumerator<Page> GetEnumerator() => ao.GetEnumerator();
+		public IEnumerator<Page> GetEnumerator() => Items.GetEnumerator();
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}

@@ -67,13 +67,13 @@ namespace GcPdf.Tests
 		{
 			var data = Build("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", "<< /Type /Page /Parent 2 0 R >>");
 			var scan = new DocumentParser(new MemoryStream(data));
-			Assert.True(scan.SkipWhitespace());
+			Assert.True(scan.Scan());
 			Assert.Equal(new[] { 1, 2, 3 }, scan.Objects.Keys.OrderBy(k => k));
-			Assert.Equal("1.7", scan.StartXref);
+			Assert.Equal("1.7", scan.Version);
 			var pages = (PdfDictObject)scan.Catalog.Dict[PdfName.Std.Pages];
 			Assert.Same(scan.Objects[2], pages);
 			Assert.Same(pages, ((IPdfDict)((IPdfArray)pages.Dict[PdfName.Std.Kids]).Items[0]).Dict[PdfName.Std.Parent]);
-			Assert.False(new DocumentParser(new MemoryStream(Bytes("%PDF-1.4\n1 0 obj\n<< /A 1 >>\nendobj\n"))).SkipWhitespace());
+			Assert.False(new DocumentParser(new MemoryStream(Bytes("%PDF-1.4\n1 0 obj\n<< /A 1 >>\nendobj\n"))).Scan());
 		}
 
 		[Fact]

@@ -11,11 +11,11 @@ namespace GrapeCity.Documents.Pdf.Localization
 		internal static string InvalidNumber => "Invalid number: {0}.";
 		internal static string EncryptedDocument => "Encrypted documents are not supported.";
 		internal static string RedactionOnlyApplicable => "A redact annotation can only be applied to its own document.";
-		internal static string p => "Catalog not found.";
-		internal static string bj => "Unexpected end of file after '<'.";
-		internal static string ci => "The 'stream' keyword is not followed by an end of line.";
-		internal static string ca => "Invalid inline image.";
-		internal static string bh => "Unknown filter {0}.";
-		internal static string bk => "Image filter {0} is not the last one.";
+		internal static string CatalogNotFound => "Catalog not found.";
+		internal static string InvalidEOFAfterLessThan => "Unexpected end of file after '<'.";
+		internal static string StreamKeywordWithoutEndOfLine => "The 'stream' keyword is not followed by an end of line.";
+		internal static string InvalidInlineImage => "Invalid inline image.";
+		internal static string UnknownFilter => "Unknown filter {0}.";
+		internal static string ImageFilterNotLast => "Image filter {0} is not the last one.";
 	}
 }

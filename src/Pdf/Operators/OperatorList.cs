@@ -46,7 +46,7 @@ namespace GrapeCity.Documents.Pdf.Operators
 			depth++;
 			try
 			{
-				while (reader.iz())
+				while (reader.ReadNextOperation())
 				{
 					string name = reader.Operator;
 					var operands = reader.Operands.ToList();

@@ -8,7 +8,7 @@ namespace GrapeCity.Documents.Pdf.Spec
 {
 	public static class IPdfObjectExt
 	{
-		internal static PdfIndirectObjectBase p(this IPdfObject obj) => new PdfIndirectObject(obj);
+		internal static PdfIndirectObjectBase ToIndirectObject(this IPdfObject obj) => new PdfIndirectObject(obj);
 
 		internal static IPdfObject Deref(this IPdfObject obj)
 		{

@@ -6,13 +6,13 @@ namespace GrapeCity.Documents.Pdf.Spec
 {
 	public abstract class PdfIndirectObjectBase : IPdfObject
 	{
-		internal PdfObjID a;
-		internal bool b;
+		internal PdfObjID objID;
+		internal bool IsFromFile;
 
 		public PdfObjID ObjID
 		{
-			get => a;
-			set => a = value;
+			get => objID;
+			set => objID = value;
 		}
 
 		public abstract IPdfObject Value { get; }
@@ -53,7 +53,7 @@ namespace GrapeCity.Documents.Pdf.Spec
 			Doc = doc;
 			Dict = dict.Dict;
 			offset = dataOffset;
-			a = id;
+			objID = id;
 		}
 
 		internal PdfStreamObject(Dictionary<PdfName, IPdfObject> dict, byte[] rawData, byte[] content)
@@ -67,8 +67,8 @@ namespace GrapeCity.Documents.Pdf.Spec
 		{
 			Doc = source.Doc;
 			offset = source.offset;
-			a = source.a;
-			b = source.b;
+			objID = source.objID;
+			IsFromFile = source.IsFromFile;
 		}
 
 		public Dictionary<PdfName, IPdfObject> Dict { get; }

@@ -126,7 +126,7 @@ namespace GrapeCity.Documents.Pdf.Spec
 			return small[value + 1] ??= new PdfNumber(value, 0);
 		}
 
-		internal static bool b(string text, int dotIndex, out PdfNumber number)
+		internal static bool TryParse(string text, int dotIndex, out PdfNumber number)
 		{
 			number = null;
 			if (!PdfParserBase.TryParseDouble(text, out var value))
@@ -165,7 +165,7 @@ namespace GrapeCity.Documents.Pdf.Spec
 
 		internal string Text => Bytes.Length >= 2 && Bytes[0] == 0xFE && Bytes[1] == 0xFF ? Encoding.BigEndianUnicode.GetString(Bytes, 2, Bytes.Length - 2) : Encoding.Latin1.GetString(Bytes);
 
-		internal void a()
+		internal void Clear()
 		{
 			Bytes = Array.Empty<byte>();
 		}
@@ -243,26 +243,26 @@ namespace GrapeCity.Documents.Pdf.Spec
 
 	public class PdfKeyword : IPdfObject
 	{
-		internal string a;
+		internal string Value;
 
 		public PdfKeyword(string keyword)
 		{
-			a = keyword;
+			Value = keyword;
 		}
 
 		public PdfObjID ObjID => default;
 
-		public override string ToString() => a;
+		public override string ToString() => Value;
 	}
 
 	internal static class PdfKeywords
 	{
-		internal static readonly byte[] bh = Encoding.ASCII.GetBytes("EI");
-		internal static readonly byte[] bi = Encoding.ASCII.GetBytes(" EI");
-		internal static readonly byte[] bj = Encoding.ASCII.GetBytes("\nEI");
-		internal static readonly byte[] bk = Encoding.ASCII.GetBytes("\r\nEI");
-		internal static readonly byte[] bn = Encoding.ASCII.GetBytes("obj");
-		internal static readonly byte[] bo = Encoding.ASCII.GetBytes("stream");
-		internal static readonly byte[] bu = Encoding.ASCII.GetBytes("%PDF-");
+		internal static readonly byte[] EI = Encoding.ASCII.GetBytes("EI");
+		internal static readonly byte[] SpaceEI = Encoding.ASCII.GetBytes(" EI");
+		internal static readonly byte[] LineFeedEI = Encoding.ASCII.GetBytes("\nEI");
+		internal static readonly byte[] CarriageReturnLineFeedEI = Encoding.ASCII.GetBytes("\r\nEI");
+		internal static readonly byte[] Obj = Encoding.ASCII.GetBytes("obj");
+		internal static readonly byte[] Stream = Encoding.ASCII.GetBytes("stream");
+		internal static readonly byte[] Header = Encoding.ASCII.GetBytes("%PDF-");
 	}
 }
