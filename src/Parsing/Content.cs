@@ -51,7 +51,7 @@ namespace GrapeCity.Documents.Parsing
 						}
 						break;
 					case "Do":
-						if (depth < 16 && resources.j.Get(operands.FirstOrDefault() as PdfName) is FormXObject form)
+						if (depth < 16 && resources.XObjects.Get(operands.FirstOrDefault() as PdfName) is FormXObject form)
 						{
 							CollectFormResources(form, resources, depth + 1);
 						}

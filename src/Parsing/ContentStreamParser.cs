@@ -210,10 +210,10 @@ namespace GrapeCity.Documents.Parsing
 							}
 							if (bitsPerComponent > 0)
 							{
-								InlineImage2 image = PdfInlineImage.e(dict, this.Document, this.resources);
-								if (image != null && image.bk > 0)
+								ImageColorSpace colorSpace = PdfInlineImage.GetColorSpace(dict, this.Document, this.resources);
+								if (colorSpace != null && colorSpace.ComponentCount > 0)
 								{
-									bitsPerPixel = bitsPerComponent * image.bk;
+									bitsPerPixel = bitsPerComponent * colorSpace.ComponentCount;
 								}
 							}
 						}
@@ -232,9 +232,9 @@ namespace GrapeCity.Documents.Parsing
 			}
 			if (this.retainImages)
 			{
-				long position2 = this.Input.Position;
+				long endPosition = this.Input.Position;
 				this.Input.Seek(position, SeekOrigin.Begin);
-				PdfInlineImage pdfInlineImage = PdfInlineImage.a(this.Document, dict, this.Input, position2 - position - 3L, this.resources);
+				PdfInlineImage pdfInlineImage = PdfInlineImage.Create(this.Document, dict, this.Input, endPosition - position - 3L, this.resources);
 				if (pdfInlineImage == null)
 				{
 					ILogItem parserLog = GcPdfDocument.ParserLog;
@@ -244,7 +244,7 @@ namespace GrapeCity.Documents.Parsing
 					}
 					return false;
 				}
-				this.Input.Position = position2;
+				this.Input.Position = endPosition;
 				this.operands.Add(pdfInlineImage);
 			}
 			this.currentOperator = "EI";

@@ -36,11 +36,11 @@ namespace GrapeCity.Documents.Parsing
 
 			public static PageRedaction Create(Page page, RedactOptions options)
 			{
-				var e = new PageRedaction();
-				e.Page = page;
-				var sz = page.GetRenderSize(72, 72);
-				e.Operators = OperatorList.Build(page, new RectangleF(0, 0, sz.Width, sz.Height), 72, 72, options.IgnoreUnreadableObjects);
-				return e;
+				var redaction = new PageRedaction();
+				redaction.Page = page;
+				var size = page.GetRenderSize(72, 72);
+				redaction.Operators = OperatorList.Build(page, new RectangleF(0, 0, size.Width, size.Height), 72, 72, options.IgnoreUnreadableObjects);
+				return redaction;
 			}
 		}
 
@@ -69,8 +69,8 @@ namespace GrapeCity.Documents.Parsing
 
 		bool CoversRect(IList<RedactionTarget> targets, RectangleF rect)
 		{
-			var bb = -options.Precision;
-			rect.Inflate(bb, bb);
+			var deflate = -options.Precision;
+			rect.Inflate(deflate, deflate);
 
 			if (rect.Width < 0)
 			{
@@ -140,16 +140,16 @@ namespace GrapeCity.Documents.Parsing
 
 		static float CoveredFraction(IList<RedactionTarget> targets, Quadrilateral quad)
 		{
-			var c = 0f;
-			foreach (var d in targets)
+			var covered = 0f;
+			foreach (var target in targets)
 			{
-				var e = GeometryUtils.Intersection(d.Quad, quad);
-				if (e != null)
+				var intersection = GeometryUtils.Intersection(target.Quad, quad);
+				if (intersection != null)
 				{
-					c += ByteSequence.Area(e);
+					covered += ByteSequence.Area(intersection);
 				}
 			}
-			return c / quad.GetArea();
+			return covered / quad.GetArea();
 		}
 
 		static readonly ByteList glyphBytes = new ByteList();
@@ -158,12 +158,12 @@ namespace GrapeCity.Documents.Parsing
 		{
 			for (var i = quads.Count - 1; i >= start; i--)
 			{
-				var bi = quads[i];
-				if (GeometryUtils.Contains(quad, bi) || quad == bi)
+				var other = quads[i];
+				if (GeometryUtils.Contains(quad, other) || quad == other)
 				{
 					quads.RemoveAt(i);
 				}
-				else if (GeometryUtils.Contains(bi, quad))
+				else if (GeometryUtils.Contains(other, quad))
 				{
 					return false;
 				}
@@ -181,15 +181,15 @@ namespace GrapeCity.Documents.Parsing
 				g.FillPolygon(q, fillColor);
 				if (!string.IsNullOrEmpty(text))
 				{
-					using (var h1 = g.CreatePath())
+					using (var clipPath = g.CreatePath())
 					{
-						h1.BeginFigure(q.A);
-						h1.AddLine(q.B);
-						h1.AddLine(q.C);
-						h1.AddLine(q.D);
-						h1.EndFigure(FigureEnd.Closed);
+						clipPath.BeginFigure(q.A);
+						clipPath.AddLine(q.B);
+						clipPath.AddLine(q.C);
+						clipPath.AddLine(q.D);
+						clipPath.EndFigure(FigureEnd.Closed);
 
-						using (g.PushClip(h1))
+						using (g.PushClip(clipPath))
 						{
 							var textLayout = g.CreateTextLayout();
 							textLayout.WrapMode = GDText.WrapMode.NoWrap;
@@ -202,7 +202,7 @@ namespace GrapeCity.Documents.Parsing
 							{
 								textLayout.DefaultFormat.FontSize = 1;
 								textLayout.FontScaleFactor = 1;
-								TextLayoutFitter.f(textLayout);
+								TextLayoutFitter.Fit(textLayout);
 							}
 							else
 							{
@@ -251,17 +251,17 @@ namespace GrapeCity.Documents.Parsing
 
 		static void DrawOverlay(Page page, GcGraphics g, RedactAnnotation annotation, IList<Quadrilateral> quads)
 		{
-			var fxo = annotation.OverlayAppearanceStream;
-			if (fxo != null)
+			var form = annotation.OverlayAppearanceStream;
+			if (form != null)
 			{
-				var udm = page.GetUserToDeviceMatrix(g.Resolution, g.Resolution, false);
-				var r = BitmapFactory.f(annotation.Page, annotation.Rect);
-				fxo.h(g, r, null, udm, page.GrObjReader, null, ContentDefaults.b); // h réalise le clip
+				var userToDevice = page.GetUserToDeviceMatrix(g.Resolution, g.Resolution, false);
+				var rect = BitmapFactory.DeviceToUserRect(annotation.Page, annotation.Rect);
+				form.Draw(g, rect, null, userToDevice, page.Resources, null, ContentDefaults.Default); // Draw réalise le clip
 			}
 			else
 			{
-				var da = annotation.OverlayAppearance;
-				da.e(out var font, out var fsize, out var color, DefaultFonts.q, 0, SysDraw.Color.Black, true);
+				var appearance = annotation.OverlayAppearance;
+				appearance.GetFontAndColor(out var font, out var fsize, out var color, DefaultFonts.Helvetica, 0, SysDraw.Color.Black, true);
 				DrawOverlayText(g, quads, annotation.OverlayFillColor, annotation.OverlayText, font, fsize, color, annotation.OverlayTextRepeat, annotation.Justification);
 			}
 		}
@@ -272,20 +272,20 @@ namespace GrapeCity.Documents.Parsing
 		{
 			for (var i = 0; i < ops.Count; i++)
 			{
-				var aai = ops[i];
-				var ii = aai as VisualPathOperator;
-				if (ii != null)
+				var op = ops[i];
+				var path = op as VisualPathOperator;
+				if (path != null)
 				{
-					var r = ii.GetBounds();
-					if ((r != null) && TouchesRect(targets, r.Value) && ii.IsTilePatternUsed)
+					var bounds = path.GetBounds();
+					if ((bounds != null) && TouchesRect(targets, bounds.Value) && path.IsTilePatternUsed)
 					{
 						return true;
 					}
 				}
 				else
 				{
-					var aaj = aai as DoFormXObject;
-					if (aaj != null && UsesTilePattern(aaj.Operators, targets))
+					var form = op as DoFormXObject;
+					if (form != null && UsesTilePattern(form.Operators, targets))
 					{
 						return true;
 					}
@@ -296,13 +296,13 @@ namespace GrapeCity.Documents.Parsing
 
 		PageRedaction GetPage(Page page)
 		{
-			if (pages.TryGetValue(page, out var e))
+			if (pages.TryGetValue(page, out var redaction))
 			{
-				return e;
+				return redaction;
 			}
-			e = PageRedaction.Create(page, options);
-			pages.Add(page, e);
-			return e;
+			redaction = PageRedaction.Create(page, options);
+			pages.Add(page, redaction);
+			return redaction;
 		}
 
 		abstract class RedactionStrategy
@@ -311,14 +311,14 @@ namespace GrapeCity.Documents.Parsing
 			public abstract void Finish(RedactionEngine engine);
 			public static GcBitmap GetRedactedImage(RedactionEngine engine, PdfImageObjectBase image, ImageXObjectOperator op)
 			{
-				GcBitmap r = null;
+				GcBitmap bitmap = null;
 				var pdfImage = image as PdfImage;
 				if (pdfImage != null)
 				{
-					op.bj.d(out var fore);
+					op.State.GetFillColor(out var fore);
 					try
 					{
-						r = pdfImage.GetNativeImage(fore, SysDraw.Color.Transparent);
+						bitmap = pdfImage.GetNativeImage(fore, SysDraw.Color.Transparent);
 					}
 					catch
 					{
@@ -334,7 +334,7 @@ namespace GrapeCity.Documents.Parsing
 					try
 					{
 						var newOne = pdfHandler.ToGcBitmap(out var created);
-						r = created ? newOne : newOne.Clone(false, false);
+						bitmap = created ? newOne : newOne.Clone(false, false);
 					}
 					catch
 					{
@@ -344,7 +344,7 @@ namespace GrapeCity.Documents.Parsing
 						}
 					}
 				}
-				return r;
+				return bitmap;
 			}
 		}
 
@@ -355,22 +355,22 @@ namespace GrapeCity.Documents.Parsing
 
 		bool RedactText(OperatorList ops, List<RedactionTarget> targets, ref int index, ShowTextBase op)
 		{
-			op.GetBoundsEx(out var z);
-			if (!z.HasValue)
+			op.GetBoundsEx(out var bounds);
+			if (!bounds.HasValue)
 			{
 				return false; // par exemple si il y a invisible font, donc pas de contenu à effacer
 			}
-			if (Covers(targets, z.Value))
+			if (Covers(targets, bounds.Value))
 			{
 				if (op is ShowText1 showText1)
 				{
-					showText1.d.Clear();// on enlève le DecodedGlyphs
+					showText1.Glyphs.Clear();// on enlève le DecodedGlyphs
 					showText1.Text.Clear();
 					index++;
 				}
 				else if (op is ShowText2 showText2)
 				{
-					showText2.d.Clear();
+					showText2.Glyphs.Clear();
 					showText2.Text.Clear();
 					index++;
 				}
@@ -381,35 +381,35 @@ namespace GrapeCity.Documents.Parsing
 				return true;
 			}
 
-			if (!Touches(targets, z.Value))
+			if (!Touches(targets, bounds.Value))
 			{
 				return false; // aucune modif
 			}
 
-			var decs = op.d;
-			var newDecs = op.d.ce();
+			var glyphs = op.Glyphs;
+			var newGlyphs = op.Glyphs.CreateEmpty();
 			var i = 0;
 			var somethingRedacted = false;
-			while (i < decs.Count)
+			while (i < glyphs.Count)
 			{
-				while ((i < decs.Count) && (CoveredFraction(targets, decs.cf(i)) < overlap))
+				while ((i < glyphs.Count) && (CoveredFraction(targets, glyphs.GetQuad(i)) < overlap))
 				{
-					newDecs.Add(decs[i]);
+					newGlyphs.Add(glyphs[i]);
 					i++;
 				}
-				if (i < decs.Count) // reste des trucs à traiter
+				if (i < glyphs.Count) // reste des trucs à traiter
 				{
 					var startRedact = i;
 					do
 					{
 						i++;
-					} while ((i < decs.Count) && (CoveredFraction(targets, decs.cf(i)) >= overlap));
+					} while ((i < glyphs.Count) && (CoveredFraction(targets, glyphs.GetQuad(i)) >= overlap));
 					var redactLength = 0f;
 					for (var k = startRedact; k < i; k++)
 					{
-						redactLength += decs[k].a + decs[k].b;
+						redactLength += glyphs[k].Width + glyphs[k].Spacing;
 					}
-					newDecs.Add(new GlyphRun() { a = redactLength });
+					newGlyphs.Add(new GlyphRun() { Width = redactLength });
 					somethingRedacted = true;
 				}
 			}
@@ -419,18 +419,18 @@ namespace GrapeCity.Documents.Parsing
 				return false; // aucune modif
 			}
 
-			var somethingStillVisible = newDecs.FirstOrDefault(j => j.c != null) != null;
+			var somethingStillVisible = newGlyphs.FirstOrDefault(run => run.Code != null) != null;
 			if (!somethingStillVisible)
 			{
 				if (op is ShowText1 showText1)
 				{
-					showText1.d.Clear();// on enlève le DecodedGlyphs
+					showText1.Glyphs.Clear();// on enlève le DecodedGlyphs
 					showText1.Text.Clear();
 					index++;
 				}
 				else if (op is ShowText2 showText2)
 				{
-					showText2.d.Clear();
+					showText2.Glyphs.Clear();
 					showText2.Text.Clear();
 					index++;
 				}
@@ -444,26 +444,26 @@ namespace GrapeCity.Documents.Parsing
 				var newString = new PdfArray();
 				glyphBytes.Clear();
 
-				foreach (var j in newDecs)
+				foreach (var run in newGlyphs)
 				{
-					if (j.c == null)
+					if (run.Code == null)
 					{
 						if (glyphBytes.Count > 0)
 						{
 							newString.Add(new PdfString(glyphBytes.Buffer, 0, glyphBytes.Count));
 							glyphBytes.Clear();
 						}
-						newString.Add(new PdfNumber(-j.a * 1000));
+						newString.Add(new PdfNumber(-run.Width * 1000));
 					}
 					else
 					{
-						var l = j.c.a;
-						var n = j.c.b;
-						var m = 8 * (j.c.b - 1);
-						for (var k = 0; k < n; k++)
+						var code = run.Code.Value;
+						var length = run.Code.Length;
+						var shift = 8 * (run.Code.Length - 1);
+						for (var k = 0; k < length; k++)
 						{
-							glyphBytes.Add((byte)((l >> m) & 0xFF));
-							m -= 8;
+							glyphBytes.Add((byte)((code >> shift) & 0xFF));
+							shift -= 8;
 						}
 					}
 				}
@@ -471,32 +471,32 @@ namespace GrapeCity.Documents.Parsing
 				{
 					newString.Add(new PdfString(glyphBytes.Buffer, 0, glyphBytes.Count));
 				}
-				if (op is ShowTextGlyphPositioning stgp)
+				if (op is ShowTextGlyphPositioning glyphPositioning)
 				{
-					stgp.d = newDecs;
-					stgp.Text = newString;
+					glyphPositioning.Glyphs = newGlyphs;
+					glyphPositioning.Text = newString;
 					index++;
 				}
 				else
 				{
-					var stgpn = new ShowTextGlyphPositioning(newDecs, op.bhb, newString);
+					var newGlyphPositioning = new ShowTextGlyphPositioning(newGlyphs, op.State, newString);
 					if (op is ShowText1 showText1)
 					{
-						showText1.d.Clear();
+						showText1.Glyphs.Clear();
 						showText1.Text.Clear();
-						ops.Insert(index + 1, stgpn);
+						ops.Insert(index + 1, newGlyphPositioning);
 						index += 2;
 					}
 					else if (op is ShowText2 showText2)
 					{
-						showText2.d.Clear();
+						showText2.Glyphs.Clear();
 						showText2.Text.Clear();
-						ops.Insert(index + 1, stgpn);
+						ops.Insert(index + 1, newGlyphPositioning);
 						index += 2;
 					}
 					else
 					{
-						ops[index] = stgpn;
+						ops[index] = newGlyphPositioning;
 						index++;
 					}
 				}
@@ -514,27 +514,27 @@ namespace GrapeCity.Documents.Parsing
 			}
 			if (Touches(targets, quad))
 			{
-				var x = RedactOperators(op.Operators, targets);
-				if (x)
+				var redacted = RedactOperators(op.Operators, targets);
+				if (redacted)
 				{
 					var oldPdfStream = op.FormXObject; // le PdfStream d'origine
-					var otc = oldPdfStream.e(); // un clone temporaire
-					MemoryStream os = new MemoryStream();
-					ContentWriter auu = new ContentWriter(otc.Doc, os, null, false);
+					var clone = oldPdfStream.Clone(); // un clone temporaire
+					MemoryStream output = new MemoryStream();
+					ContentWriter writer = new ContentWriter(clone.Doc, output, null, false);
 
 					foreach (var item in op.Operators)
 					{
-						item.jd(auu); // on écrit dans le clone
+						item.Write(writer); // on écrit dans le clone
 					}
-					otc.SetContent(os, true);
+					clone.SetContent(output, true);
 
-					var rr = op.j; // resources du DoFormXObject
-					var pn = rr.j(otc); // on remplace ou on crée le Pdfname de l'objet otc
-					var dfx = new DoFormXObject(pn, op.c, rr, otc);
-					ops[index] = dfx; // on peut continuer à vérifier d'autres do*, d'autres texts, d'autres images
+					var rr = op.Resources; // resources du DoFormXObject
+					var pn = rr.AddXObject(clone); // on remplace ou on crée le Pdfname de l'objet clone
+					var newOp = new DoFormXObject(pn, op.State, rr, clone);
+					ops[index] = newOp; // on peut continuer à vérifier d'autres do*, d'autres texts, d'autres images
 					index++;
 				}
-				return x;
+				return redacted;
 			}
 			return false;
 		}
@@ -549,7 +549,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 			if (Touches(targets, quad))
 			{
-				var pdfImage = op.i;
+				var pdfImage = op.Image;
 				if (pdfImage != null)
 				{
 					if (pdfImage.Width <= 1 && pdfImage.Height <= 1)
@@ -558,7 +558,7 @@ namespace GrapeCity.Documents.Parsing
 						return true;
 					}
 
-					var m = Matrix3x2.Multiply(MatrixConstants.q, op.Matrix);
+					var m = Matrix3x2.Multiply(MatrixConstants.FlipUnitSquare, op.Matrix);
 					if (!Matrix3x2.Invert(m, out m))
 					{
 						ops.RemoveAt(index);
@@ -582,10 +582,10 @@ namespace GrapeCity.Documents.Parsing
 					{
 						FillTargets(img, m, targets);
 						var pdfHandler = doc.ImageHandlers.GetImageHandler(img);
-						var rr = op.j;
-						var pn = rr.j(pdfHandler); // on remplace ou on crée le Pdfname de l'objet
-						var di = new DoImage(pn, op.c, rr, pdfHandler);
-						ops[index] = di; // on peut continuer à vérifier d'autres do*, d'autres texts, d'autres images
+						var rr = op.Resources;
+						var pn = rr.AddXObject(pdfHandler); // on remplace ou on crée le Pdfname de l'objet
+						var newOp = new DoImage(pn, op.State, rr, pdfHandler);
+						ops[index] = newOp; // on peut continuer à vérifier d'autres do*, d'autres texts, d'autres images
 						index++;
 						return true;
 					}
@@ -601,7 +601,7 @@ namespace GrapeCity.Documents.Parsing
 			var r = op.GetBounds();
 			if (r != null && CoversRect(targets, r.Value))
 			{
-				ops[index] = new ClosePath(op.Operators, op.b, op.c);
+				ops[index] = new ClosePath(op.Operators, op.Clip, op.State);
 				return true;
 			}
 			return false;
@@ -624,54 +624,54 @@ namespace GrapeCity.Documents.Parsing
 			var i = 0;
 			while (i < ops.Count)
 			{
-				var ai = ops[i];
-				var b1 = false;
-				var go = ai as ImageXObjectOperator;
-				if (go != null)
+				var op = ops[i];
+				var redacted = false;
+				var image = op as ImageXObjectOperator;
+				if (image != null)
 				{
-					b1 = RedactImageOperator(ops, targets, ref i, go);
+					redacted = RedactImageOperator(ops, targets, ref i, image);
 				}
 				else
 				{
-					var shtb = ai as ShowTextBase;
-					if (shtb != null)
+					var text = op as ShowTextBase;
+					if (text != null)
 					{
-						b1 = RedactText(ops, targets, ref i, shtb);
+						redacted = RedactText(ops, targets, ref i, text);
 					}
 					else
 					{
-						var dfx = ai as DoFormXObject;
-						if (dfx != null)
+						var form = op as DoFormXObject;
+						if (form != null)
 						{
-							b1 = RedactForm(ops, targets, ref i, dfx);
+							redacted = RedactForm(ops, targets, ref i, form);
 						}
 						else
 						{
-							var ii = ai as InlineImage;
-							if (ii != null)
+							var inline = op as InlineImage;
+							if (inline != null)
 							{
-								b1 = RedactInlineImage(ops, targets, ref i, ii);
+								redacted = RedactInlineImage(ops, targets, ref i, inline);
 							}
 							else
 							{
-								var vp = ai as VisualPathOperator; // normalement Fill, Stroke, Ipath
-								if (vp != null)
+								var path = op as VisualPathOperator; // normalement Fill, Stroke, Ipath
+								if (path != null)
 								{
-									b1 = RedactPath(ops, targets, ref i, vp);
+									redacted = RedactPath(ops, targets, ref i, path);
 								}
 								else
 								{
-									var vo = ai as IVisualOperator;
-									if (vo != null)
+									var visual = op as IVisualOperator;
+									if (visual != null)
 									{
-										b1 = RedactVisual(ops, targets, ref i, vo);
+										redacted = RedactVisual(ops, targets, ref i, visual);
 									}
 								}
 							}
 						}
 					}
 				}
-				if (b1)
+				if (redacted)
 				{
 					ret = true;
 				}
@@ -727,12 +727,12 @@ namespace GrapeCity.Documents.Parsing
 			static public bool RemoveOperator(OperatorList ops, ref int index, ImageXObjectOperator op, ImageUsage usage)
 			{
 				ops.RemoveAt(index);
-				var rr = op.bg;
-				var pn = op.bh;
-				var cre = usage.FindEntry(rr, pn);
-				if (cre != null && !cre.KeepResource)
+				var rr = op.Resources;
+				var pn = op.XObjectName;
+				var entry = usage.FindEntry(rr, pn);
+				if (entry != null && !entry.KeepResource)
 				{
-					rr.j.i(pn);
+					rr.XObjects.Remove(pn);
 				}
 				return true;
 			}
@@ -761,12 +761,12 @@ namespace GrapeCity.Documents.Parsing
 
 			public override bool Apply(RedactionEngine engine, OperatorList ops, List<RedactionTarget> targets, ref int index, ImageXObjectOperator op)
 			{
-				var rr = op.bg;
-				var pn = op.bh;
-				var cre = usage.FindEntry(rr, pn);
-				if (cre != null)
+				var rr = op.Resources;
+				var pn = op.XObjectName;
+				var entry = usage.FindEntry(rr, pn);
+				if (entry != null)
 				{
-					var img = RedactionStrategy.GetRedactedImage(engine, op.bi, op);
+					var img = RedactionStrategy.GetRedactedImage(engine, op.Image, op);
 					if (img == null)
 					{
 						return RemoveOperator(ops, ref index, op, usage);
@@ -782,7 +782,7 @@ namespace GrapeCity.Documents.Parsing
 						}
 					}
 
-					if (op.bi is PdfImageHandler imageHandler && !usage.UsedByAnnotation && !cre.KeepResource && cre.Count <= 1) // image utilisée une seule fois
+					if (op.Image is PdfImageHandler imageHandler && !usage.UsedByAnnotation && !entry.KeepResource && entry.Count <= 1) // image utilisée une seule fois
 					{
 						imageHandler.Image = img; // juste remplacer l'image dans ce PdfImageHandler
 						index++;
@@ -792,26 +792,26 @@ namespace GrapeCity.Documents.Parsing
 					{
 						var pdfHandler = engine.doc.ImageHandlers.GetImageHandler(img);
 
-						if (op.bi.TryGetValue(PdfName.Std.OC, out var ok))
+						if (op.Image.TryGetValue(PdfName.Std.OC, out var oc))
 						{
-							pdfHandler.Set(PdfName.Std.OC, ok); // dans le cas d'un OCG, conserver le OC
+							pdfHandler.Set(PdfName.Std.OC, oc); // dans le cas d'un OCG, conserver le OC
 						}
 
-						if (!cre.KeepResource && cre.Count <= 1)
+						if (!entry.KeepResource && entry.Count <= 1)
 						{
-							rr.j.k(pn, pdfHandler); // on remplace l'image dans cette resource sans changer son Pdfname
+							rr.XObjects.Set(pn, pdfHandler); // on remplace l'image dans cette resource sans changer son Pdfname
 							index++;
 							return true; // aucun changement dans OperatorList, on continue
 						}
 
-						var newPdfName = rr.j(pdfHandler);
-						op.bh = newPdfName;
-						op.bi = pdfHandler;
-						if (!cre.KeepResource) // on enlève l'ancienne
+						var newPdfName = rr.AddXObject(pdfHandler);
+						op.XObjectName = newPdfName;
+						op.Image = pdfHandler;
+						if (!entry.KeepResource) // on enlève l'ancienne
 						{
-							rr.j.i(pn);
+							rr.XObjects.Remove(pn);
 						}
-						rr.j.k(newPdfName, pdfHandler);
+						rr.XObjects.Set(newPdfName, pdfHandler);
 						index++;
 						return true; // le doImage pointe sur une nouvelle image
 					}
@@ -848,23 +848,23 @@ namespace GrapeCity.Documents.Parsing
 
 				foreach (var pg in engine.doc.Pages)
 				{
-					var u22 = engine.GetPage(pg);
-					ret.MarkUnredactedUses(engine, u22.Operators);
+					var redaction = engine.GetPage(pg);
+					ret.MarkUnredactedUses(engine, redaction.Operators);
 
-					var udm2 = pg.GetUserToDeviceMatrix(72, 72, false);
+					var userToDevice = pg.GetUserToDeviceMatrix(72, 72, false);
 					foreach (var i in pg.Annotations)
 					{
-						i.al((a1, b2) =>
+						i.ForEachAppearance((key, form) =>
 						{
-							if (used.Add(b2))
+							if (used.Add(form))
 							{
-								using (var s = b2.GetStream())
+								using (var s = form.GetStream())
 								{
 									if (s != null)
 									{
-										pg.ad(i, b2, udm2, out var m, out var res);
-										var opls = OperatorList.b(new ContentStreamParser(engine.doc, s, true, res), m, res, ContentDefaults.b, null, false);
-										ret.MarkUnredactedUses(engine, opls);
+										pg.GetAppearancePlacement(i, form, userToDevice, out var m, out var res);
+										var operators = OperatorList.Read(new ContentStreamParser(engine.doc, s, true, res), m, res, ContentDefaults.Default, null, false);
+										ret.MarkUnredactedUses(engine, operators);
 									}
 								}
 							}
@@ -872,7 +872,7 @@ namespace GrapeCity.Documents.Parsing
 						});
 						if (i is WidgetAnnotation wa)
 						{
-							wa.g(markImageUsed);
+							wa.ForEachXObject(markImageUsed);
 						}
 					}
 				}
@@ -885,7 +885,7 @@ namespace GrapeCity.Documents.Parsing
 
 			public override bool TryRedactOperator(RedactionEngine engine, OperatorList ops, List<RedactionTarget> targets, ref int index, ImageXObjectOperator op)
 			{
-				return handlers.TryGetValue(op, out var r) && r.Apply(engine, ops, targets, ref index, op);
+				return handlers.TryGetValue(op, out var handler) && handler.Apply(engine, ops, targets, ref index, op);
 			}
 
 			public override void Finish(RedactionEngine engine)
@@ -896,30 +896,30 @@ namespace GrapeCity.Documents.Parsing
 			{
 				for (var i = 0; i < ops.Count; i++)
 				{
-					var j = ops[i];
-					var k = j as ImageXObjectOperator;
-					if (k != null)
+					var op = ops[i];
+					var image = op as ImageXObjectOperator;
+					if (image != null)
 					{
-						if (handlers.ContainsKey(k) == false
-							&& usages.TryGetValue(k.bi, out var pdfIO))
+						if (handlers.ContainsKey(image) == false
+							&& usages.TryGetValue(image.Image, out var usage))
 						{
-							var rr = k.bg;
-							var pn = k.bh;
-							var e = pdfIO.FindEntry(rr, pn);
-							if (e != null)
+							var rr = image.Resources;
+							var pn = image.XObjectName;
+							var entry = usage.FindEntry(rr, pn);
+							if (entry != null)
 							{
-								e.KeepResource = true;
+								entry.KeepResource = true;
 							}
 							else
 							{
-								pdfIO.UsedByAnnotation = true;
+								usage.UsedByAnnotation = true;
 							}
 						}
 					}
-					var m = j as DoFormXObject;
-					if (m != null)
+					var form = op as DoFormXObject;
+					if (form != null)
 					{
-						MarkUnredactedUses(engine, m.Operators);
+						MarkUnredactedUses(engine, form.Operators);
 					}
 				}
 			}
@@ -927,57 +927,57 @@ namespace GrapeCity.Documents.Parsing
 			{
 				for (var i = 0; i < ops.Count; i++)
 				{
-					var j = ops[i];
-					var g = j as ImageXObjectOperator;
-					if (g != null)
+					var op = ops[i];
+					var image = op as ImageXObjectOperator;
+					if (image != null)
 					{
-						var pimb = g.bi;
-						if (pimb == null)
+						var pdfImage = image.Image;
+						if (pdfImage == null)
 						{
 							continue;
 						}
-						g.GetBoundsEx(out var q);
-						ImageUsage c1 = null;
-						if (engine.Covers(targets, q))
+						image.GetBoundsEx(out var quad);
+						ImageUsage usage = null;
+						if (engine.Covers(targets, quad))
 						{
-							c1 = GetUsage(pimb);
-							this.handlers.Add(g, new RemoveImageHandler(c1));
+							usage = GetUsage(pdfImage);
+							this.handlers.Add(image, new RemoveImageHandler(usage));
 						}
-						else if (engine.Touches(targets, q))
+						else if (engine.Touches(targets, quad))
 						{
-							c1 = GetUsage(pimb);
+							usage = GetUsage(pdfImage);
 
-							if (pimb.Width <= 1 && pimb.Height <= 1)
+							if (pdfImage.Width <= 1 && pdfImage.Height <= 1)
 							{
-								this.handlers.Add(g, new RemoveImageHandler(c1));
+								this.handlers.Add(image, new RemoveImageHandler(usage));
 								continue;
 							}
 
-							var m = Matrix3x2.Multiply(MatrixConstants.q, g.Matrix);
+							var m = Matrix3x2.Multiply(MatrixConstants.FlipUnitSquare, image.Matrix);
 							if (!Matrix3x2.Invert(m, out m))
 							{
-								this.handlers.Add(g, new RemoveImageHandler(c1));
+								this.handlers.Add(image, new RemoveImageHandler(usage));
 								continue;
 							}
-							this.handlers.Add(g, new ReplaceImageHandler(c1, m));
+							this.handlers.Add(image, new ReplaceImageHandler(usage, m));
 						}
-						if (c1 != null)
+						if (usage != null)
 						{
-							var rr = g.bg;
-							var pn = g.bh;
-							var q1 = c1.FindEntry(rr, pn);
-							if (q1 == null)
+							var rr = image.Resources;
+							var pn = image.XObjectName;
+							var entry = usage.FindEntry(rr, pn);
+							if (entry == null)
 							{
-								q1 = new ImageUsage.ImageUsageEntry(rr, pn);
-								c1.entries.Add(q1);
+								entry = new ImageUsage.ImageUsageEntry(rr, pn);
+								usage.entries.Add(entry);
 							}
-							q1.Count++;
+							entry.Count++;
 						}
 					}
-					var l = j as DoFormXObject;
-					if (l != null)
+					var doForm = op as DoFormXObject;
+					if (doForm != null)
 					{
-						CollectImages(engine, page, l.FormXObject, l.Operators, targets);
+						CollectImages(engine, page, doForm.FormXObject, doForm.Operators, targets);
 					}
 				}
 			}
@@ -1065,8 +1065,8 @@ namespace GrapeCity.Documents.Parsing
 
 				public void AddTransformed(ImageOperatorReference reference, Matrix3x2 matrix)
 				{
-					var tmpz = new TransformedReference(reference, matrix);
-					transformed.Add(reference.Operator, tmpz);
+					var transformedReference = new TransformedReference(reference, matrix);
+					transformed.Add(reference.Operator, transformedReference);
 				}
 				public void RenderMerged(RedactionEngine engine)
 				{
@@ -1084,20 +1084,20 @@ namespace GrapeCity.Documents.Parsing
 
 					using (var g = img.CreateGraphics())
 					{
-						foreach (var k in transformed.Values)
+						foreach (var entry in transformed.Values)
 						{
 							// on applique les masques à chaque image.. pour garantir que les memes images respecteront les différents masques
-							foreach (var redAnn in k.Reference.Group.Page.Targets)
+							foreach (var redAnn in entry.Reference.Group.Page.Targets)
 							{
-								var pi = k.Matrix.Transform(redAnn.Quad);
-								pi.Multiply(img.Width, img.Height);
-								g.FillPolygon(pi, redAnn.Annotation.OverlayFillColor);
+								var quad = entry.Matrix.Transform(redAnn.Quad);
+								quad.Multiply(img.Width, img.Height);
+								g.FillPolygon(quad, redAnn.Annotation.OverlayFillColor);
 							}
 						}
 					}
-					if (Image is PdfImageHandler pdfIH)
+					if (Image is PdfImageHandler imageHandler)
 					{
-						pdfIH.Image = img; // remplace l'image
+						imageHandler.Image = img; // remplace l'image
 					}
 					else
 					{
@@ -1123,22 +1123,22 @@ namespace GrapeCity.Documents.Parsing
 					if (direct.Count > 0)
 					{
 						ops.RemoveAt(index);
-						var rr = op.bg;
-						rr.j.j(Image); // mets à jour les resources
+						var rr = op.Resources;
+						rr.XObjects.RemoveAll(Image); // mets à jour les resources
 						return;
 					}
 					else
 					{
 						if (Handler != null)
 						{
-							var img = op.bi;
-							if (img.TryGetValue(PdfName.Std.OC, out var ok))
+							var img = op.Image;
+							if (img.TryGetValue(PdfName.Std.OC, out var oc))
 							{
-								Handler.Set(PdfName.Std.OC, ok); // dans le cas d'un OCG, conserver le OC
+								Handler.Set(PdfName.Std.OC, oc); // dans le cas d'un OCG, conserver le OC
 							}
-							op.bi = Handler;
-							var rr = op.bg;
-							rr.j.l(img, Handler); // mets à jour les resources
+							op.Image = Handler;
+							var rr = op.Resources;
+							rr.XObjects.Replace(img, Handler); // mets à jour les resources
 						}
 					}
 					index++;
@@ -1164,11 +1164,11 @@ namespace GrapeCity.Documents.Parsing
 
 			public override bool TryRedactOperator(RedactionEngine engine, OperatorList ops, List<RedactionTarget> targets, ref int index, ImageXObjectOperator op)
 			{
-				if (!groups.TryGetValue(op.bi, out var h))
+				if (!groups.TryGetValue(op.Image, out var group))
 				{
 					return false;
 				}
-				h.ApplyToOperator(ops, ref index, op);
+				group.ApplyToOperator(ops, ref index, op);
 				return true;
 			}
 
@@ -1177,49 +1177,49 @@ namespace GrapeCity.Documents.Parsing
 
 			ImageOperatorReference CreateReference(ImageXObjectOperator op, PageRedaction page, FormXObject form, OperatorList ops, int index)
 			{
-				if (!formContexts.TryGetValue(ops, out var f))
+				if (!formContexts.TryGetValue(ops, out var context))
 				{
-					f = new FormContext(page, form, ops);
-					formContexts.Add(ops, f);
+					context = new FormContext(page, form, ops);
+					formContexts.Add(ops, context);
 				}
-				return new ImageOperatorReference(op, index, f);
+				return new ImageOperatorReference(op, index, context);
 			}
 
 			bool ApplyGroups(PageRedaction page, HashSet<FormXObject> visited, OperatorList ops)
 			{
-				var f = false;
+				var changed = false;
 				var i = 0;
 				while (i < ops.Count)
 				{
-					var j = ops[i];
-					var g = j as ImageXObjectOperator;
-					if (g != null)
+					var op = ops[i];
+					var image = op as ImageXObjectOperator;
+					if (image != null)
 					{
-						if (groups.TryGetValue(g.bi, out var pdfIO))
+						if (groups.TryGetValue(image.Image, out var group))
 						{
-							pdfIO.ApplyToOperator(ops, ref i, g);
-							f = true;
+							group.ApplyToOperator(ops, ref i, image);
+							changed = true;
 							i--;
 						}
 					}
 					else
 					{
-						var j4 = j as DoFormXObject;
-						if (j4 != null)
+						var doForm = op as DoFormXObject;
+						if (doForm != null)
 						{
-							var p = j4.FormXObject;
-							if (visited.Add(p))
+							var form = doForm.FormXObject;
+							if (visited.Add(form))
 							{
-								if (ApplyGroups(page, visited, j4.Operators))
+								if (ApplyGroups(page, visited, doForm.Operators))
 								{
-									p.i(j4.Operators);
+									form.SetContent(doForm.Operators);
 								}
 							}
 						}
 					}
 					i++;
 				}
-				return f;
+				return changed;
 			}
 
 			public override void Finish(RedactionEngine engine)
@@ -1236,31 +1236,31 @@ namespace GrapeCity.Documents.Parsing
 				};
 				foreach (var pg in engine.doc.Pages)
 				{
-					var u22 = engine.GetPage(pg);
-					if (u22.Areas.Count <= 0)
+					var redaction = engine.GetPage(pg);
+					if (redaction.Areas.Count <= 0)
 					{
-						if (ApplyGroups(u22, used, u22.Operators))
+						if (ApplyGroups(redaction, used, redaction.Operators))
 						{
-							u22.Page.SetContent(u22.Operators);
+							redaction.Page.SetContent(redaction.Operators);
 						}
 					}
 
-					var udm2 = pg.GetUserToDeviceMatrix(72, 72, false);
+					var userToDevice = pg.GetUserToDeviceMatrix(72, 72, false);
 					foreach (var i in pg.Annotations)
 					{
-						i.al((a1, b2) =>
+						i.ForEachAppearance((key, form) =>
 						{
-							if (used.Add(b2))
+							if (used.Add(form))
 							{
-								using (var s = b2.GetStream())
+								using (var s = form.GetStream())
 								{
 									if (s != null)
 									{
-										pg.ad(i, b2, udm2, out var m, out var res);
-										var opls = OperatorList.b(new ContentStreamParser(engine.doc, s, true, res), m, res, ContentDefaults.b, null, false);
-										if (ApplyGroups(null, used, opls))
+										pg.GetAppearancePlacement(i, form, userToDevice, out var m, out var res);
+										var operators = OperatorList.Read(new ContentStreamParser(engine.doc, s, true, res), m, res, ContentDefaults.Default, null, false);
+										if (ApplyGroups(null, used, operators))
 										{
-											b2.i(opls);
+											form.SetContent(operators);
 										}
 									}
 								}
@@ -1269,7 +1269,7 @@ namespace GrapeCity.Documents.Parsing
 						});
 						if (i is WidgetAnnotation wa)
 						{
-							wa.g(applyToImage);
+							wa.ForEachXObject(applyToImage);
 						}
 					}
 				}
@@ -1279,37 +1279,37 @@ namespace GrapeCity.Documents.Parsing
 			{
 				for (var i = 0; i < ops.Count; i++)
 				{
-					var j = ops[i];
-					var g = j as ImageXObjectOperator;
-					if (g != null)
+					var op = ops[i];
+					var image = op as ImageXObjectOperator;
+					if (image != null)
 					{
-						var pimb = g.bi;
-						if (pimb == null)
+						var pdfImage = image.Image;
+						if (pdfImage == null)
 						{
 							continue;
 						}
-						g.GetBoundsEx(out var q);
-						if (engine.Covers(targets, q))
+						image.GetBoundsEx(out var quad);
+						if (engine.Covers(targets, quad))
 						{
-							var group = GetGroup(pimb);
-							var reference = CreateReference(g, page, form, ops, i);
+							var group = GetGroup(pdfImage);
+							var reference = CreateReference(image, page, form, ops, i);
 							group.AddDirect(reference);
 						}
-						else if (engine.Touches(targets, q))
+						else if (engine.Touches(targets, quad))
 						{
-							var group = GetGroup(pimb);
-							var reference = CreateReference(g, page, form, ops, i);
+							var group = GetGroup(pdfImage);
+							var reference = CreateReference(image, page, form, ops, i);
 							if (group.HasDirectOperators())
 							{
 								group.AddDirect(reference);
 							}
-							else if (pimb.Width <= 1 && pimb.Height <= 1)
+							else if (pdfImage.Width <= 1 && pdfImage.Height <= 1)
 							{
 								group.AddDirect(reference);
 							}
 							else
 							{
-								var m = Matrix3x2.Multiply(MatrixConstants.q, g.Matrix);
+								var m = Matrix3x2.Multiply(MatrixConstants.FlipUnitSquare, image.Matrix);
 								if (!Matrix3x2.Invert(m, out m))
 								{
 									group.AddDirect(reference);
@@ -1321,10 +1321,10 @@ namespace GrapeCity.Documents.Parsing
 							}
 						}
 					}
-					var l = j as DoFormXObject;
-					if (l != null)
+					var doForm = op as DoFormXObject;
+					if (doForm != null)
 					{
-						CollectImages(engine, page, l.FormXObject, l.Operators, targets);
+						CollectImages(engine, page, doForm.FormXObject, doForm.Operators, targets);
 					}
 				}
 			}
@@ -1346,10 +1346,10 @@ namespace GrapeCity.Documents.Parsing
 			RedactOperators(page.Operators, page.Targets);
 			page.Page.SetContent(page.Operators);
 
-			var gg = page.Page.Graphics;
+			var pageGraphics = page.Page.Graphics;
 			foreach (var i in page.Areas)
 			{
-				DrawOverlay(page.Page, gg, i.Annotation, i.Quads);
+				DrawOverlay(page.Page, pageGraphics, i.Annotation, i.Quads);
 			}
 		}
 
@@ -1359,26 +1359,26 @@ namespace GrapeCity.Documents.Parsing
 			{
 				foreach (var pg in i.Pages)
 				{
-					var u = GetPage(pg);
-					var udm = pg.GetUserToDeviceMatrix(72, 72, false);
-					var quads = new AnnotationArea { Annotation = i };
-					var iqs = i.PdfArea;
-					if (iqs != null && iqs.Count > 0)
+					var redaction = GetPage(pg);
+					var userToDevice = pg.GetUserToDeviceMatrix(72, 72, false);
+					var area = new AnnotationArea { Annotation = i };
+					var pdfArea = i.PdfArea;
+					if (pdfArea != null && pdfArea.Count > 0)
 					{
-						for (int j = 0; j < iqs.Count; j++)
+						for (int j = 0; j < pdfArea.Count; j++)
 						{
-							var tmp = iqs[j];
-							tmp = udm.Transform(tmp);
-							quads.Quads.Add(tmp);
+							var quad = pdfArea[j];
+							quad = userToDevice.Transform(quad);
+							area.Quads.Add(quad);
 						}
 					}
 					else
 					{
-						var rr = new Quadrilateral(i.PdfRect);
-						rr = udm.Transform(rr);
-						quads.Quads.Add(rr);
+						var quad = new Quadrilateral(i.PdfRect);
+						quad = userToDevice.Transform(quad);
+						area.Quads.Add(quad);
 					}
-					u.Areas.Add(quads);
+					redaction.Areas.Add(area);
 				}
 			}
 
@@ -1394,18 +1394,18 @@ namespace GrapeCity.Documents.Parsing
 						var redAnn = i.Areas[j];
 						for (var k = 0; k < redAnn.Quads.Count; k++)
 						{
-							var l = redAnn.Quads[k];
-							var b = RemoveRedundantQuads(l, redAnn.Quads, k + 1); // on continue de valider sur le reste de cette redArea, on efface les doublons dedans
-							if (b)
+							var quad = redAnn.Quads[k];
+							var keep = RemoveRedundantQuads(quad, redAnn.Quads, k + 1); // on continue de valider sur le reste de cette redArea, on efface les doublons dedans
+							if (keep)
 							{
 								// on dépasse la premiere RedArea, mais joue pour toutes les suivantes.
-								for (var m = j + 1; m < i.Areas.Count && b; m++)
+								for (var m = j + 1; m < i.Areas.Count && keep; m++)
 								{
-									b = RemoveRedundantQuads(l, i.Areas[m].Quads, 0);
+									keep = RemoveRedundantQuads(quad, i.Areas[m].Quads, 0);
 								}
 							}
 
-							if (b == false)
+							if (keep == false)
 							{
 								redAnn.Quads.RemoveAt(k);
 								k--;
@@ -1523,17 +1523,17 @@ namespace GrapeCity.Documents.Parsing
 
 		void RasterizePage(PageRedaction page)
 		{
-			var ro = options.RenderOptions;
-			page.Page.i(null, ro.Zoom, ro.BackColor, ro.Resolution, false, false, ro.UseRenderingCache, ro.UseGlyphBitmapCache, ro.AllowFontSbits, true, ro.InterpolationMode, null, out var img, out var g, out var sz);
+			var renderOptions = options.RenderOptions;
+			page.Page.RenderToBitmap(null, renderOptions.Zoom, renderOptions.BackColor, renderOptions.Resolution, false, false, renderOptions.UseRenderingCache, renderOptions.UseGlyphBitmapCache, renderOptions.AllowFontSbits, true, renderOptions.InterpolationMode, null, out var img, out var g, out var size);
 
-			var sz1 = page.Page.GetRenderSize(g.Resolution, g.Resolution);
+			var renderSize = page.Page.GetRenderSize(g.Resolution, g.Resolution);
 			var m = Matrix3x2.Identity;
-			m.M11 = sz.Width / sz1.Width;
-			m.M22 = sz.Height / sz1.Height;
-			var m1 = m;
-			m1.M11 *= g.Resolution / 72;
-			m1.M22 *= g.Resolution / 72;
-			g.Transform = m1;
+			m.M11 = size.Width / renderSize.Width;
+			m.M22 = size.Height / renderSize.Height;
+			var transform = m;
+			transform.M11 *= g.Resolution / 72;
+			transform.M22 *= g.Resolution / 72;
+			g.Transform = transform;
 
 			for (var i = 0; i < page.Targets.Count; i++)
 			{
@@ -1543,12 +1543,12 @@ namespace GrapeCity.Documents.Parsing
 
 			page.Page.ContentStreams.Clear();
 
-			var gg = page.Page.Graphics;
-			var sz3 = page.Page.GetRenderSize(gg.Resolution, gg.Resolution);
-			gg.DrawImage(img, new RectangleF(0, 0, sz3.Width, sz3.Height), null, ImageAlign.StretchImage, 1);
+			var pageGraphics = page.Page.Graphics;
+			var pageSize = page.Page.GetRenderSize(pageGraphics.Resolution, pageGraphics.Resolution);
+			pageGraphics.DrawImage(img, new RectangleF(0, 0, pageSize.Width, pageSize.Height), null, ImageAlign.StretchImage, 1);
 			foreach (var i in page.Areas)
 			{
-				DrawOverlay(page.Page, gg, i.Annotation, i.Quads);
+				DrawOverlay(page.Page, pageGraphics, i.Annotation, i.Quads);
 			}
 		}
 
@@ -1558,18 +1558,18 @@ namespace GrapeCity.Documents.Parsing
 			{
 				for (var i = 0; i < targets.Count; i++)
 				{
-					var ri = targets[i];
-					var q = matrix.Transform(ri.Quad); // transformation de l'annotation pour en faire des coordonnées locales
+					var target = targets[i];
+					var q = matrix.Transform(target.Quad); // transformation de l'annotation pour en faire des coordonnées locales
 					q.Multiply(bitmap.Width, bitmap.Height);
-					g.FillPolygon(q, ri.Annotation.OverlayFillColor);
+					g.FillPolygon(q, target.Annotation.OverlayFillColor);
 				}
 			}
 		}
 
 		public static void Redact(IList<RedactAnnotation> annotations, RedactOptions options)
 		{
-			var q = new RedactionEngine(annotations, options);
-			q.Run();
+			var engine = new RedactionEngine(annotations, options);
+			engine.Run();
 		}
 	}
 }

@@ -168,7 +168,7 @@ namespace GrapeCity.Documents.Pdf
 				if (resources != null && visited.Add(resources.Dict))
 				{
 					action(resources);
-					foreach (var entry in resources.j.Entries)
+					foreach (var entry in resources.XObjects.Entries)
 					{
 						Visit((entry.Value as FormXObject)?.GetResources(null));
 					}
@@ -176,10 +176,10 @@ namespace GrapeCity.Documents.Pdf
 			}
 			foreach (var page in Pages)
 			{
-				Visit(page.GrObjReader);
+				Visit(page.Resources);
 				foreach (var annot in page.Annotations)
 				{
-					annot.al((name, form) =>
+					annot.ForEachAppearance((name, form) =>
 					{
 						Visit(form.GetResources(null));
 						return true;
@@ -194,7 +194,7 @@ namespace GrapeCity.Documents.Pdf
 			{
 				foreach (var widget in page.Annotations.OfType<WidgetAnnotation>())
 				{
-					widget.g((dict, name, xobject) =>
+					widget.ForEachXObject((dict, name, xobject) =>
 					{
 						action(widget, dict, name, xobject);
 						return true;
@@ -203,7 +203,7 @@ namespace GrapeCity.Documents.Pdf
 			}
 		}
 
-		private void CollectFormXObjectFonts(FontsUsageStats stats, Page page, PdfName name, FormXObject formXObject) => ContentStreamProcessor.CollectFormResources(formXObject, page.GrObjReader, 0);
+		private void CollectFormXObjectFonts(FontsUsageStats stats, Page page, PdfName name, FormXObject formXObject) => ContentStreamProcessor.CollectFormResources(formXObject, page.Resources, 0);
 
 		private void FindContainedAndSame(FontsUsageStats.FontSubsetInfo font, FontsUsageStats.FontSubsetInfo other)
 		{
@@ -248,9 +248,9 @@ namespace GrapeCity.Documents.Pdf
 
 		private void CollectImages(ImageGroupCollection images, PageResources resources)
 		{
-			foreach (var entry in resources.j.Entries.ToList())
+			foreach (var entry in resources.XObjects.Entries.ToList())
 			{
-				CollectImage(images, null, resources.j.Dict, entry.Key, entry.Value);
+				CollectImage(images, null, resources.XObjects.Dict, entry.Key, entry.Value);
 			}
 		}
 

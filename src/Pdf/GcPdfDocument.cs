@@ -75,9 +75,9 @@ namespace GrapeCity.Documents.Pdf
                 {
                     if (pageStream != null)
                     {
-                        var docReader = page.GrObjReader;
-                        var reader = new ContentStreamParser(this, pageStream, false, docReader);
-                        ContentStreamProcessor.CollectUsedResources(reader, docReader);
+                        var resources = page.Resources;
+                        var reader = new ContentStreamParser(this, pageStream, false, resources);
+                        ContentStreamProcessor.CollectUsedResources(reader, resources);
                     }
                 }
 
@@ -361,11 +361,11 @@ namespace GrapeCity.Documents.Pdf
         {
             foreach (var entry in images)
             {
-                foreach (var e1 in entry.Usages)
+                foreach (var usage in entry.Usages)
                 {
-                    if (e1.Image == img)
+                    if (usage.Image == img)
                     {
-                        return e1;
+                        return usage;
                     }
                 }
             }
@@ -384,10 +384,10 @@ namespace GrapeCity.Documents.Pdf
 
         private void AddDuplicate(List<ImageGroup> images, PdfImageObjectBase img, Func<ImageReference> f)
         {
-            var de = GetDuplicate(images, img);
-            if (de != null)
+            var usage = GetDuplicate(images, img);
+            if (usage != null)
             {
-                de.References.Add(f.Invoke());
+                usage.References.Add(f.Invoke());
                 return;
             }
             var entry = GetDuplicateInstance(images, img);
@@ -396,9 +396,9 @@ namespace GrapeCity.Documents.Pdf
                 entry = new ImageGroup();
                 images.Add(entry);
             }
-            de = new ImageUsage(img);
-            entry.Usages.Add(de);
-            de.References.Add(f.Invoke());
+            usage = new ImageUsage(img);
+            entry.Usages.Add(usage);
+            usage.References.Add(f.Invoke());
         }
 
         /// <summary>
@@ -553,11 +553,11 @@ namespace GrapeCity.Documents.Pdf
 
             using (GcBitmap bitmap = BitmapFactory.CreateBitmap())
             {
-                using (GlyphPathCache dc1 = useGlyphPathCache ? new GlyphPathCache() : null)
+                using (GlyphPathCache glyphPathCache = useGlyphPathCache ? new GlyphPathCache() : null)
                 {
                     using (RenderingCache renderingCache = options.UseRenderingCache ? new RenderingCache(200) : null)
                     {
-                        bitmap.GlyphPathCache = dc1;
+                        bitmap.GlyphPathCache = glyphPathCache;
                         int total = pageRange.GetPageCount(1, pages.Count);
                         var en = pageRange.GetEnumerator(1, pages.Count);
                         int pgIndex = 0;
@@ -763,11 +763,11 @@ namespace GrapeCity.Documents.Pdf
             {
                 using (GcBitmap bitmap = BitmapFactory.CreateBitmap())
                 {
-                    using (GlyphPathCache dc1 = useGlyphPathCache ? new GlyphPathCache() : null)
+                    using (GlyphPathCache glyphPathCache = useGlyphPathCache ? new GlyphPathCache() : null)
                     {
                         using (RenderingCache renderingCache = options.UseRenderingCache ? new RenderingCache(200) : null)
                         {
-                            bitmap.GlyphPathCache = dc1;
+                            bitmap.GlyphPathCache = glyphPathCache;
                             var en = pageRange.GetEnumerator(1, pages.Count);
                             int pgIndex = 0;
                             while (en.MoveNext())
@@ -803,9 +803,9 @@ namespace GrapeCity.Documents.Pdf
                                 {
                                     bitmap.ApplyEffect(GrayscaleEffect.Get(GrayscaleStandard.BT601));
                                     bitmap.ApplyEffect(DitheringEffect.Get(DitheringMethod.FloydSteinberg));
-                                    using (BilevelBitmap b2 = bitmap.ToBilevelBitmap(ColorChannel.Blue, false, compression == TiffCompression.CcittRle))
+                                    using (BilevelBitmap bilevelBitmap = bitmap.ToBilevelBitmap(ColorChannel.Blue, false, compression == TiffCompression.CcittRle))
                                     {
-                                        tiffWriter.AppendFrame(b2, frameSettings);
+                                        tiffWriter.AppendFrame(bilevelBitmap, frameSettings);
                                     }
                                 }
                                 else

@@ -61,7 +61,7 @@ namespace GrapeCity.Documents.Pdf
 
 		public IList<PdfStreamObject> ContentStreams => contentStreams ??= (Dict.GetObject(PdfName.Std.Contents) is IPdfArray array ? array.Items.Select(i => i.Deref()) : new[] { Dict.GetObject(PdfName.Std.Contents) }).OfType<PdfStreamObject>().ToList();
 
-		internal PageResources GrObjReader
+		internal PageResources Resources
 		{
 			get
 			{
@@ -130,10 +130,10 @@ namespace GrapeCity.Documents.Pdf
 			ContentStreams.Add(new PdfStreamObject(new Dictionary<PdfName, IPdfObject>(), null, ContentWriter.Write(Doc, operators)));
 		}
 
-		internal void ad(AnnotationBase annotation, FormXObject form, Matrix3x2 userToDevice, out Matrix3x2 matrix, out PageResources resources)
+		internal void GetAppearancePlacement(AnnotationBase annotation, FormXObject form, Matrix3x2 userToDevice, out Matrix3x2 matrix, out PageResources resources)
 		{
 			matrix = form.Matrix * form.GetPlacement(annotation.PdfRect) * userToDevice;
-			resources = form.GetResources(GrObjReader);
+			resources = form.GetResources(Resources);
 		}
 
 		internal void FlushGraphics()
@@ -155,13 +155,13 @@ namespace GrapeCity.Documents.Pdf
 	{
 		internal readonly GcPdfDocument Doc;
 		internal readonly IPdfDict Dict;
-		internal readonly XObjectResources j;
+		internal readonly XObjectResources XObjects;
 
 		PageResources(GcPdfDocument doc, IPdfDict dict)
 		{
 			Doc = doc;
 			Dict = dict;
-			j = new XObjectResources(this);
+			XObjects = new XObjectResources(this);
 		}
 
 		internal static PageResources Get(GcPdfDocument doc, IPdfDict dict) => dict == null ? null : doc.Core.Wrap(dict, () => new PageResources(doc, dict));
@@ -211,29 +211,29 @@ namespace GrapeCity.Documents.Pdf
 
 		internal IXObject Get(PdfName name) => owner.GetResource(PdfName.Std.XObject, name) as IXObject;
 
-		internal void i(PdfName name) => Dict.Remove(name);
+		internal void Remove(PdfName name) => Dict.Remove(name);
 
-		internal void j(IXObject xobject)
+		internal void RemoveAll(IXObject xobject)
 		{
 			foreach (var entry in Entries.Where(e => e.Value == xobject).ToList())
 			{
-				i(entry.Key);
+				Remove(entry.Key);
 			}
 		}
 
-		internal void k(PdfName name, IXObject xobject) => Dict.Set(name, (IPdfObject)xobject);
+		internal void Set(PdfName name, IXObject xobject) => Dict.Set(name, (IPdfObject)xobject);
 
-		internal void l(IXObject oldXObject, IXObject newXObject)
+		internal void Replace(IXObject oldXObject, IXObject newXObject)
 		{
 			foreach (var entry in Entries.Where(e => e.Value == oldXObject).ToList())
 			{
-				k(entry.Key, newXObject);
+				Set(entry.Key, newXObject);
 			}
 		}
 	}
 
 	internal static class PageResourcesExt
 	{
-		internal static PdfName j(this PageResources resources, IXObject xobject) => resources.Add(PdfName.Std.XObject, xobject is FormXObject ? "Fm" : "Im", (IPdfObject)xobject);
+		internal static PdfName AddXObject(this PageResources resources, IXObject xobject) => resources.Add(PdfName.Std.XObject, xobject is FormXObject ? "Fm" : "Im", (IPdfObject)xobject);
 	}
 }

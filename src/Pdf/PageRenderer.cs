@@ -25,18 +25,18 @@ namespace GrapeCity.Documents.Pdf
 		public void Draw(GcGraphics graphics, RectangleF bounds, ViewState viewState, bool drawAnnotations, bool drawFormFields, RenderingCache renderingCache, bool ignoreErrors, Func<AnnotationBase, bool> drawAnnotationFilter)
 		{
 			var matrix = GetMatrix(bounds, 96, 96);
-			void Show(System.IO.Stream stream, Matrix3x2 m, PageResources resources) => Render(graphics, OperatorList.Read(stream, m, resources, ContentDefaults.b, viewState, ignoreErrors), renderingCache);
+			void Show(System.IO.Stream stream, Matrix3x2 m, PageResources resources) => Render(graphics, OperatorList.Read(stream, m, resources, ContentDefaults.Default, viewState, ignoreErrors), renderingCache);
 			using (var stream = GetStream())
 			{
-				Show(stream, matrix, GrObjReader);
+				Show(stream, matrix, Resources);
 			}
 			foreach (var annotation in Annotations.Where(a => drawAnnotations && (drawFormFields || !(a is WidgetAnnotation)) && drawAnnotationFilter?.Invoke(a) != false))
 			{
-				annotation.al((key, form) =>
+				annotation.ForEachAppearance((key, form) =>
 				{
 					if (key == PdfName.Std.N)
 					{
-						ad(annotation, form, matrix, out var m, out var resources);
+						GetAppearancePlacement(annotation, form, matrix, out var m, out var resources);
 						using (var stream = form.GetStream())
 						{
 							Show(stream, m, resources);
@@ -47,7 +47,7 @@ namespace GrapeCity.Documents.Pdf
 			}
 		}
 
-		internal void i(ViewState viewState, float zoom, Color backColor, float resolution, bool drawAnnotations, bool drawFormFields, bool useRenderingCache, bool useGlyphBitmapCache, bool allowFontSbits, bool ignoreErrors, InterpolationMode interpolationMode, Func<AnnotationBase, bool> drawAnnotationFilter, out GcBitmap bitmap, out GcGraphics graphics, out SizeF size)
+		internal void RenderToBitmap(ViewState viewState, float zoom, Color backColor, float resolution, bool drawAnnotations, bool drawFormFields, bool useRenderingCache, bool useGlyphBitmapCache, bool allowFontSbits, bool ignoreErrors, InterpolationMode interpolationMode, Func<AnnotationBase, bool> drawAnnotationFilter, out GcBitmap bitmap, out GcGraphics graphics, out SizeF size)
 		{
 			size = GetRenderSize(96 * zoom, 96 * zoom);
 			bitmap = new GcBitmap();
@@ -71,29 +71,29 @@ namespace GrapeCity.Documents.Pdf
 						p.Figures.AddRange(path.Figures);
 						if (path.Fills)
 						{
-							graphics.FillPath(p, path.c.FillColor);
+							graphics.FillPath(p, path.State.FillColor);
 						}
 						if (path.Strokes)
 						{
-							graphics.DrawPath(p, path.c.StrokeColor, Math.Max(1, path.c.LineWidth * MathF.Sqrt(Math.Abs(path.c.Ctm.GetDeterminant()))));
+							graphics.DrawPath(p, path.State.StrokeColor, Math.Max(1, path.State.LineWidth * MathF.Sqrt(Math.Abs(path.State.Ctm.GetDeterminant()))));
 						}
 						break;
 					case ImageXObjectOperator image:
-						DrawImage(graphics, image.bi, image.bj, image.Matrix, cache);
+						DrawImage(graphics, image.Image, image.State, image.Matrix, cache);
 						break;
 					case InlineImage inline:
-						DrawImage(graphics, inline.i, inline.c, inline.Matrix, null);
+						DrawImage(graphics, inline.Image, inline.State, inline.Matrix, null);
 						break;
-					case ShowTextBase text when text.bhb.RenderMode != 3 && text.d.Font != null:
-						foreach (var run in text.d.Where(r => r.c != null))
+					case ShowTextBase text when text.State.RenderMode != 3 && text.Glyphs.Font != null:
+						foreach (var run in text.Glyphs.Where(r => r.Code != null))
 						{
 							var layout = graphics.CreateTextLayout();
-							layout.DefaultFormat.Font = DefaultFonts.q;
-							layout.DefaultFormat.ForeColor = text.bhb.FillColor;
+							layout.DefaultFormat.Font = DefaultFonts.Helvetica;
+							layout.DefaultFormat.ForeColor = text.State.FillColor;
 							layout.DefaultFormat.FontSize = 1;
-							layout.Append(text.d.Font.ToUnicode(run.c.a));
+							layout.Append(text.Glyphs.Font.ToUnicode(run.Code.Value));
 							graphics.Transform = Matrix3x2.CreateScale(1, -1) * run.Matrix * transform;
-							graphics.DrawTextLayout(layout, new PointF(0, -DefaultFonts.q.Ascent / 1000));
+							graphics.DrawTextLayout(layout, new PointF(0, -DefaultFonts.Helvetica.Ascent / 1000));
 						}
 						graphics.Transform = transform;
 						break;
@@ -111,7 +111,7 @@ namespace GrapeCity.Documents.Pdf
 			{
 				var bitmap = cache?.Get(image, Decode) ?? Decode();
 				var transform = graphics.Transform;
-				graphics.Transform = MatrixConstants.q * matrix * transform;
+				graphics.Transform = MatrixConstants.FlipUnitSquare * matrix * transform;
 				graphics.DrawImage(bitmap, new RectangleF(0, 0, 1, 1), null, ImageAlign.StretchImage, 1);
 				graphics.Transform = transform;
 				if (cache == null)

@@ -56,23 +56,23 @@ namespace GcPdf.Tests
 			((ImageXObjectOperator)ops.Single(o => o is ImageXObjectOperator)).GetBoundsEx(out var image);
 			Assert.Equal(new Rectangle(100, 65, 50, 25), R(image.ToRect()));
 			var text = ops.OfType<ShowTextBase>().Single();
-			Assert.Equal(new Rectangle(20, 62, 5, 10), R(text.d.cf(0).ToRect()));
-			Assert.Equal(new Rectangle(25, 62, 6, 10), R(text.d.cf(1).ToRect()));
+			Assert.Equal(new Rectangle(20, 62, 5, 10), R(text.Glyphs.GetQuad(0).ToRect()));
+			Assert.Equal(new Rectangle(25, 62, 6, 10), R(text.Glyphs.GetQuad(1).ToRect()));
 			text.GetBoundsEx(out var all);
 			Assert.Equal(new Rectangle(20, 62, 11, 10), R(all.Value.ToRect()));
 			var rotated = Operators(PageWith(content, "/Rotate 90").Doc).OfType<ShowTextBase>().Single();
-			Assert.Equal(new Rectangle(28, 20, 10, 5), R(rotated.d.cf(0).ToRect()));
+			Assert.Equal(new Rectangle(28, 20, 10, 5), R(rotated.Glyphs.GetQuad(0).ToRect()));
 		}
 
 		[Fact]
 		public void TextRunsCarryCodesSpacingAndGaps()
 		{
 			var text = (ShowTextGlyphPositioning)Operators(PageWith("BT /F1 10 Tf 2 Tc [(A) -500 (B)] TJ ET").Doc).Single(o => o is ShowTextGlyphPositioning);
-			Assert.Equal(new[] { 65, -1, 66 }, text.d.Select(r => r.c?.a ?? -1));
-			Assert.Null(text.d[1].c);
-			Assert.Equal(0.5f, text.d[1].a);
-			Assert.Equal(0.2f, text.d[0].b, 4);
-			Assert.Equal(12, text.d.cf(2).ToRect().X, 4);
+			Assert.Equal(new[] { 65, -1, 66 }, text.Glyphs.Select(r => r.Code?.Value ?? -1));
+			Assert.Null(text.Glyphs[1].Code);
+			Assert.Equal(0.5f, text.Glyphs[1].Width);
+			Assert.Equal(0.2f, text.Glyphs[0].Spacing, 4);
+			Assert.Equal(12, text.Glyphs.GetQuad(2).ToRect().X, 4);
 		}
 
 		[Fact]
@@ -80,8 +80,8 @@ namespace GcPdf.Tests
 		{
 			var hex = Operators(PageWith("BI /W 2 /H 1 /BPC 8 /CS /G /F /AHx ID 00FF> EI 1 g").Doc);
 			var plain = Operators(PageWith("BI /W 3 /H 1 /BPC 8 /CS /RGB ID \u0000EI\u0001\u0002\u0003\u0004\u0005\u0006\u0007\u0008 EI 1 g").Doc);
-			Assert.Equal(new byte[] { 0, 255 }, Assert.IsType<InlineImage>(hex[0]).i.GetBytes());
-			Assert.Equal(new byte[] { 0, 69, 73, 1, 2, 3, 4, 5, 6 }, Assert.IsType<InlineImage>(plain[0]).i.GetBytes().Take(9));
+			Assert.Equal(new byte[] { 0, 255 }, Assert.IsType<InlineImage>(hex[0]).Image.GetBytes());
+			Assert.Equal(new byte[] { 0, 69, 73, 1, 2, 3, 4, 5, 6 }, Assert.IsType<InlineImage>(plain[0]).Image.GetBytes().Take(9));
 			Assert.Equal("g", hex[1].Name);
 			Assert.Equal("g", plain[1].Name);
 		}

@@ -47,7 +47,7 @@ namespace GcPdf.Tests
 			Assert.Equal(new SizeF(200, 100), doc.Pages[0].GetRenderSize(72, 72));
 			Assert.Equal(new SizeF(100, 200), doc.Pages[1].GetRenderSize(144, 144));
 			Assert.Equal(Content + "\nBT ET\n", ContentOf(doc.Pages[1]));
-			Assert.True(doc.Pages[1].GrObjReader.Dict.Dict.ContainsKey(PdfName.Get("ProcSet")));
+			Assert.True(doc.Pages[1].Resources.Dict.Dict.ContainsKey(PdfName.Get("ProcSet")));
 			var m = doc.Pages[1].GetUserToDeviceMatrix(72, 72, false);
 			Assert.Equal(new PointF(0, 0), m.Transform(new PointF(10, 10)));
 			Assert.Equal(new PointF(0, 100), m.Transform(new PointF(110, 10)));

@@ -71,7 +71,7 @@ namespace GcPdf.Tests
 			return Load(Build(objects.ToArray()));
 		}
 
-		static PdfFont FontOf(Page page, string name) => page.GrObjReader.GetFont(PdfName.Get(name));
+		static PdfFont FontOf(Page page, string name) => page.Resources.GetFont(PdfName.Get(name));
 
 		[Fact]
 		public void OptimizeFontsReplacesContainedAndDropsUnused()
@@ -110,9 +110,9 @@ namespace GcPdf.Tests
 			for (int i = 0; i < 3; i++)
 			{
 				var text = ContentTests.Operators(reloaded, i).OfType<ShowTextBase>().Single();
-				var font = text.d.Font.CreateNativeFont();
-				Assert.All(text.d, run => Assert.Equal(Glyph(dejaVu, run.c.a), Glyph(font, run.c.a)));
-				Assert.Equal(new[] { "Hello", "World", "Hell" }[i], new string(text.d.Select(r => (char)r.c.a).ToArray()));
+				var font = text.Glyphs.Font.CreateNativeFont();
+				Assert.All(text.Glyphs, run => Assert.Equal(Glyph(dejaVu, run.Code.Value), Glyph(font, run.Code.Value)));
+				Assert.Equal(new[] { "Hello", "World", "Hell" }[i], new string(text.Glyphs.Select(r => (char)r.Code.Value).ToArray()));
 			}
 			Assert.Single(reloaded.GetFonts().Select(f => f.FontFile.Stream).Distinct());
 		}

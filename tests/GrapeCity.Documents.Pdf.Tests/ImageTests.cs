@@ -27,15 +27,15 @@ namespace GcPdf.Tests
 				Stream("", "/A Do"), Stream("", "/B Do /C Do"), Stream(Gray, "\u0000\u00FF"), Stream(Gray, "\u0000\u00FF"), Stream(Gray, "\u00FF\u0000"),
 				Stream("/Type /XObject /Subtype /Form /BBox [0 0 1 1] /Resources << /XObject << /W 8 0 R /V 9 0 R >> >>", "/W Do /V Do"),
 				"<< /Type /Annot /Subtype /Widget /Rect [0 0 10 10] /AP << /N 10 0 R >> >>"));
-			IPdfObject Use(int page, string name) => doc.Pages[page].GrObjReader.j.Get(PdfName.Get(name)) as IPdfObject;
+			IPdfObject Use(int page, string name) => doc.Pages[page].Resources.XObjects.Get(PdfName.Get(name)) as IPdfObject;
 			var form = doc.Pages[1].Annotations[0].Dict.Get<IPdfDict>(PdfName.Std.AP, true).GetObject(PdfName.Std.N) as GrapeCity.Documents.Pdf.Graphics.FormXObject;
 			var third = Use(1, "C");
 			Assert.NotSame(Use(0, "A"), Use(1, "B"));
 			doc.RemoveDuplicateImages();
 			Assert.Same(Use(1, "B"), Use(0, "A"));
-			Assert.Same(Use(1, "B"), form.GetResources(null).j.Get(PdfName.Get("W")));
+			Assert.Same(Use(1, "B"), form.GetResources(null).XObjects.Get(PdfName.Get("W")));
 			Assert.Same(third, Use(1, "C"));
-			Assert.Same(third, form.GetResources(null).j.Get(PdfName.Get("V")));
+			Assert.Same(third, form.GetResources(null).XObjects.Get(PdfName.Get("V")));
 			Assert.Equal(2, Text(Save(doc)).Split("/Subtype /Image").Length - 1);
 		}
 
@@ -80,8 +80,8 @@ namespace GcPdf.Tests
 			}
 			var handler = doc.ImageHandlers.GetImageHandler(bitmap);
 			Assert.Same(handler, doc.ImageHandlers.GetImageHandler(bitmap));
-			var name = doc.Pages[0].GrObjReader.j(handler);
-			var loaded = (PdfImage)Reload(doc).Pages[0].GrObjReader.j.Get(name);
+			var name = doc.Pages[0].Resources.AddXObject(handler);
+			var loaded = (PdfImage)Reload(doc).Pages[0].Resources.XObjects.Get(name);
 			Assert.Equal(pixels, Pixels(loaded.GetNativeImage(Color.Black, Color.White)));
 			bitmap[0, 0] = 0x80FF0000;
 			handler.Image = bitmap;

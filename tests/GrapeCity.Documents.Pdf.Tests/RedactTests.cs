@@ -41,11 +41,11 @@ namespace GcPdf.Tests
 			page = doc.Pages[0];
 			var ops = ContentTests.Operators(doc);
 			var text = ops.OfType<ShowTextGlyphPositioning>().Single();
-			Assert.Equal(new[] { -1, 66 }, text.d.Select(r => r.c?.a ?? -1));
-			Assert.Equal(new Rectangle(25, 62, 6, 10), ContentTests.R(text.d.cf(1).ToRect()));
-			Assert.DoesNotContain(ops.OfType<VisualPathOperator>(), p => p.Fills && p.c.FillColor.B == 255 && p.c.FillColor.R == 0);
+			Assert.Equal(new[] { -1, 66 }, text.Glyphs.Select(r => r.Code?.Value ?? -1));
+			Assert.Equal(new Rectangle(25, 62, 6, 10), ContentTests.R(text.Glyphs.GetQuad(1).ToRect()));
+			Assert.DoesNotContain(ops.OfType<VisualPathOperator>(), p => p.Fills && p.State.FillColor.B == 255 && p.State.FillColor.R == 0);
 			Assert.Empty(ops.OfType<InlineImage>());
-			var form = ops.OfType<DoFormXObject>().Single(f => f.c.Ctm.M11 == 2);
+			var form = ops.OfType<DoFormXObject>().Single(f => f.State.Ctm.M11 == 2);
 			Assert.NotEqual(PdfName.Get("Fm1"), form.Operands[0]);
 			Assert.Equal(new[] { "f" }, form.Operators.Select(o => o.Name));
 			Assert.Equal(new Rectangle(10, 70, 20, 20), ContentTests.R(((VisualPathOperator)form.Operators[0]).GetBounds()));
@@ -64,14 +64,14 @@ namespace GcPdf.Tests
 		public void ImagesArePaintedUnderTheArea(bool copy)
 		{
 			var doc = Document();
-			var image = (PdfImageObjectBase)doc.Pages[0].GrObjReader.j.Get(PdfName.Get("Im1"));
+			var image = (PdfImageObjectBase)doc.Pages[0].Resources.XObjects.Get(PdfName.Get("Im1"));
 			Area(doc.Pages[0], 160, 60, 30, 40).OverlayFillColor = Color.Lime;
 			doc.Redact(new RedactOptions { CopyImagesOnRedact = copy });
 			doc = Reload(doc);
-			var redacted = ContentTests.Operators(doc).OfType<ImageXObjectOperator>().Single().bi;
+			var redacted = ContentTests.Operators(doc).OfType<ImageXObjectOperator>().Single().Image;
 			Assert.InRange(Pixel(redacted, 0), 0xFF000000, 0xFF000202);
 			Assert.Equal(0xFF00FF00, Pixel(redacted, 1));
-			var other = ContentTests.Operators(doc, 1).OfType<ImageXObjectOperator>().Single().bi;
+			var other = ContentTests.Operators(doc, 1).OfType<ImageXObjectOperator>().Single().Image;
 			Assert.Equal(copy ? 0xFFFFFFFF : 0xFF00FF00, Pixel(other, 1));
 		}
 
@@ -88,8 +88,8 @@ namespace GcPdf.Tests
 			repeated.OverlayTextRepeat = true;
 			repeated.Dict.Set(PdfName.Std.DA, new PdfString("/Helv 10 Tf 0 0 1 rg"));
 			var appearance = Area(page, 150, 5, 10, 10);
-			appearance.OverlayAppearanceStream = (FormXObject)doc.Pages[0].GrObjReader.j.Get(PdfName.Get("Fm1"));
-			var image = ((PdfImage)page.GrObjReader.j.Get(PdfName.Get("Im1"))).GetNativeImage(Color.Black, Color.White);
+			appearance.OverlayAppearanceStream = (FormXObject)doc.Pages[0].Resources.XObjects.Get(PdfName.Get("Fm1"));
+			var image = ((PdfImage)page.Resources.XObjects.Get(PdfName.Get("Im1"))).GetNativeImage(Color.Black, Color.White);
 			page.Graphics.DrawImage(image, new RectangleF(0, 0, 20, 20), new RectangleF(5, 5, 10, 10), ImageAlign.StretchImage, 0.5f);
 			doc.Redact();
 			var content = ContentOf(Reload(doc).Pages[0]);
@@ -105,13 +105,13 @@ namespace GcPdf.Tests
 		{
 			var doc = Document("/Im1 Do", "");
 			doc.Pages[0].ContentStreams[0].SetContent(Bytes("/Pattern cs /P1 scn 0 0 200 100 re f"));
-			doc.Pages[0].GrObjReader.Dict.Set(PdfName.Std.Pattern, Parse("<< /P1 << /PatternType 1 >> >>"));
+			doc.Pages[0].Resources.Dict.Set(PdfName.Std.Pattern, Parse("<< /P1 << /PatternType 1 >> >>"));
 			Area(doc.Pages[0], 10, 10, 20, 20);
 			doc.Redact();
 			var ops = ContentTests.Operators(Reload(doc));
 			var image = ops.OfType<ImageXObjectOperator>().Single();
 			Assert.DoesNotContain(ops, o => o.Name == "f" && ((VisualPathOperator)o).IsTilePatternUsed);
-			var bitmap = ((PdfImage)image.bi).GetNativeImage(Color.Black, Color.White);
+			var bitmap = ((PdfImage)image.Image).GetNativeImage(Color.Black, Color.White);
 			Assert.Equal((417, 208), (bitmap.Width, bitmap.Height));
 			Assert.Equal(0xFFFF0000, bitmap[40, 40]);
 		}

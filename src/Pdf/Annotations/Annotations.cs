@@ -115,13 +115,13 @@ namespace GrapeCity.Documents.Pdf.Annotations
 			set => Dict.Set(PdfName.Std.Rect, value.ToPdfArray());
 		}
 
-		internal void CollectUsedResources(Action<PdfName, FormXObject> callback) => al((name, form) =>
+		internal void CollectUsedResources(Action<PdfName, FormXObject> callback) => ForEachAppearance((name, form) =>
 		{
 			callback(name, form);
 			return true;
 		});
 
-		internal void al(Func<PdfName, FormXObject, bool> callback)
+		internal void ForEachAppearance(Func<PdfName, FormXObject, bool> callback)
 		{
 			var appearance = Dict.Get<IPdfDict>(PdfName.Std.AP, true);
 			foreach (var key in new[] { PdfName.Std.N, PdfName.Std.R, PdfName.Std.D })
@@ -222,12 +222,12 @@ namespace GrapeCity.Documents.Pdf.Annotations
 			}
 		}
 
-		internal void g(Func<IPdfDict, PdfName, IXObject, bool> callback)
+		internal void ForEachXObject(Func<IPdfDict, PdfName, IXObject, bool> callback)
 		{
 			var visited = new HashSet<FormXObject>();
 			bool Visit(FormXObject form)
 			{
-				var xobjects = form.GetResources(null)?.j;
+				var xobjects = form.GetResources(null)?.XObjects;
 				foreach (var entry in xobjects?.Entries.ToList() ?? new List<KeyValuePair<PdfName, IXObject>>())
 				{
 					if (!callback(xobjects.Dict, entry.Key, entry.Value) || entry.Value is FormXObject f && visited.Add(f) && !Visit(f))
@@ -237,7 +237,7 @@ namespace GrapeCity.Documents.Pdf.Annotations
 				}
 				return true;
 			}
-			al((name, form) => !visited.Add(form) || Visit(form));
+			ForEachAppearance((name, form) => !visited.Add(form) || Visit(form));
 		}
 	}
 
@@ -250,7 +250,7 @@ namespace GrapeCity.Documents.Pdf.Annotations
 			tokens = (text ?? "").Split(new[] { ' ', '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
-		internal void e(out GDText.Font font, out float fontSize, out Color color, GDText.Font defaultFont, float defaultFontSize, Color defaultColor, bool flag)
+		internal void GetFontAndColor(out GDText.Font font, out float fontSize, out Color color, GDText.Font defaultFont, float defaultFontSize, Color defaultColor, bool flag)
 		{
 			font = defaultFont;
 			fontSize = defaultFontSize;

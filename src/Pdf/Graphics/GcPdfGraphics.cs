@@ -87,7 +87,7 @@ namespace GrapeCity.Documents.Pdf.Graphics
 				[PdfName.Std.BaseFont] = PdfName.Std.Helvetica,
 				[PdfName.Std.Encoding] = PdfName.Std.WinAnsiEncoding,
 			}));
-			var font = Syntax(page.GrObjReader.Add(PdfName.Std.Font, "Helv", helvetica));
+			var font = Syntax(page.Resources.Add(PdfName.Std.Font, "Helv", helvetica));
 			float size = layout.DefaultFormat.FontSize * layout.FontScaleFactor;
 			var lines = layout.Lines;
 			for (int i = 0; i < lines.Length; i++)
@@ -101,14 +101,14 @@ namespace GrapeCity.Documents.Pdf.Graphics
 		public override void DrawImage(GcBitmap image, RectangleF bounds, RectangleF? clip, ImageAlign align, float opacity)
 		{
 			var handler = page.Doc.ImageHandlers.GetImageHandler(image);
-			var state = opacity < 1 ? $"{Syntax(page.GrObjReader.Add(PdfName.Std.ExtGState, "GS", new PdfDict { [PdfName.Get("ca")] = new PdfNumber(opacity) }))} gs " : "";
+			var state = opacity < 1 ? $"{Syntax(page.Resources.Add(PdfName.Std.ExtGState, "GS", new PdfDict { [PdfName.Get("ca")] = new PdfNumber(opacity) }))} gs " : "";
 			using (clip == null ? null : PushClip(new GcPath { Figures = { new Quadrilateral(clip.Value).Points.ToList() } }))
 			{
-				DrawXObject(page.GrObjReader.j(handler), new Matrix3x2(bounds.Width, 0, 0, -bounds.Height, bounds.X, bounds.Bottom), state);
+				DrawXObject(page.Resources.AddXObject(handler), new Matrix3x2(bounds.Width, 0, 0, -bounds.Height, bounds.X, bounds.Bottom), state);
 			}
 		}
 
-		internal void DrawForm(FormXObject form, Matrix3x2 matrix) => DrawXObject(page.GrObjReader.j(form), matrix);
+		internal void DrawForm(FormXObject form, Matrix3x2 matrix) => DrawXObject(page.Resources.AddXObject(form), matrix);
 
 		void DrawXObject(PdfName name, Matrix3x2 matrix, string state = "") => content.Append($"q {state}{Format(matrix * Transform)} cm {Syntax(name)} Do Q\n");
 

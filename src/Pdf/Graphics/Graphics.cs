@@ -43,16 +43,16 @@ namespace GrapeCity.Documents.Pdf.Graphics
 			return Matrix3x2.CreateTranslation(-box.X, -box.Y) * Matrix3x2.CreateScale(box.Width > 0 ? rect.Width / box.Width : 1, box.Height > 0 ? rect.Height / box.Height : 1) * Matrix3x2.CreateTranslation(rect.X, rect.Y);
 		}
 
-		internal FormXObject e()
+		internal FormXObject Clone()
 		{
 			var clone = new FormXObject(new PdfStreamObject(new Dictionary<PdfName, IPdfObject>(Dict), null, null)) { Doc = Doc };
 			clone.SetContent(GetBytes());
 			return clone;
 		}
 
-		internal void i(OperatorList operators) => SetContent(ContentWriter.Write(Doc, operators));
+		internal void SetContent(OperatorList operators) => SetContent(ContentWriter.Write(Doc, operators));
 
-		internal void h(GcGraphics graphics, RectangleF bounds, object arg3, Matrix3x2 matrix, PageResources resources, object arg6, ContentDefaults defaults)
+		internal void Draw(GcGraphics graphics, RectangleF bounds, object arg3, Matrix3x2 matrix, PageResources resources, object arg6, ContentDefaults defaults)
 		{
 			var placement = GetPlacement(bounds) * matrix;
 			if (graphics is GcPdfGraphics pdfGraphics)
@@ -87,24 +87,24 @@ namespace GrapeCity.Documents.Pdf.Graphics
 
 		internal GraphicsState Clone() => (GraphicsState)MemberwiseClone();
 
-		internal void d(out Color fillColor) => fillColor = FillColor;
+		internal void GetFillColor(out Color fillColor) => fillColor = FillColor;
 	}
 
 	internal class ContentDefaults
 	{
-		internal static readonly ContentDefaults b = new ContentDefaults();
+		internal static readonly ContentDefaults Default = new ContentDefaults();
 	}
 
 	internal static class MatrixConstants
 	{
-		internal static readonly Matrix3x2 q = new Matrix3x2(1, 0, 0, -1, 0, 1);
+		internal static readonly Matrix3x2 FlipUnitSquare = new Matrix3x2(1, 0, 0, -1, 0, 1);
 	}
 
 	internal static class BitmapFactory
 	{
 		internal static GcBitmap CreateBitmap() => new GcBitmap();
 
-		internal static RectangleF f(Page page, RectangleF rect)
+		internal static RectangleF DeviceToUserRect(Page page, RectangleF rect)
 		{
 			Matrix3x2.Invert(page.GetUserToDeviceMatrix(72, 72, false), out var inverse);
 			return inverse.Transform(new Quadrilateral(rect)).ToRect();
@@ -128,7 +128,7 @@ namespace GrapeCity.Documents.Pdf.Graphics
 			var writer = new ContentWriter(doc, output, null, false);
 			foreach (var op in operators)
 			{
-				op.jd(writer);
+				op.Write(writer);
 			}
 			return output.ToArray();
 		}

@@ -24,14 +24,14 @@ namespace GrapeCity.Documents.Pdf.Operators
 		{
 			using (var stream = page.GetStream())
 			{
-				return Read(stream, page.GetMatrix(bounds, dpiX, dpiY), page.GrObjReader, ContentDefaults.b, null, ignoreUnreadableObjects);
+				return Read(stream, page.GetMatrix(bounds, dpiX, dpiY), page.Resources, ContentDefaults.Default, null, ignoreUnreadableObjects);
 			}
 		}
 
 		// A stream that could not be decoded (null) reads as empty content.
-		internal static OperatorList Read(Stream stream, Matrix3x2 matrix, PageResources resources, ContentDefaults defaults, ViewState viewState, bool ignoreErrors) => stream == null ? new OperatorList() : b(new ContentStreamParser(resources.Doc, stream, true, resources), matrix, resources, defaults, viewState, ignoreErrors);
+		internal static OperatorList Read(Stream stream, Matrix3x2 matrix, PageResources resources, ContentDefaults defaults, ViewState viewState, bool ignoreErrors) => stream == null ? new OperatorList() : Read(new ContentStreamParser(resources.Doc, stream, true, resources), matrix, resources, defaults, viewState, ignoreErrors);
 
-		internal static OperatorList b(IContentStreamReader reader, Matrix3x2 matrix, PageResources resources, ContentDefaults defaults, ViewState viewState, bool flag)
+		internal static OperatorList Read(IContentStreamReader reader, Matrix3x2 matrix, PageResources resources, ContentDefaults defaults, ViewState viewState, bool ignoreErrors)
 		{
 			var ops = new OperatorList();
 			viewState ??= new ViewState(resources.Doc, false);
@@ -191,11 +191,11 @@ namespace GrapeCity.Documents.Pdf.Operators
 							var glyphs = new DecodedGlyphs { Font = gs.Font, Ascent = (gs.Font?.Ascent ?? 1000) / 1000, Descent = (gs.Font?.Descent ?? -200) / 1000 };
 							foreach (var item in (operands.LastOrDefault() as PdfArray)?.Items ?? operands.TakeLast(1).ToList())
 							{
-								var runs = item is PdfNumber number ? new List<GlyphRun> { new GlyphRun { a = (float)-number.Value / 1000 } } : gs.Font?.Decode(item as PdfString, gs) ?? new List<GlyphRun>();
+								var runs = item is PdfNumber number ? new List<GlyphRun> { new GlyphRun { Width = (float)-number.Value / 1000 } } : gs.Font?.Decode(item as PdfString, gs) ?? new List<GlyphRun>();
 								foreach (var run in runs)
 								{
 									run.Matrix = new Matrix3x2(gs.FontSize * gs.Scale, 0, 0, gs.FontSize, 0, gs.Rise) * tm * gs.Ctm;
-									tm = Matrix3x2.CreateTranslation((run.a + run.b) * gs.FontSize * gs.Scale, 0) * tm;
+									tm = Matrix3x2.CreateTranslation((run.Width + run.Spacing) * gs.FontSize * gs.Scale, 0) * tm;
 									glyphs.Add(run);
 								}
 							}
@@ -203,14 +203,14 @@ namespace GrapeCity.Documents.Pdf.Operators
 								: name == "\"" ? new ShowText2(glyphs, gs.Clone(), operands) : new ShowTextGlyphPositioning(glyphs, gs.Clone(), operands.FirstOrDefault() as PdfArray);
 							break;
 						case "Do":
-							var xobject = resources.j.Get(operands.FirstOrDefault() as PdfName);
+							var xobject = resources.XObjects.Get(operands.FirstOrDefault() as PdfName);
 							if (xobject is PdfImageObjectBase image)
 							{
 								op = new DoImage((PdfName)operands[0], gs.Clone(), resources, image);
 							}
 							else if (xobject is FormXObject form && depth < 16)
 							{
-								op = new DoFormXObject((PdfName)operands[0], gs.Clone(), resources, form, viewState, flag);
+								op = new DoFormXObject((PdfName)operands[0], gs.Clone(), resources, form, viewState, ignoreErrors);
 							}
 							break;
 						case "EI":
@@ -247,7 +247,7 @@ namespace GrapeCity.Documents.Pdf.Operators
 					ops.Add(op);
 				}
 			}
-			catch (Exception) when (flag)
+			catch (Exception) when (ignoreErrors)
 			{
 			}
 			finally

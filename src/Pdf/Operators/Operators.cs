@@ -23,9 +23,9 @@ namespace GrapeCity.Documents.Pdf.Operators
 			Operands = operands.ToList();
 		}
 
-		internal virtual void jd(ContentWriter writer) => writer.WriteOperator(Operands, Name);
+		internal virtual void Write(ContentWriter writer) => writer.WriteOperator(Operands, Name);
 
-		internal static Quadrilateral Unit(Matrix3x2 matrix, RectangleF box) => matrix.Transform(new Quadrilateral(box));
+		internal static Quadrilateral TransformBox(Matrix3x2 matrix, RectangleF box) => matrix.Transform(new Quadrilateral(box));
 	}
 
 	internal interface IVisualOperator
@@ -36,16 +36,16 @@ namespace GrapeCity.Documents.Pdf.Operators
 	internal class VisualPathOperator : Operator, IVisualOperator
 	{
 		internal OperatorList Operators;
-		internal Operator b;
-		internal GraphicsState c;
+		internal Operator Clip;
+		internal GraphicsState State;
 		internal bool IsTilePatternUsed;
 		internal List<List<PointF>> Figures;
 
 		internal VisualPathOperator(string name, OperatorList operators, Operator clip, GraphicsState state, List<List<PointF>> figures) : base(name, new IPdfObject[0])
 		{
 			Operators = operators;
-			b = clip;
-			c = state;
+			Clip = clip;
+			State = state;
 			Figures = figures;
 			IsTilePatternUsed = Fills && state.FillTiling || Strokes && state.StrokeTiling;
 		}
@@ -60,49 +60,49 @@ namespace GrapeCity.Documents.Pdf.Operators
 			return points.Count == 0 ? null : RectangleF.FromLTRB(points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
 		}
 
-		internal override void jd(ContentWriter writer)
+		internal override void Write(ContentWriter writer)
 		{
 			foreach (var op in Operators)
 			{
-				op.jd(writer);
+				op.Write(writer);
 			}
-			b?.jd(writer);
-			base.jd(writer);
+			Clip?.Write(writer);
+			base.Write(writer);
 		}
 	}
 
 	internal class ClosePath : VisualPathOperator
 	{
-		internal ClosePath(OperatorList operators, Operator b, GraphicsState c) : base("n", operators, b, c, new List<List<PointF>>())
+		internal ClosePath(OperatorList operators, Operator clip, GraphicsState state) : base("n", operators, clip, state, new List<List<PointF>>())
 		{
 		}
 	}
 
 	internal abstract class ImageXObjectOperator : Operator
 	{
-		internal PageResources bg;
-		internal PdfName bh;
-		internal PdfImageObjectBase bi;
-		internal GraphicsState bj;
+		internal PageResources Resources;
+		internal PdfName XObjectName;
+		internal PdfImageObjectBase Image;
+		internal GraphicsState State;
 		internal Matrix3x2 Matrix;
 
 		protected ImageXObjectOperator() : base("Do", new IPdfObject[0])
 		{
 		}
 
-		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = Unit(Matrix, new RectangleF(0, 0, 1, 1));
+		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = TransformBox(Matrix, new RectangleF(0, 0, 1, 1));
 
-		internal override void jd(ContentWriter writer) => writer.WriteOperator(new[] { bh }, Name);
+		internal override void Write(ContentWriter writer) => writer.WriteOperator(new[] { XObjectName }, Name);
 	}
 
 	internal class DoImage : ImageXObjectOperator
 	{
 		internal DoImage(PdfName name, GraphicsState state, PageResources resources, PdfImageObjectBase image)
 		{
-			bh = name;
-			bj = state;
-			bg = resources;
-			bi = image;
+			XObjectName = name;
+			State = state;
+			Resources = resources;
+			Image = image;
 			Matrix = state.Ctm;
 		}
 	}
@@ -111,8 +111,8 @@ namespace GrapeCity.Documents.Pdf.Operators
 	{
 		internal FormXObject FormXObject;
 		internal OperatorList Operators;
-		internal PageResources j;
-		internal GraphicsState c;
+		internal PageResources Resources;
+		internal GraphicsState State;
 
 		internal DoFormXObject(PdfName name, GraphicsState state, PageResources resources, FormXObject form) : this(name, state, resources, form, null, true)
 		{
@@ -121,53 +121,53 @@ namespace GrapeCity.Documents.Pdf.Operators
 		internal DoFormXObject(PdfName name, GraphicsState state, PageResources resources, FormXObject form, ViewState viewState, bool ignoreErrors) : base("Do", new[] { name })
 		{
 			FormXObject = form;
-			j = resources;
-			c = state;
+			Resources = resources;
+			State = state;
 			using (var stream = form.GetStream())
 			{
 				var formResources = form.GetResources(resources);
-				Operators = OperatorList.Read(stream, form.Matrix * state.Ctm, formResources, ContentDefaults.b, viewState, ignoreErrors);
+				Operators = OperatorList.Read(stream, form.Matrix * state.Ctm, formResources, ContentDefaults.Default, viewState, ignoreErrors);
 			}
 		}
 
-		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = Unit(FormXObject.Matrix * c.Ctm, FormXObject.BBox);
+		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = TransformBox(FormXObject.Matrix * State.Ctm, FormXObject.BBox);
 	}
 
 	internal class InlineImage : Operator
 	{
-		internal PdfImage i;
+		internal PdfImage Image;
 		internal Matrix3x2 Matrix;
-		internal PageResources j;
-		internal GraphicsState c;
+		internal PageResources Resources;
+		internal GraphicsState State;
 
 		internal InlineImage(PdfInlineImage image, GraphicsState state, PageResources resources) : base("EI", new[] { image })
 		{
-			i = image.Image;
-			c = state;
-			j = resources;
+			Image = image.Image;
+			State = state;
+			Resources = resources;
 			Matrix = state.Ctm;
 		}
 
 		internal bool TryGetNonstrokeColor(out Color color)
 		{
-			c.d(out color);
+			State.GetFillColor(out color);
 			return true;
 		}
 
-		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = Unit(Matrix, new RectangleF(0, 0, 1, 1));
+		internal void GetBoundsEx(out Quadrilateral bounds) => bounds = TransformBox(Matrix, new RectangleF(0, 0, 1, 1));
 
-		internal override void jd(ContentWriter writer) => ((PdfInlineImage)Operands[0]).Write(writer);
+		internal override void Write(ContentWriter writer) => ((PdfInlineImage)Operands[0]).Write(writer);
 	}
 
 	internal abstract class ShowTextBase : Operator
 	{
-		internal DecodedGlyphs d;
-		internal GraphicsState bhb;
+		internal DecodedGlyphs Glyphs;
+		internal GraphicsState State;
 
 		protected ShowTextBase(string name, DecodedGlyphs glyphs, GraphicsState state, IEnumerable<IPdfObject> operands) : base(name, operands)
 		{
-			d = glyphs;
-			bhb = state;
+			Glyphs = glyphs;
+			State = state;
 		}
 
 		protected abstract IPdfObject TextOperand { get; }
@@ -175,20 +175,20 @@ namespace GrapeCity.Documents.Pdf.Operators
 		internal void GetBoundsEx(out Quadrilateral? bounds)
 		{
 			bounds = null;
-			if (d.Count > 0)
+			if (Glyphs.Count > 0)
 			{
-				GlyphRun first = d[0], last = d[d.Count - 1];
+				GlyphRun first = Glyphs[0], last = Glyphs[Glyphs.Count - 1];
 				bounds = new Quadrilateral
 				{
-					A = first.Matrix.Transform(new PointF(0, d.Ascent)),
-					B = last.Matrix.Transform(new PointF(last.a, d.Ascent)),
-					C = last.Matrix.Transform(new PointF(last.a, d.Descent)),
-					D = first.Matrix.Transform(new PointF(0, d.Descent)),
+					A = first.Matrix.Transform(new PointF(0, Glyphs.Ascent)),
+					B = last.Matrix.Transform(new PointF(last.Width, Glyphs.Ascent)),
+					C = last.Matrix.Transform(new PointF(last.Width, Glyphs.Descent)),
+					D = first.Matrix.Transform(new PointF(0, Glyphs.Descent)),
 				};
 			}
 		}
 
-		internal override void jd(ContentWriter writer) => writer.WriteOperator(Operands.Take(Operands.Count - 1).Append(TextOperand), Name);
+		internal override void Write(ContentWriter writer) => writer.WriteOperator(Operands.Take(Operands.Count - 1).Append(TextOperand), Name);
 	}
 
 	internal class ShowText : ShowTextBase

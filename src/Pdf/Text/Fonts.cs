@@ -94,9 +94,9 @@ namespace GrapeCity.Documents.Pdf.Text
 
 		internal List<GlyphRun> Decode(PdfString text, GraphicsState state) => Codes(text).Select(code => new GlyphRun
 		{
-			a = GetWidth(code) / 1000,
-			b = state.FontSize == 0 ? 0 : (state.CharSpacing + (CodeLength == 1 && code == 32 ? state.WordSpacing : 0)) / state.FontSize,
-			c = new GlyphCode { a = code, b = CodeLength },
+			Width = GetWidth(code) / 1000,
+			Spacing = state.FontSize == 0 ? 0 : (state.CharSpacing + (CodeLength == 1 && code == 32 ? state.WordSpacing : 0)) / state.FontSize,
+			Code = new GlyphCode { Value = code, Length = CodeLength },
 		}).ToList();
 
 		float GetWidth(int code)
@@ -121,7 +121,7 @@ namespace GrapeCity.Documents.Pdf.Text
 					widths[firstChar + i] = simple[i];
 				}
 			}
-			return widths.TryGetValue(code, out var width) ? width : cidFont != null ? cidFont.GetFloat(PdfName.Std.DW, 1000) : DefaultFonts.q.GetWidth((char)code);
+			return widths.TryGetValue(code, out var width) ? width : cidFont != null ? cidFont.GetFloat(PdfName.Std.DW, 1000) : DefaultFonts.Helvetica.GetWidth((char)code);
 		}
 
 		internal string ToUnicode(int code)
@@ -246,12 +246,12 @@ namespace GrapeCity.Documents.Pdf.Text
 
 	internal static class DefaultFonts
 	{
-		internal static GDText.Font q => GDText.Font.Helvetica;
+		internal static GDText.Font Helvetica => GDText.Font.Helvetica;
 	}
 
 	internal static class TextLayoutFitter
 	{
-		internal static void f(GDText.TextLayout layout)
+		internal static void Fit(GDText.TextLayout layout)
 		{
 			layout.PerformLayout(true);
 			float width = layout.ContentWidth, height = layout.ContentHeight;
@@ -262,16 +262,16 @@ namespace GrapeCity.Documents.Pdf.Text
 
 	internal class GlyphRun
 	{
-		internal float a;
-		internal float b;
-		internal GlyphCode c;
+		internal float Width;
+		internal float Spacing;
+		internal GlyphCode Code;
 		internal Matrix3x2 Matrix;
 	}
 
 	internal class GlyphCode
 	{
-		internal int a;
-		internal int b;
+		internal int Value;
+		internal int Length;
 	}
 
 	internal class DecodedGlyphs : List<GlyphRun>
@@ -280,8 +280,8 @@ namespace GrapeCity.Documents.Pdf.Text
 		internal float Ascent;
 		internal float Descent;
 
-		internal DecodedGlyphs ce() => new DecodedGlyphs { Font = Font, Ascent = Ascent, Descent = Descent };
+		internal DecodedGlyphs CreateEmpty() => new DecodedGlyphs { Font = Font, Ascent = Ascent, Descent = Descent };
 
-		internal Quadrilateral cf(int index) => this[index].Matrix.Transform(new Quadrilateral(RectangleF.FromLTRB(0, Descent, this[index].a, Ascent)));
+		internal Quadrilateral GetQuad(int index) => this[index].Matrix.Transform(new Quadrilateral(RectangleF.FromLTRB(0, Descent, this[index].Width, Ascent)));
 	}
 }

@@ -62,8 +62,8 @@ namespace GrapeCity.Documents.Pdf.Graphics.Images
 					throw new PdfException("Unsupported image data " + imageFilter);
 				}
 				bool mask = this.GetBool(PdfName.Std.ImageMask, false), inverted = this.GetObject(PdfName.Std.Decode).ToNumbers().FirstOrDefault() == 1;
-				var colorSpace = mask ? null : new InlineImage2(this.GetObject(PdfName.Std.ColorSpace), Resources);
-				int bits = mask ? 1 : this.GetInt(PdfName.Std.BitsPerComponent, 8), count = mask ? 1 : colorSpace.bk, rowBytes = (Width * count * bits + 7) / 8;
+				var colorSpace = mask ? null : new ImageColorSpace(this.GetObject(PdfName.Std.ColorSpace), Resources);
+				int bits = mask ? 1 : this.GetInt(PdfName.Std.BitsPerComponent, 8), count = mask ? 1 : colorSpace.ComponentCount, rowBytes = (Width * count * bits + 7) / 8;
 				if (count == 0)
 				{
 					throw new PdfException("Unsupported color space");
@@ -163,7 +163,7 @@ namespace GrapeCity.Documents.Pdf.Graphics.Images
 
 		public PdfObjID ObjID => default;
 
-		internal static PdfInlineImage a(GcPdfDocument doc, PdfDict dict, Stream input, long length, PageResources resources)
+		internal static PdfInlineImage Create(GcPdfDocument doc, PdfDict dict, Stream input, long length, PageResources resources)
 		{
 			var data = new byte[Math.Max(0, length)];
 			if (input.ReadAtLeast(data, data.Length, false) < data.Length)
@@ -179,7 +179,7 @@ namespace GrapeCity.Documents.Pdf.Graphics.Images
 			return new PdfInlineImage { Dict = dict, Data = data, Image = new PdfImage(new PdfStreamObject(expanded, data, null)) { Doc = doc, Resources = resources } };
 		}
 
-		internal static InlineImage2 e(PdfDict dict, GcPdfDocument doc, PageResources resources) => new InlineImage2(dict[PdfName.Std.CS] ?? dict[PdfName.Std.ColorSpace], resources);
+		internal static ImageColorSpace GetColorSpace(PdfDict dict, GcPdfDocument doc, PageResources resources) => new ImageColorSpace(dict[PdfName.Std.CS] ?? dict[PdfName.Std.ColorSpace], resources);
 
 		internal void Write(ContentWriter writer)
 		{
@@ -194,13 +194,13 @@ namespace GrapeCity.Documents.Pdf.Graphics.Images
 		}
 	}
 
-	internal class InlineImage2
+	internal class ImageColorSpace
 	{
-		internal int bk;
-		readonly InlineImage2 indexedBase;
+		internal int ComponentCount;
+		readonly ImageColorSpace indexedBase;
 		readonly byte[] lookup;
 
-		internal InlineImage2(IPdfObject colorSpace, PageResources resources)
+		internal ImageColorSpace(IPdfObject colorSpace, PageResources resources)
 		{
 			var cs = colorSpace?.Deref();
 			if (cs is PdfName named && resources?.GetResource(PdfName.Std.ColorSpace, named) is IPdfObject resource)
@@ -214,24 +214,24 @@ namespace GrapeCity.Documents.Pdf.Graphics.Images
 				case "G":
 				case "CalGray":
 				case "Separation":
-					bk = 1;
+					ComponentCount = 1;
 					break;
 				case "DeviceRGB":
 				case "RGB":
 				case "CalRGB":
-					bk = 3;
+					ComponentCount = 3;
 					break;
 				case "DeviceCMYK":
 				case "CMYK":
-					bk = 4;
+					ComponentCount = 4;
 					break;
 				case "ICCBased":
-					bk = (array.Items[1].Deref() as IPdfDict).GetInt(PdfName.Std.N, 3);
+					ComponentCount = (array.Items[1].Deref() as IPdfDict).GetInt(PdfName.Std.N, 3);
 					break;
 				case "Indexed":
 				case "I":
-					bk = 1;
-					indexedBase = new InlineImage2(array.Items[1], resources);
+					ComponentCount = 1;
+					indexedBase = new ImageColorSpace(array.Items[1], resources);
 					var table = array.Items[3].Deref();
 					lookup = (table as PdfString)?.Bytes ?? (table as PdfStreamObject)?.GetBytes();
 					break;
@@ -244,12 +244,12 @@ namespace GrapeCity.Documents.Pdf.Graphics.Images
 		{
 			if (IsIndexed)
 			{
-				int start = samples[0] * indexedBase.bk;
-				return indexedBase.ToArgb(Enumerable.Range(start, indexedBase.bk).Select(i => i < lookup.Length ? lookup[i] : 0).ToArray());
+				int start = samples[0] * indexedBase.ComponentCount;
+				return indexedBase.ToArgb(Enumerable.Range(start, indexedBase.ComponentCount).Select(i => i < lookup.Length ? lookup[i] : 0).ToArray());
 			}
-			int k = bk == 4 ? 255 - samples[3] : 255;
-			var (r, g, b) = bk >= 3 ? (samples[0], samples[1], samples[2]) : (samples[0], samples[0], samples[0]);
-			return bk == 4 ? 0xFF000000 | (uint)((255 - r) * k / 255) << 16 | (uint)((255 - g) * k / 255) << 8 | (uint)((255 - b) * k / 255) : 0xFF000000 | (uint)r << 16 | (uint)g << 8 | (uint)b;
+			int k = ComponentCount == 4 ? 255 - samples[3] : 255;
+			var (r, g, b) = ComponentCount >= 3 ? (samples[0], samples[1], samples[2]) : (samples[0], samples[0], samples[0]);
+			return ComponentCount == 4 ? 0xFF000000 | (uint)((255 - r) * k / 255) << 16 | (uint)((255 - g) * k / 255) << 8 | (uint)((255 - b) * k / 255) : 0xFF000000 | (uint)r << 16 | (uint)g << 8 | (uint)b;
 		}
 	}
 }
