@@ -32,7 +32,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				return false;
 			}
-			this.Input.Seek((long)(keyword.Length - 4), SeekOrigin.Current);
+			this.Input.Seek(keyword.Length - KeywordProbeLength, SeekOrigin.Current);
 			int next = this.Input.ReadByte();
 			return next == -1 || next == 13 || next == 10 || next == 32 || next == 9;
 		}
@@ -40,7 +40,7 @@ namespace GrapeCity.Documents.Parsing
 		private bool IsEndMarkerAt(long position)
 		{
 			this.Input.Seek(position, SeekOrigin.Begin);
-			if (this.Input.Read(this.ByteBuffer.Buffer, 0, 4) < 4)
+			if (this.Input.Read(this.ByteBuffer.Buffer, 0, KeywordProbeLength) < KeywordProbeLength)
 			{
 				return false;
 			}
@@ -50,11 +50,11 @@ namespace GrapeCity.Documents.Parsing
 		private bool FindImageEnd(bool strict, int declaredLength, int computedLength)
 		{
 			long position = this.Input.Position;
-			if (declaredLength > 0 && this.IsEndMarkerAt(position + (long)declaredLength))
+			if (declaredLength > 0 && this.IsEndMarkerAt(position + declaredLength))
 			{
 				return true;
 			}
-			if (computedLength > 0 && this.IsEndMarkerAt(position + (long)computedLength))
+			if (computedLength > 0 && this.IsEndMarkerAt(position + computedLength))
 			{
 				return true;
 			}
@@ -109,11 +109,7 @@ namespace GrapeCity.Documents.Parsing
 					break;
 				}
 			}
-			ILogItem parserLog = GcPdfDocument.ParserLog;
-			if (parserLog != null)
-			{
-				parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
-			}
+			GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 			return false;
 		}
 
@@ -130,31 +126,19 @@ namespace GrapeCity.Documents.Parsing
 					{
 						break;
 					}
-					ILogItem parserLog = GcPdfDocument.ParserLog;
-					if (parserLog != null)
-					{
-						parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
-					}
+					GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					return false;
 				}
 				PdfName pdfName = iPdfObject as PdfName;
 				if (pdfName == null)
 				{
-					ILogItem parserLog2 = GcPdfDocument.ParserLog;
-					if (parserLog2 != null)
-					{
-						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
-					}
+					GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					return false;
 				}
 				iPdfObject = this.ReadObject();
 				if (iPdfObject is PdfKeyword || iPdfObject == null)
 				{
-					ILogItem parserLog3 = GcPdfDocument.ParserLog;
-					if (parserLog3 != null)
-					{
-						parserLog3.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
-					}
+					GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					return false;
 				}
 				dict.Add(pdfName, iPdfObject);
@@ -237,11 +221,7 @@ namespace GrapeCity.Documents.Parsing
 				PdfInlineImage pdfInlineImage = PdfInlineImage.Create(this.Document, dict, this.Input, endPosition - position - 3L, this.resources);
 				if (pdfInlineImage == null)
 				{
-					ILogItem parserLog = GcPdfDocument.ParserLog;
-					if (parserLog != null)
-					{
-						parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
-					}
+					GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidInlineImage, this.Input.Position));
 					return false;
 				}
 				this.Input.Position = endPosition;
@@ -255,11 +235,7 @@ namespace GrapeCity.Documents.Parsing
 		{
 			if (this.SkipWhitespaceAndComments() < 0)
 			{
-				ILogItem parserLog = GcPdfDocument.ParserLog;
-				if (parserLog != null)
-				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOF, base.StreamPosition));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOF, base.StreamPosition));
 				return null;
 			}
 			if (this.CurrentByte == 47)
@@ -279,11 +255,7 @@ namespace GrapeCity.Documents.Parsing
 				this.CurrentByte = this.Input.ReadByte();
 				if (this.CurrentByte < 0)
 				{
-					ILogItem parserLog2 = GcPdfDocument.ParserLog;
-					if (parserLog2 != null)
-					{
-						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOFAfterLessThan, base.StreamPosition));
-					}
+					GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOFAfterLessThan, base.StreamPosition));
 					return null;
 				}
 				if (this.CurrentByte == 60)

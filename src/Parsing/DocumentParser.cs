@@ -246,11 +246,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 			if (this.Catalog == null)
 			{
-				ILogItem parserLog = GcPdfDocument.ParserLog;
-				if (parserLog != null)
-				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Error, Strings.CatalogNotFound));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Error, Strings.CatalogNotFound));
 				return false;
 			}
 			return true;

@@ -50,11 +50,7 @@ namespace GrapeCity.Documents.Parsing
 			}
 			if (invalid)
 			{
-				ILogItem parserLog = GcPdfDocument.ParserLog;
-				if (parserLog != null)
-				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, this.TextBuffer.ToString()), this.StreamPosition));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, this.TextBuffer.ToString()), this.StreamPosition));
 				return null;
 			}
 			string text = this.TextBuffer.ToString();
@@ -65,11 +61,7 @@ namespace GrapeCity.Documents.Parsing
 				{
 					return pdfNumber;
 				}
-				ILogItem parserLog2 = GcPdfDocument.ParserLog;
-				if (parserLog2 != null)
-				{
-					parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, text), this.StreamPosition));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, text), this.StreamPosition));
 				return null;
 			}
 			int intValue;
@@ -77,11 +69,7 @@ namespace GrapeCity.Documents.Parsing
 			double doubleValue = 0.0;
 			if (!isInt && !PdfParserBase.TryParseDouble(text, out doubleValue))
 			{
-				ILogItem parserLog3 = GcPdfDocument.ParserLog;
-				if (parserLog3 != null)
-				{
-					parserLog3.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, text), this.StreamPosition));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, string.Format(Strings.InvalidNumber, text), this.StreamPosition));
 				return null;
 			}
 			this.SkipWhitespace();
@@ -155,11 +143,7 @@ namespace GrapeCity.Documents.Parsing
 			{
 				throw new PdfParserException("Invalid PDF stream.", this.StreamPosition);
 			}
-			ILogItem parserLog = GcPdfDocument.ParserLog;
-			if (parserLog != null)
-			{
-				parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, "Unknown identificator [" + keyword + "].", this.StreamPosition));
-			}
+			GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, "Unknown identificator [" + keyword + "].", this.StreamPosition));
 			return null;
 		}
 
@@ -167,11 +151,7 @@ namespace GrapeCity.Documents.Parsing
 		{
 			if (this.SkipWhitespaceAndComments() < 0)
 			{
-				ILogItem parserLog = GcPdfDocument.ParserLog;
-				if (parserLog != null)
-				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOF, this.StreamPosition));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOF, this.StreamPosition));
 				return null;
 			}
 			if (this.CurrentByte == 47)
@@ -191,11 +171,7 @@ namespace GrapeCity.Documents.Parsing
 				this.CurrentByte = this.Input.ReadByte();
 				if (this.CurrentByte < 0)
 				{
-					ILogItem parserLog2 = GcPdfDocument.ParserLog;
-					if (parserLog2 != null)
-					{
-						parserLog2.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOFAfterLessThan, this.StreamPosition));
-					}
+					GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidEOFAfterLessThan, this.StreamPosition));
 					return null;
 				}
 				if (this.CurrentByte == 60)
@@ -293,11 +269,7 @@ namespace GrapeCity.Documents.Parsing
 					pdfIndirectObjectBase.IsFromFile = true;
 					return pdfIndirectObjectBase;
 				}
-				ILogItem parserLog = GcPdfDocument.ParserLog;
-				if (parserLog != null)
-				{
-					parserLog.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.StreamKeywordWithoutEndOfLine, this.StreamPosition));
-				}
+				GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.StreamKeywordWithoutEndOfLine, this.StreamPosition));
 			}
 			this.SeekTo(position);
 			pdfIndirectObjectBase = new PdfDictObject(pdfDict);

@@ -435,8 +435,7 @@ namespace GrapeCity.Documents.Parsing
 				}
 			}
 			CurrentByte = Input.ReadByte();
-			PdfString ss = MakeString();
-			return ss;
+			return MakeString();
 		}
 
 		protected PdfString ReadHexString()

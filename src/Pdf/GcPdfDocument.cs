@@ -592,7 +592,7 @@ namespace GrapeCity.Documents.Pdf
 
                             saveMethod.Invoke(bitmap, i, pgIndex);
                             pgIndex++;
-                            if (!OnSavingDocument((float)pgIndex / (float)total, true))
+                            if (!OnSavingDocument((float)pgIndex / total, true))
                                 break;
                         }
                     }
@@ -814,7 +814,7 @@ namespace GrapeCity.Documents.Pdf
                                 }
 
                                 pgIndex++;
-                                if (!OnSavingDocument((float)pgIndex / (float)total, true))
+                                if (!OnSavingDocument((float)pgIndex / total, true))
                                     break;
                             }
                         }

@@ -57,7 +57,7 @@ namespace GrapeCity.Documents.Pdf.Annotations
 			{
 				annotation.page = page;
 				annotation.Doc = page.Doc;
-				annotation.Dict.Set(PdfName.Std.P, (IPdfObject)page.Dict);
+				annotation.Dict.Set(PdfName.Std.P, page.Dict);
 				array.Add(annotation.Dict);
 			}
 			page.Dict.Set(PdfName.Std.Annots, array);
