@@ -302,26 +302,26 @@ namespace GrapeCity.Documents.Parsing
 					break;
 				if (CurrentByte == '#')
 				{
-					int h1 = CurrentByte = Input.ReadByte();
-					if (!h1.IsHexDigit())
+					int high = CurrentByte = Input.ReadByte();
+					if (!high.IsHexDigit())
 					{
 						ByteBuffer.Add((byte)'#');
-						if (h1 < 0)
+						if (high < 0)
 							break;
-						ByteBuffer.Add((byte)h1);
+						ByteBuffer.Add((byte)high);
 						continue;
 					}
-					int l1 = CurrentByte = Input.ReadByte();
-					if (!l1.IsHexDigit())
+					int low = CurrentByte = Input.ReadByte();
+					if (!low.IsHexDigit())
 					{
 						ByteBuffer.Add((byte)'#');
-						ByteBuffer.Add((byte)h1);
-						if (l1 < 0)
+						ByteBuffer.Add((byte)high);
+						if (low < 0)
 							break;
-						ByteBuffer.Add((byte)l1);
+						ByteBuffer.Add((byte)low);
 						continue;
 					}
-					ByteBuffer.Add(h1.ToHexByte(l1));
+					ByteBuffer.Add(high.ToHexByte(low));
 				}
 				else
 				{	
@@ -410,7 +410,7 @@ namespace GrapeCity.Documents.Parsing
 					else if (CurrentByte >= '0' && CurrentByte <= '7')
 					{
 						c = CurrentByte - '0';
-						for (int kh = 0; kh < 2; kh++)
+						for (int digit = 0; digit < 2; digit++)
 						{
 							CurrentByte = Input.ReadByte();
 							if (CurrentByte >= '0' && CurrentByte <= '7')
@@ -440,7 +440,7 @@ namespace GrapeCity.Documents.Parsing
 
 		protected PdfString ReadHexString()
 		{
-			int c1 = -1;
+			int high = -1;
 			ByteBuffer.Clear();
 			for (;;)
 			{
@@ -453,12 +453,12 @@ namespace GrapeCity.Documents.Parsing
 				{
 					if (CurrentByte == '>')
 					{
-						if (c1 < 0)
+						if (high < 0)
 						{
 							break;
 						}
 
-						ByteBuffer.Add(c1.ToHexByte(0));
+						ByteBuffer.Add(high.ToHexByte(0));
 						break;
 					}
 					if (!CurrentByte.IsHexDigit())
@@ -466,14 +466,14 @@ namespace GrapeCity.Documents.Parsing
 						GcPdfDocument.ParserLog?.AddItem(new LogEntryParser(LogEntrySeverity.Warning, Strings.InvalidHexadecimalDigit, this.StreamPosition));
 						return null;
 					}
-					if (c1 == -1)
+					if (high == -1)
 					{
-						c1 = CurrentByte;
+						high = CurrentByte;
 					}
 					else
 					{
-						ByteBuffer.Add(c1.ToHexByte(CurrentByte));
-						c1 = -1;
+						ByteBuffer.Add(high.ToHexByte(CurrentByte));
+						high = -1;
 					}
 				}
 

@@ -28,7 +28,7 @@ namespace GcPdf.Tests
 			return OperatorList.Build(doc.Pages[page], new RectangleF(PointF.Empty, size), 72, 72, false);
 		}
 
-		internal static Rectangle R(RectangleF? rect) => Rectangle.Round(rect.Value);
+		internal static Rectangle Rounded(RectangleF? rect) => Rectangle.Round(rect.Value);
 
 		static Page PageWith(string content, string pageEntries = "") => Load(Page(content, Resources, pageEntries, Objects)).Pages[0];
 
@@ -52,16 +52,16 @@ namespace GcPdf.Tests
 		{
 			var content = "10 20 30 40 re f q 50 0 0 25 100 10 cm /Im1 Do Q BT /F1 10 Tf 20 30 Td (AB) Tj ET";
 			var ops = Operators(PageWith(content).Doc);
-			Assert.Equal(new Rectangle(10, 40, 30, 40), R(((VisualPathOperator)ops[0]).GetBounds()));
+			Assert.Equal(new Rectangle(10, 40, 30, 40), Rounded(((VisualPathOperator)ops[0]).GetBounds()));
 			((ImageXObjectOperator)ops.Single(o => o is ImageXObjectOperator)).GetBoundsEx(out var image);
-			Assert.Equal(new Rectangle(100, 65, 50, 25), R(image.ToRect()));
+			Assert.Equal(new Rectangle(100, 65, 50, 25), Rounded(image.ToRect()));
 			var text = ops.OfType<ShowTextBase>().Single();
-			Assert.Equal(new Rectangle(20, 62, 5, 10), R(text.Glyphs.GetQuad(0).ToRect()));
-			Assert.Equal(new Rectangle(25, 62, 6, 10), R(text.Glyphs.GetQuad(1).ToRect()));
+			Assert.Equal(new Rectangle(20, 62, 5, 10), Rounded(text.Glyphs.GetQuad(0).ToRect()));
+			Assert.Equal(new Rectangle(25, 62, 6, 10), Rounded(text.Glyphs.GetQuad(1).ToRect()));
 			text.GetBoundsEx(out var all);
-			Assert.Equal(new Rectangle(20, 62, 11, 10), R(all.Value.ToRect()));
+			Assert.Equal(new Rectangle(20, 62, 11, 10), Rounded(all.Value.ToRect()));
 			var rotated = Operators(PageWith(content, "/Rotate 90").Doc).OfType<ShowTextBase>().Single();
-			Assert.Equal(new Rectangle(28, 20, 10, 5), R(rotated.Glyphs.GetQuad(0).ToRect()));
+			Assert.Equal(new Rectangle(28, 20, 10, 5), Rounded(rotated.Glyphs.GetQuad(0).ToRect()));
 		}
 
 		[Fact]
@@ -97,8 +97,8 @@ namespace GcPdf.Tests
 			var form = ops.OfType<DoFormXObject>().Single();
 			Assert.Equal(new[] { "f", "Do" }, form.Operators.Select(o => o.Name));
 			form.GetBoundsEx(out var bounds);
-			Assert.Equal(new Rectangle(10, 70, 20, 20), R(bounds.ToRect()));
-			Assert.Equal(new Rectangle(10, 70, 20, 20), R(((VisualPathOperator)form.Operators[0]).GetBounds()));
+			Assert.Equal(new Rectangle(10, 70, 20, 20), Rounded(bounds.ToRect()));
+			Assert.Equal(new Rectangle(10, 70, 20, 20), Rounded(((VisualPathOperator)form.Operators[0]).GetBounds()));
 		}
 	}
 }

@@ -42,13 +42,13 @@ namespace GcPdf.Tests
 			var ops = ContentTests.Operators(doc);
 			var text = ops.OfType<ShowTextGlyphPositioning>().Single();
 			Assert.Equal(new[] { -1, 66 }, text.Glyphs.Select(r => r.Code?.Value ?? -1));
-			Assert.Equal(new Rectangle(25, 62, 6, 10), ContentTests.R(text.Glyphs.GetQuad(1).ToRect()));
+			Assert.Equal(new Rectangle(25, 62, 6, 10), ContentTests.Rounded(text.Glyphs.GetQuad(1).ToRect()));
 			Assert.DoesNotContain(ops.OfType<VisualPathOperator>(), p => p.Fills && p.State.FillColor.B == 255 && p.State.FillColor.R == 0);
 			Assert.Empty(ops.OfType<InlineImage>());
 			var form = ops.OfType<DoFormXObject>().Single(f => f.State.Ctm.M11 == 2);
 			Assert.NotEqual(PdfName.Get("Fm1"), form.Operands[0]);
 			Assert.Equal(new[] { "f" }, form.Operators.Select(o => o.Name));
-			Assert.Equal(new Rectangle(10, 70, 20, 20), ContentTests.R(((VisualPathOperator)form.Operators[0]).GetBounds()));
+			Assert.Equal(new Rectangle(10, 70, 20, 20), ContentTests.Rounded(((VisualPathOperator)form.Operators[0]).GetBounds()));
 			Assert.DoesNotContain(page.Annotations, a => a is WidgetAnnotation || a is RedactAnnotation);
 			Assert.Empty(doc.AcroForm.Fields);
 			Assert.Contains("1 0 0 rg", ContentOf(page));
