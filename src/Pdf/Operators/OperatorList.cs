@@ -50,16 +50,16 @@ namespace GrapeCity.Documents.Pdf.Operators
 				{
 					string name = reader.Operator;
 					var operands = reader.Operands.ToList();
-					float N(int i) => i < operands.Count && operands[i] is PdfNumber n ? (float)n.Value : 0;
-					Vector2 V(int i) => new Vector2(N(i), N(i + 1));
-					PointF P(Vector2 v) => gs.Ctm.Transform(new PointF(v.X, v.Y));
+					float Number(int i) => i < operands.Count && operands[i] is PdfNumber n ? (float)n.Value : 0;
+					Vector2 Vector(int i) => new Vector2(Number(i), Number(i + 1));
+					PointF ToDevice(Vector2 v) => gs.Ctm.Transform(new PointF(v.X, v.Y));
 					void Curve(Vector2 p1, Vector2 p2, Vector2 p3)
 					{
 						var p0 = current;
 						for (int k = 1; k <= 8; k++)
 						{
 							float t = k / 8f, s = 1 - t;
-							figures.LastOrDefault()?.Add(P(s * s * s * p0 + 3 * s * s * t * p1 + 3 * s * t * t * p2 + t * t * t * p3));
+							figures.LastOrDefault()?.Add(ToDevice(s * s * s * p0 + 3 * s * s * t * p1 + 3 * s * t * t * p2 + t * t * t * p3));
 						}
 						current = p3;
 					}
@@ -74,10 +74,10 @@ namespace GrapeCity.Documents.Pdf.Operators
 							gs = saved.Count > 0 ? saved.Pop() : gs;
 							break;
 						case "cm":
-							gs.Ctm = new Matrix3x2(N(0), N(1), N(2), N(3), N(4), N(5)) * gs.Ctm;
+							gs.Ctm = new Matrix3x2(Number(0), Number(1), Number(2), Number(3), Number(4), Number(5)) * gs.Ctm;
 							break;
 						case "w":
-							gs.LineWidth = N(0);
+							gs.LineWidth = Number(0);
 							break;
 						case "g":
 						case "rg":
@@ -96,26 +96,26 @@ namespace GrapeCity.Documents.Pdf.Operators
 							gs.StrokeTiling = IsTiling(operands, resources);
 							break;
 						case "m":
-							figures.Add(new List<PointF> { P(current = V(0)) });
+							figures.Add(new List<PointF> { ToDevice(current = Vector(0)) });
 							break;
 						case "l":
-							figures.LastOrDefault()?.Add(P(current = V(0)));
+							figures.LastOrDefault()?.Add(ToDevice(current = Vector(0)));
 							break;
 						case "c":
-							Curve(V(0), V(2), V(4));
+							Curve(Vector(0), Vector(2), Vector(4));
 							break;
 						case "v":
-							Curve(current, V(0), V(2));
+							Curve(current, Vector(0), Vector(2));
 							break;
 						case "y":
-							Curve(V(0), V(2), V(2));
+							Curve(Vector(0), Vector(2), Vector(2));
 							break;
 						case "h":
 							figures.LastOrDefault()?.Add(figures.Last()[0]);
 							break;
 						case "re":
-							var corner = V(0);
-							figures.Add(new[] { corner, corner + new Vector2(N(2), 0), corner + V(2), corner + new Vector2(0, N(3)), corner }.Select(P).ToList());
+							var corner = Vector(0);
+							figures.Add(new[] { corner, corner + new Vector2(Number(2), 0), corner + Vector(2), corner + new Vector2(0, Number(3)), corner }.Select(ToDevice).ToList());
 							current = corner;
 							break;
 						case "W":
@@ -142,35 +142,35 @@ namespace GrapeCity.Documents.Pdf.Operators
 							break;
 						case "Tf":
 							gs.Font = resources.GetFont(operands.FirstOrDefault() as PdfName);
-							gs.FontSize = N(1);
+							gs.FontSize = Number(1);
 							break;
 						case "Tc":
-							gs.CharSpacing = N(0);
+							gs.CharSpacing = Number(0);
 							break;
 						case "Tw":
-							gs.WordSpacing = N(0);
+							gs.WordSpacing = Number(0);
 							break;
 						case "Tz":
-							gs.Scale = N(0) / 100;
+							gs.Scale = Number(0) / 100;
 							break;
 						case "TL":
-							gs.Leading = N(0);
+							gs.Leading = Number(0);
 							break;
 						case "Ts":
-							gs.Rise = N(0);
+							gs.Rise = Number(0);
 							break;
 						case "Tr":
-							gs.RenderMode = (int)N(0);
+							gs.RenderMode = (int)Number(0);
 							break;
 						case "TD":
-							gs.Leading = -N(1);
-							tm = tlm = Matrix3x2.CreateTranslation(V(0)) * tlm;
+							gs.Leading = -Number(1);
+							tm = tlm = Matrix3x2.CreateTranslation(Vector(0)) * tlm;
 							break;
 						case "Td":
-							tm = tlm = Matrix3x2.CreateTranslation(V(0)) * tlm;
+							tm = tlm = Matrix3x2.CreateTranslation(Vector(0)) * tlm;
 							break;
 						case "Tm":
-							tm = tlm = new Matrix3x2(N(0), N(1), N(2), N(3), N(4), N(5));
+							tm = tlm = new Matrix3x2(Number(0), Number(1), Number(2), Number(3), Number(4), Number(5));
 							break;
 						case "T*":
 							NextLine();
@@ -181,8 +181,8 @@ namespace GrapeCity.Documents.Pdf.Operators
 						case "TJ":
 							if (name == "\"")
 							{
-								gs.WordSpacing = N(0);
-								gs.CharSpacing = N(1);
+								gs.WordSpacing = Number(0);
+								gs.CharSpacing = Number(1);
 							}
 							if (name == "'" || name == "\"")
 							{
